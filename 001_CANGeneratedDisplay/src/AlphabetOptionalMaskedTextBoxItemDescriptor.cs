@@ -1,0 +1,194 @@
+using System;
+using System.ComponentModel;
+using System.Text.RegularExpressions;
+using CommonToolLibrary;
+
+namespace CANGeneratedDisplay
+{
+    /// <summary>
+    /// Represents an alphabetical character (A-Z, a-z, Space) that is not required when used with a 'MaskedTextControl'
+    /// </summary>
+    public class AlphabetOptionalMaskedTextBoxItemDescriptor : MaskedTextBoxExItemDescriptor
+    {
+        #region Fields
+
+        /// <summary>
+        /// Cache array to reduce memory management
+        /// </summary>
+        char[] m_valueArray;
+
+        /// <summary>
+        /// The format this masked value expects.
+        /// Example: ${A-Z}
+        /// </summary>
+        Regex m_modifiersParser = new Regex(@"\G\${([a-zA-Z]+-[a-zA-Z]+)}", RegexOptions.Compiled);
+
+        #endregion Fields
+
+        #region Constructors
+
+        /// <summary>
+        /// m_valueArray is allocated only by ParseModifiers, so that call must come before any
+        /// reset or insert.
+        /// </summary>
+        public AlphabetOptionalMaskedTextBoxItemDescriptor()
+        {
+            Value = " ";
+        }
+        //-------------------------------------------------------------
+
+        #endregion Constructors
+
+        //================================================================================
+
+
+        #region Properties
+
+        public override bool IsFullyAssigned => true;
+        //---------------------------------------
+
+        #endregion Properties
+
+        //================================================================================
+
+        #region Methods
+
+        /// <summary>
+        /// Restore the value
+        /// </summary>
+        public override void ResetToDefault()
+        {
+            // Requires ParseModifiers to have allocated m_valueArray.
+            m_valueArray.Fill(' ');
+            Value = new string(m_valueArray);
+        }
+        //-------------------------------------------------------------
+
+        /// <summary>
+        /// Gets any mask specific modifiers during parse time and sets the appropriate member values.
+        /// </summary>
+        /// <param name="mask">The actual mask</param>
+        /// <param name="startPosition">At which position the current match begins</param>
+        /// <param name="charactersConsumed">How far ahead of the start position we went, to not confuse the parser with modifier characters</param>
+        /// <returns>true if the period was parsed success, false otherwise </returns>
+        public override bool ParseModifiers(string mask, int startPosition, out int charactersConsumed)
+        {
+            charactersConsumed = 0;
+
+            // \G ties the match to startPosition, so the "${...}" modifier must start exactly
+            // there.
+            Match match = m_modifiersParser.Match(mask, startPosition);
+            if (match.Success)
+            {
+                string range = match.Groups[1].Value;
+                string[] ranges = range.Split('-');
+
+                if (ranges.Length != 2)
+                    return false;
+
+                // Each position takes its bounds from the same index of both strings, so their
+                // lengths must match.
+                if (ranges[0].Length != ranges[1].Length)
+                    return false;
+
+                // The leading '$' is not counted, so "${AB-ZZ}" gives 5 + 2 = 7.
+                charactersConsumed = range.Length + 2;
+
+                StartRange = ranges[0];
+                EndRange = ranges[1];
+
+                MaskLength = ranges[0].Length;
+                // In a MaskedTextBox mask, '?' marks an optional letter. Because IsFullyAssigned
+                // is always true, blank or partly filled positions never block completion.
+                ConvertedMask = new string('?', MaskLength);
+
+                m_valueArray = new char[MaskLength];
+                m_valueArray.Fill(' ');
+
+                Value = new string(m_valueArray);
+                return true;
+            }
+            else
+            {
+                // Without a modifier the item covers a single position bounded by "a" and "Z". It
+                // consumes nothing and still reports success.
+                m_valueArray = new char[] { ' ' }; ;
+                MaskLength = 1;
+                StartRange = "a";
+                EndRange = "Z";
+                ConvertedMask = "?";
+                Value = " ";
+                return true;
+            }
+        }
+        //-------------------------------------------------------------
+
+        /// <summary>
+        /// Insert rendered hidden or missing prompt characters in place of what the user has typed as default values .
+        /// </summary>
+        /// <param name="position">The position the method will populate</param>
+        /// <returns>The value of the default character to use</returns>
+        public override char InsertDefaultValue(int position)
+        {
+            // Converts the absolute mask position to an index in this item. With MaskPosition 4,
+            // position 6 maps to 2.
+            int enumOrdinal = position - MaskPosition;
+            m_valueArray[enumOrdinal] = ' ';
+
+            Value = new string(m_valueArray);
+            return ' ';
+        }
+        //-------------------------------------------------------------
+
+        /// <summary>
+        /// Insert masked value and applies any modifiers if they exist.
+        /// </summary>
+        /// <param name="character">The character to assign the the combo box's value</param>
+        /// <param name="position">The position the method will populate</param>
+        /// <param name="hint">Result hint test describing the insert operation</param>
+        /// <returns>Indicates whether if the value was successfully assigned or not to the combo box</returns>
+        public override bool InsertValue(char character, int position, out MaskedTextResultHint hint)
+        {
+            int enumOrdinal = position - MaskPosition;
+            string start = StartRange as string;
+            string end = EndRange as string;
+
+            // Whitespace skips the range check, which is how a position is left empty.
+            if (Char.IsWhiteSpace(character))
+            {
+                m_valueArray[enumOrdinal] = character;
+                Value = new string(m_valueArray);
+
+                hint = MaskedTextResultHint.Success;
+                return true;
+            }
+            else if (Char.IsLetter(character))
+            {
+                // Letters are checked against this position's bounds by their index in KeyCodes.
+                int charVal = KeyCodes.IndexOf(character);
+
+                if (charVal < KeyCodes.IndexOf(start[enumOrdinal]) ||
+                    charVal > KeyCodes.IndexOf(end[enumOrdinal]))
+                {
+                    hint = MaskedTextResultHint.InvalidInput;
+                    return false;
+                }
+
+                m_valueArray[enumOrdinal] = character;
+                Value = new string(m_valueArray);
+
+                hint = MaskedTextResultHint.Success;
+                return true;
+            }
+            else
+            {
+                // Digits and symbols are rejected.
+                hint = MaskedTextResultHint.AsciiCharacterExpected;
+                return false;
+            }
+        }
+        //-------------------------------------------------------------
+
+        #endregion Methods
+    }
+}

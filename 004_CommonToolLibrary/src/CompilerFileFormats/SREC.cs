@@ -1,0 +1,342 @@
+using CommonToolLibrary.Loggers;
+using System;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+
+namespace CommonToolLibrary.CompilerFileFormats
+{
+    /// <summary>
+    /// Provides the necessary elements to read and write Motorola S Record formatted files
+    /// </summary>
+    /// <remarks>
+    /// Flashware Use-Only Configuration:
+    ///  1) Supports S<all> -> S9
+    ///  2) S5/6 Count vs Actual counts are validate during reading, but are not calculated during write operations
+    ///  3) any standalone record count checks need to be redesigned to function with the S5/6 functions.
+    /// </remarks>
+    public sealed class SREC : ICodex
+    {
+        #region Member Variables
+
+        /// <summary>
+        /// Holds records in file order; Load replaces this collection and Save writes it out in
+        /// order, so the order is the order of lines in the output file.
+        /// </summary>
+        private Collection<SRECRecord> m_fileRecords = new Collection<SRECRecord>();
+
+        #endregion Member Variables
+
+        #region Constructors
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="SREC"/> class.
+        /// </summary>
+        public SREC()
+        {
+            EventLogger.Add(() => $"Creating new {nameof(SREC)}()");
+        }
+
+        #endregion Constructors
+
+        #region Properties
+
+        /// <summary>
+        /// Gets or sets the S Record contents of the file, coverted to values.
+        /// </summary>
+        public Collection<SRECRecord> Records
+        {
+            get { return m_fileRecords; }
+            set { m_fileRecords = value; }
+        }
+
+        #endregion Properties
+
+        #region ICodex Overrides
+
+        /// <summary>
+        /// Loads the specified SREC file.
+        /// </summary>
+        /// <param name="fileName">The name of the SREC file to load.</param>
+        /// <returns>The instance of the CommonErrorCodes that describes the result of the operation.</returns>
+        public override CommonErrorCodes Load(string fileName)
+        {
+            // Every path below returns CommonErrorCodes rather than throwing for a missing file or
+            // a bad checksum; parse errors on malformed lines still throw from byte.Parse or
+            // Substring.
+            EventLogger.Add(() => $"Entering {nameof(SREC)}:{nameof(Load)}({fileName})");
+
+            // A missing file falls through to the generic corrupt or unreadable warning and
+            // FileInvalidFormat.
+            if (File.Exists(fileName))
+            {
+                // A fresh collection is assigned rather than cleared, so a collection obtained
+                // earlier from Records keeps its old contents.
+                m_fileRecords = new Collection<SRECRecord>();
+
+                String strLine = String.Empty;
+                byte typeIdentifier = 0;
+                byte checkSum = 0;
+                int addressHexLength = 0;
+                // The byte count field covers address, data and checksum, so one is subtracted for
+                // the checksum byte. Example: S1 count 0x13 (19) minus 2 address bytes minus 1
+                // gives 16 data bytes, read as 32 hex characters.
+                int extraPaddingTerminatorLength = 1;                                                       // SREC files are assumed to be single terminated associated w/ a Unix based file; adding 1 extra padding to compensate.
+
+                foreach (string line in File.ReadAllLines(fileName))
+                {
+                    // Only text before the first space is parsed; an empty line makes strLine[1]
+                    // throw.
+                    strLine = line.Split(' ')[0]; // Clean off any trailing information (invalid SREC files)
+
+                    // The single digit after 'S' is the record type, so only types 0 to 15 can be
+                    // read here.
+                    byte type = byte.Parse(strLine[1].ToString(), System.Globalization.NumberStyles.HexNumber);
+                    SRECRecord record = new SRECRecord();
+                    record.Type = type;
+
+                    // Despite its name this holds the record's byte count, which every size
+                    // calculation below depends on.
+                    typeIdentifier = byte.Parse(strLine.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);    // Get the byte count of the record.
+                    // The checksum is always taken from the last two characters, so anything
+                    // trailing without a space breaks it.
+                    checkSum = byte.Parse(strLine.Substring(strLine.Length - 2, 2), System.Globalization.NumberStyles.HexNumber);
+
+                    // Branches ending in continue skip the checksum check entirely; only S1, S2
+                    // and S3 records reach it after the switch.
+                    switch (type)
+                    {
+                        case 0:
+                            EventLogger.Add("Record type of 0 found; Unsupported per Flashware use.", MsgType.Warning);
+                            continue;
+
+                        case 1:
+                            addressHexLength = 2;
+                            record.Address = UInt32.Parse(strLine.Substring(4, 4), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
+                            // For an S1 line, data starts at character 8: 'S', type, two count
+                            // digits, then four address digits.
+                            int size1 = typeIdentifier - addressHexLength - extraPaddingTerminatorLength;                                       // Total size in bytes - address length - checksum
+                            record.Data = ConvertHexStringToByteArray(strLine.Substring(8, size1 * 2));                                        // Convert hex to bytes.
+                            m_fileRecords.Add(record);
+                            break;
+
+                        case 2:
+                            addressHexLength = 3;
+                            record.Address = UInt32.Parse(strLine.Substring(4, 6), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
+                            int size2 = typeIdentifier - addressHexLength - extraPaddingTerminatorLength;                                       // Total size in bytes - address length - checksum
+                            record.Data = ConvertHexStringToByteArray(strLine.Substring(10, size2 * 2));                                        // Convert hex to bytes.
+                            m_fileRecords.Add(record);
+                            break;
+
+                        case 3:
+                            addressHexLength = 4;
+                            record.Address = UInt32.Parse(strLine.Substring(4, 8), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
+                            int size3 = typeIdentifier - addressHexLength - extraPaddingTerminatorLength;                                       // Total size in bytes - address length - checksum
+                            record.Data = ConvertHexStringToByteArray(strLine.Substring(12, size3 * 2));                                        // Convert hex to bytes.
+                            m_fileRecords.Add(record);
+                            break;
+
+                        case 4:
+                            EventLogger.Add("Record type of 4 found; invalid for SREC file format", MsgType.Warning);
+                            continue;
+
+                        case 5:
+                            // The count is compared with data records kept so far, which excludes
+                            // skipped S0 records; a mismatch only warns and loading goes on.
+                            if (Int32.Parse(strLine.Substring(4, 4), System.Globalization.NumberStyles.HexNumber) != m_fileRecords.Count)
+                                EventLogger.Add("S5 record found with mismatched count; file corruption possible", MsgType.Warning);
+
+                            continue;
+
+                        case 6:
+                            if (Int32.Parse(strLine.Substring(4, 6), System.Globalization.NumberStyles.HexNumber) != m_fileRecords.Count)
+                                EventLogger.Add("S6 record found with mismatched count; file corruption possible", MsgType.Warning);
+                            continue;
+
+                        // Termination records end the load at once and return Success without a
+                        // checksum check; lines after them are never read.
+                        case 7:
+                            addressHexLength = 4;
+                            record.Address = UInt32.Parse(strLine.Substring(4, 8), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
+                            int size7 = typeIdentifier - addressHexLength - extraPaddingTerminatorLength;                                       // Total size in bytes - address length - checksum
+                            record.Data = ConvertHexStringToByteArray(strLine.Substring(12, size7 * 2));                                        // Convert hex to bytes.
+                            m_fileRecords.Add(record);
+
+                            EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Load)}({fileName})");
+                            return CommonErrorCodes.Success;
+
+                        case 8:
+                            addressHexLength = 3;
+                            record.Address = UInt32.Parse(strLine.Substring(4, 6), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
+                            int size8 = typeIdentifier - addressHexLength - extraPaddingTerminatorLength;                                       // Total size in bytes - address length - checksum
+                            record.Data = ConvertHexStringToByteArray(strLine.Substring(10, size8 * 2));                                        // Convert hex to bytes.
+                            m_fileRecords.Add(record);
+
+                            EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Load)}({fileName})");
+                            return CommonErrorCodes.Success;
+
+                        case 9:
+                            addressHexLength = 2;
+                            record.Address = UInt32.Parse(strLine.Substring(4, 4), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
+                            int size9 = typeIdentifier - addressHexLength - extraPaddingTerminatorLength;                                       // Total size in bytes - address length - checksum
+                            record.Data = ConvertHexStringToByteArray(strLine.Substring(8, size9 * 2));                                         // Convert hex to bytes.
+                            m_fileRecords.Add(record);
+
+                            EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Load)}({fileName})");
+                            return CommonErrorCodes.Success;
+
+                        default:
+                            EventLogger.Add($"Unknown record type found in {nameof(SREC)}/{nameof(Load)}(). ID = {type}", MsgType.Warning);
+                            continue;
+                    }
+
+                    if (!record.VerifyCheckSum(checkSum))
+                    {
+                        EventLogger.Add($"File Format Error: S Record checksum error. Line: {line}", MsgType.Error);
+                        EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Load)}({fileName})");
+                        return CommonErrorCodes.FileInvalidFormat;
+                    }
+                }
+            }
+
+            // Reached when the file is missing or when it ends without an S7, S8 or S9 record,
+            // even if every data record was valid.
+            EventLogger.Add("File Format Error: S Record file corrupt or unreadable.", MsgType.Warning);
+
+            EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Load)}({fileName})");
+            return CommonErrorCodes.FileInvalidFormat;
+        }
+
+        /// <summary>
+        /// Saves the SREC file to the provided name.
+        /// </summary>
+        /// <param name="fileName">The name of the file to save it as.</param>
+        /// <remarks>
+        /// No count verifications are done at this time per flashware standards.
+        /// </remarks>
+        /// <returns>The instance of the CommonErrorCodes that describes the result of the operation.</returns>
+        public override CommonErrorCodes Save(string fileName)
+        {
+            EventLogger.Add(() => $"Entering {nameof(SREC)}:{nameof(Save)}({fileName})");
+            // StreamWriter overwrites any existing file at this path.
+            using (StreamWriter writer = new StreamWriter(fileName))
+            {
+                foreach (SRECRecord record in m_fileRecords)
+                {
+                    // Type is written as a decimal number, so it yields the right single digit
+                    // only for types 0 to 9.
+                    writer.Write("S" + record.Type);
+
+                    switch (record.Type)
+                    {
+                        case 0:
+                            // The count goes in as hex digits per field; address 2 bytes counts as
+                            // 4 and each data byte as 2. Example: 4 data bytes gives 4 + 8 + 1 =
+                            // 13, written as 0D.
+                            writer.Write($"{4 + record.Data.Length * 2 + 1:X2}");                                                   // Total Length, Hex as 2, Absolute Address = 2 bytes as 4, Data Length as 2, checksum length
+                            writer.Write($"{0:X4}");
+                            Array.ForEach(record.Data, delegate (byte element) { writer.Write($"{element:X2}"); });
+                            break;
+
+                        case 1:
+                            writer.Write($"{4 + record.Data.Length * 2 + 1:X2}");                                                   // Total Length, Hex as 2, Absolute Address = 2 bytes as 4, Data Length as 2, checksum length
+                            writer.Write($"{record.Address:X4}");
+                            Array.ForEach(record.Data, delegate (byte element) { writer.Write($"{element:X2}"); });
+                            break;
+
+                        case 2:
+                            writer.Write($"{6 + record.Data.Length * 2 + 1:X2}");                                                   // Total Length, Hex as 2, Absolute Address = 3 bytes as 6, Data Length as 2, checksum length
+                            writer.Write($"{record.Address:X6}");
+                            Array.ForEach(record.Data, delegate (byte element) { writer.Write($"{element:X2}"); });
+                            break;
+
+                        case 3:
+                            writer.Write($"{8 + record.Data.Length * 2 + 1:X2}");
+                            writer.Write($"{record.Address:X8}");                                                                   // Total Length, Hex as 2, Absolute Address = 4 bytes as 8, Data Length as 2, checksum length
+                            Array.ForEach(record.Data, delegate (byte element) { writer.Write($"{element:X2}"); });
+                            break;
+
+                        case 4:
+                            EventLogger.Add("Record type of 4 found; invalid for SREC file format", MsgType.Error);
+                            throw new FormatException("Record type of 4 found; invalid for SREC file format");
+
+                        case 5:
+                            // S5 and S6 write no address field, only the record's Data bytes.
+                            writer.Write($"{record.Data.Length * 2 + 1:X2}");                                                       // Total Length, Hex as 2, Data Length as 2(always 0), checksum length
+                            Array.ForEach(record.Data, delegate (byte element) { writer.Write($"{element:X2}"); });                 // (always 0)
+                            break;
+
+                        case 6:
+                            writer.Write($"{record.Data.Length * 2 + 1:X2}");                                                       // Total Length, Hex as 2, Data Length as 2(always 0), checksum length
+                            Array.ForEach(record.Data, delegate (byte element) { writer.Write($"{element:X2}"); });                 // (always 0)
+                            break;
+
+                        case 7:
+                            writer.Write($"{8 + record.Data.Length * 2 + 1:X2}");                                                   // Total Length, Hex as 2, Absolute Address = 4 bytes as 8, Data Length as 2, checksum length
+                            // Termination records write the address only; any Data is counted in
+                            // the length but never written.
+                            writer.Write($"{record.Address:X8}");
+                            break;
+
+                        case 8:
+                            writer.Write($"{6 + record.Data.Length * 2 + 1:X2}");                                                   // Total Length, Hex as 2, Absolute Address = 3 bytes as 6, Data Length as 2, checksum length
+                            writer.Write($"{record.Address:X6}");
+                            break;
+
+                        case 9:
+                            writer.Write($"{4 + record.Data.Length * 2 + 1:X2}");                                                   // Total Length, Hex as 2, Absolute Address = 2 bytes as 4, Data Length as 2, checksum length
+                            writer.Write($"{record.Address:X4}");
+                            break;
+
+                        // Unknown types get only the 'S' prefix, type and checksum, which produces
+                        // a line Load cannot read back.
+                        default:
+                            EventLogger.Add($"Unknown record type found in {nameof(SREC)}/{nameof(Save)}(). ID = {record.Type}", MsgType.Warning);
+                            break;
+                    }
+
+                    // The checksum is recalculated from the record, so it ignores the length value
+                    // written above.
+                    writer.Write($"{record.CalculateCheckSum():X2}");
+                    writer.WriteLine();
+                }
+            }
+            EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Save)}({fileName})");
+            return CommonErrorCodes.Success;
+        }
+
+        /// <summary>
+        /// Converts the SREC File data into a Data Record partitioning format.
+        /// </summary>
+        /// <returns>The resultant collection of data records.</returns>
+        public override Collection<DataRecord> ToRecords()
+        {
+            EventLogger.Add(() => $"Entering {nameof(SREC)}:{nameof(ToRecords)}()");
+
+            Collection<DataRecord> RecordCollection = new Collection<DataRecord>();
+
+            byte parallelIndex = 0;
+            UInt16 addressOffset = 0;
+
+            foreach (SRECRecord s in m_fileRecords)
+            {
+                // Only S1, S2 and S3 data records become DataRecords; header, count and
+                // termination records are dropped.
+                if (s.Type > 0 && s.Type < 4)
+                {
+                    // Address bits 16 to 23 select the parallel index and the low 16 bits become
+                    // the offset; bits 24 to 31 of an S3 address are discarded. Example:
+                    // 0x0012ABCD gives index 0x12 and offset 0xABCD.
+                    parallelIndex = (byte)(s.Address >> 16);
+                    addressOffset = (UInt16)(s.Address);
+                    RecordCollection.Add(new DataRecord(parallelIndex, addressOffset, s.Data));
+                }
+            }
+
+            EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(ToRecords)}()");
+            return RecordCollection;
+        }
+
+        #endregion ICodex Overrides
+    }
+}
