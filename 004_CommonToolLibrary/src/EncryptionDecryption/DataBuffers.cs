@@ -179,6 +179,96 @@ namespace CommonToolLibrary.EncryptionDecryption
 
 
   /// <summary>
+  /// The encrypting twin of <see cref="DecryptionBuffer"/>: whole blocks are encrypted as data
+  /// arrives, and the rest, padded, once the last data is added.
+  /// </summary>
+  public sealed class EncryptionBuffer
+  {
+    private  ExpandingBuffer<byte> m_outBuffer = new ExpandingBuffer<byte>();
+    private  ExpandingBuffer<byte> m_restBuffer = new ExpandingBuffer<byte>();
+    private  ICryptoTransform      m_cryptoTransform;
+    private  bool                  m_gotAllData;
+    private  object                m_lockObject = new object();
+
+    public EncryptionBuffer(
+      string keyBytes,
+      byte[] salt,
+      SymmetricCryptoAlgorithm cryptoAlgorithm = SymmetricCryptoAlgorithm.AES_256_CBC,
+      PaddingMode paddingMode = PaddingMode.PKCS7)
+    {
+      CryptoCommon.CheckEncryptionDataLength(keyBytes.Length, "keyBytes", ".ctor");
+      CryptoCommon.CheckEncryptionDataLength(salt.Length, "salt", ".ctor");
+      Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(keyBytes, salt, CryptoCommon.GetCryptoIterations());
+      var symmetricAlgorithm = CryptoCommon.GetSymmetricAlgorithm(cryptoAlgorithm);
+      symmetricAlgorithm.Padding = paddingMode;
+      // the IV is derived before the key, as DecryptionBuffer does
+      byte[] iv = key.GetBytes(symmetricAlgorithm.BlockSize / 8);
+      byte[] key_bytes = key.GetBytes(symmetricAlgorithm.KeySize / 8);
+      m_cryptoTransform = symmetricAlgorithm.CreateEncryptor(key_bytes, iv);
+    }
+
+    public void AddData(byte[] data, int offset, int length, bool lastData)
+    {
+      if (data == null)
+      {
+        throw new ArgumentNullException("data", "EncryptionBuffer.AddData - Can't add null data");
+      }
+      if ((offset < 0) || ((offset + length) > data.Length))
+      {
+        throw new IndexOutOfRangeException("EncryptionBuffer.AddData - Index out of bounds");
+      }
+
+      byte[] buffer = new byte[length];
+      Buffer.BlockCopy(data, offset, buffer, 0, length);
+      AddData(buffer, lastData);
+    }
+
+    public void AddData(byte[] data, bool lastData)
+    {
+      lock (m_lockObject)
+      {
+        if (m_gotAllData)
+        {
+          throw new InvalidOperationException("EncryptionBuffer.AddData - Can't add more data after entering last batch");
+        }
+        if (data == null)
+        {
+          throw new ArgumentNullException("data", "EncryptionBuffer.AddData - Can't add null data");
+        }
+        m_gotAllData = lastData;
+        m_restBuffer.AddElements(data);
+
+        int fullBlocks = m_restBuffer.Length / m_cryptoTransform.InputBlockSize * m_cryptoTransform.InputBlockSize;
+        if (fullBlocks > 0)
+        {
+          byte[] inBytes = m_restBuffer.GetElements(fullBlocks);
+          byte[] outBytes = new byte[fullBlocks];
+          int written = 0;
+          for (int done = 0; done < fullBlocks; done += m_cryptoTransform.InputBlockSize)
+          {
+            written += m_cryptoTransform.TransformBlock(inBytes, done, m_cryptoTransform.InputBlockSize, outBytes, written);
+          }
+          m_outBuffer.AddElements(outBytes, 0, written);
+        }
+        if (m_gotAllData)
+        {
+          byte[] rest = m_restBuffer.GetAllElements();
+          m_outBuffer.AddElements(m_cryptoTransform.TransformFinalBlock(rest, 0, rest.Length));
+        }
+      }
+    }
+
+    public byte[] GetData()
+    {
+      lock (m_lockObject)
+      {
+        return m_outBuffer.GetElements(m_outBuffer.Length);
+      }
+    }
+  }
+
+
+  /// <summary>
   /// Implements a generic buffer that can hold an arbitrary number of elements and 
   /// the number of elements is not limited (e.g. no Buffer overflow exceptions)
   /// </summary>

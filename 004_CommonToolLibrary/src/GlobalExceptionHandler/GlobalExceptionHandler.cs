@@ -200,6 +200,7 @@ namespace CommonToolLibrary.GlobalExceptionHandler
                         userInfo.Append("User provided info: ").AppendLine(formsInput.AdditionalInfo);
                     }
                     break;
+#if WPF
                 case DisplayType.WPF:
                     ExceptionFormWPF wpfInput = new ExceptionFormWPF(errorLog);
                     if (wpfInput.ShowDialog() == true)
@@ -208,6 +209,7 @@ namespace CommonToolLibrary.GlobalExceptionHandler
                         userInfo.Append("User provided info: ").AppendLine(wpfInput.AdditionalInfo);
                     }
                     break;
+#endif
             }
 
             userInfo.AppendLine(string.Join(Environment.NewLine, userInfo));
@@ -223,7 +225,7 @@ namespace CommonToolLibrary.GlobalExceptionHandler
         {
             foreach (var credientialis in m_recipients)
             {
-                credientialis.Execute(zipFileName);
+                credientialis.Execute(new[] { zipFileName });
             }
         }
 

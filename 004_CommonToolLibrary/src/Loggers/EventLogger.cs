@@ -191,7 +191,7 @@ namespace CommonToolLibrary.Loggers
         /// <param name="message">The message to add</param>
         /// <param name="type">Specifies the type of message we are adding i.e. Error, Warning, Debug, Info</param>
         /// <param name="caller">You should NEVER pass this manually. It will be defaulted to the proper value by the compiler.</param>
-        public static void Add(Func<string> message, MsgType type, [CallerMemberName]string caller = null, [CallerFilePath]string sourceFilePath = null)
+        public static void Add(Func<string> message, MsgType type = MsgType.Debug, [CallerMemberName]string caller = null, [CallerFilePath]string sourceFilePath = null)
         {
             // This lambda overload builds the text only when the level passes. Expensive
             // formatting is skipped for filtered messages.
