@@ -171,9 +171,8 @@ namespace CommonToolLibrary
                     GetAssemblyAttribs();
                 }
 
-                // The directory is taken from the CodeBase URI string, not from the assembly's
-                // Location.
-                return System.IO.Path.GetDirectoryName(m_assemblyPropertiesLookup["CodeBase"]);
+                // The directory is taken from the local path of the CodeBase URI.
+                return System.IO.Path.GetDirectoryName(new Uri(m_assemblyPropertiesLookup["CodeBase"]).LocalPath);
             }
         }
 

@@ -798,12 +798,12 @@ namespace CommonToolLibrary
         /// </returns>
         public static T[] Remove<T>(this T[] array, int index, bool resize = false)
         {
-            // Without resize the length is unchanged, so the source is read past its end.
+            // Without resize the length is unchanged, and the freed last slot keeps default(T).
             var length = array.Length + (resize ? -1 : 0);
             var toReturn = new T[length];
             var ndx = 0;
 
-            for (var k = 0; k < length; k++)
+            for (var k = 0; k < length && ndx + (k == index ? 1 : 0) < array.Length; k++)
             {
                 if (k != index)
                 {
@@ -888,9 +888,8 @@ namespace CommonToolLibrary
                 toReturn.Append(HEX_ALPHABET[bytes[k] & 0xf]);
                 toReturn.Append(delimiter);
             }
-            // Cuts off the trailing delimiter. A zero length makes this ToString(0,
-            // -delimiter.Length), which throws when the delimiter is not empty.
-            return toReturn.ToString(0, toReturn.Length - delimiter.Length);
+            // Cuts off the trailing delimiter; a zero length leaves nothing to cut.
+            return toReturn.ToString(0, Math.Max(0, toReturn.Length - delimiter.Length));
         }
 
         #endregion

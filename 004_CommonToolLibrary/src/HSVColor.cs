@@ -39,9 +39,8 @@ namespace CommonToolLibrary
         public double Hue
         {
             get { return m_hue; }
-            // Wraps to the range 0-360 but reflects negative values instead of rotating them: -90
-            // becomes 90, not 270.
-            set { m_hue = Math.Abs(value % 360); }
+            // Wraps to the range 0-360, rotating negative values: -90 becomes 270.
+            set { m_hue = (value % 360 + 360) % 360; }
         }
 
         public double Saturation

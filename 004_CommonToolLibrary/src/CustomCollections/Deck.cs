@@ -167,7 +167,7 @@ namespace CommonToolLibrary.CustomCollections
         /// <returns>string</returns>
         public override string ToString()
         {
-            return m_queue.ToString();
+            return string.Join(", ", m_queue);
         }
         #endregion
 

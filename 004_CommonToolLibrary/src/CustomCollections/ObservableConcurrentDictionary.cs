@@ -42,7 +42,7 @@ namespace CommonToolLibrary.CustomCollections
         }
 
         // Private helper function
-        private void NotifyObserversOfChange(NotifyCollectionChangedAction actionType, Object changedItem)
+        private void NotifyObserversOfChange(NotifyCollectionChangedAction actionType, Object changedItem, Object oldItem = null)
         {
             // Copy volatile CollectionChanged field to a local field
             NotifyCollectionChangedEventHandler collectionHandler = CollectionChanged;
@@ -101,7 +101,7 @@ namespace CommonToolLibrary.CustomCollections
                     case NotifyCollectionChangedAction.Replace:
                         m_context.Send(s =>
                         {
-                            collectionHandler?.Invoke(this, new NotifyCollectionChangedEventArgs(actionType, changedItem));
+                            collectionHandler?.Invoke(this, new NotifyCollectionChangedEventArgs(actionType, changedItem, oldItem));
                             propertyHandler?.Invoke(this, new PropertyChangedEventArgs(nameof(Values)));
                         }, null);
                         break;
@@ -163,7 +163,7 @@ namespace CommonToolLibrary.CustomCollections
             if (m_dictionary.TryAdd(key, value))
             {
                 NotifyCollectionChangedAction action = isReplace ? NotifyCollectionChangedAction.Replace : NotifyCollectionChangedAction.Add;
-                NotifyObserversOfChange(action, value);
+                NotifyObserversOfChange(action, value, oldValue);
             }
         }
 
@@ -199,7 +199,7 @@ namespace CommonToolLibrary.CustomCollections
             ((ICollection<KeyValuePair<TKey, TValue>>)m_dictionary).CopyTo(array, arrayIndex);
         }
 
-        int ICollection<KeyValuePair<TKey, TValue>>.Count => m_dictionary.Count;
+        public int Count => m_dictionary.Count;
 
         bool ICollection<KeyValuePair<TKey, TValue>>.IsReadOnly => ((ICollection<KeyValuePair<TKey, TValue>>)m_dictionary).IsReadOnly;
 

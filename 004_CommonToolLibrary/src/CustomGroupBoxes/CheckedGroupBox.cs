@@ -80,7 +80,7 @@ namespace CommonToolLibrary.CustomGroupBoxes
       set
       {
         m_checked = (value ? CheckState.Checked : CheckState.Unchecked);
-        CheckedChanged?.Invoke(this, EventArgs.Empty);
+        CheckBox_CheckedChanged(this, EventArgs.Empty);
         m_requiresRedraw = true;
         Invalidate();
       }
@@ -185,7 +185,7 @@ namespace CommonToolLibrary.CustomGroupBoxes
       if(m_checkboxRectangle.Contains(e.Location))
       {
         m_checked = (m_checked == CheckState.Checked ? CheckState.Unchecked : CheckState.Checked);
-        CheckedChanged?.Invoke(this, EventArgs.Empty);
+        CheckBox_CheckedChanged(this, EventArgs.Empty);
         m_requiresRedraw = true;
         Invalidate();
       }
