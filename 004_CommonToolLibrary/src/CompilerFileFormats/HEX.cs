@@ -178,17 +178,22 @@ namespace CommonToolLibrary.CompilerFileFormats
         {
             EventLogger.Add(() => string.Format("Entering HEX:Save({0})", fileName), MsgType.detail);
             // The file is created or overwritten. Each record is written with its stored Length,
-            // Address, Data and Checksum, and nothing is recalculated.
+            // Address, Data and Checksum; only data record addresses are rebased back below.
             using (StreamWriter writer = new StreamWriter(fileName))
             {
+                UInt32 extendedSegmentAddress = 0;
+                UInt32 extendedLinearAddress = 0;
                 foreach (HEXRecord record in m_fileRecords)
                 {
+                    if (record.Type == 2)
+                        extendedSegmentAddress = (UInt32)((record.Data[0] << 8 | record.Data[1]) * 16);
+                    if (record.Type == 4)
+                        extendedLinearAddress = (UInt32)(record.Data[0] << 8 | record.Data[1]) << 16;
                     writer.Write(":");
                     writer.Write(string.Format("{0:X2}", record.Length));
-                    // X4 pads to at least four digits but does not truncate. A data record whose
-                    // address was rebased above 0xFFFF is written with more digits than the format
-                    // allows.
-                    writer.Write(string.Format("{0:X4}", record.Address));
+                    // Load added the type 2 and type 4 bases to data record addresses; taking them
+                    // off again writes the 16-bit offset the checksum was made for.
+                    writer.Write(string.Format("{0:X4}", record.Type == 0 ? record.Address - extendedLinearAddress - extendedSegmentAddress : record.Address));
                     writer.Write(string.Format("{0:X2}", record.Type));
 
                     Array.ForEach<byte>(record.Data, element => writer.Write(string.Format("{0:X2}", element)));

@@ -66,8 +66,7 @@ namespace CommonToolLibrary.CompilerFileFormats
             // Substring.
             EventLogger.Add(() => $"Entering {nameof(SREC)}:{nameof(Load)}({fileName})");
 
-            // A missing file falls through to the generic corrupt or unreadable warning and
-            // FileInvalidFormat.
+            // A missing file returns FileNotFound.
             if (File.Exists(fileName))
             {
                 // A fresh collection is assigned rather than cleared, so a collection obtained
@@ -198,9 +197,15 @@ namespace CommonToolLibrary.CompilerFileFormats
                     }
                 }
             }
+            else
+            {
+                EventLogger.Add($"File Format Error: S Record file not found at location: {fileName}", MsgType.Error);
+                EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Load)}({fileName})");
+                return CommonErrorCodes.FileNotFound;
+            }
 
-            // Reached when the file is missing or when it ends without an S7, S8 or S9 record,
-            // even if every data record was valid.
+            // Reached when the file ends without an S7, S8 or S9 record, even if every data
+            // record was valid.
             EventLogger.Add("File Format Error: S Record file corrupt or unreadable.", MsgType.Warning);
 
             EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Load)}({fileName})");
@@ -230,29 +235,28 @@ namespace CommonToolLibrary.CompilerFileFormats
                     switch (record.Type)
                     {
                         case 0:
-                            // The count goes in as hex digits per field; address 2 bytes counts as
-                            // 4 and each data byte as 2. Example: 4 data bytes gives 4 + 8 + 1 =
-                            // 13, written as 0D.
-                            writer.Write($"{4 + record.Data.Length * 2 + 1:X2}");                                                   // Total Length, Hex as 2, Absolute Address = 2 bytes as 4, Data Length as 2, checksum length
+                            // The count is in bytes: address, data and checksum. Example: 4 data
+                            // bytes gives 2 + 4 + 1 = 7, written as 07.
+                            writer.Write($"{2 + record.Data.Length + 1:X2}");                                                       // Total Length in bytes: Address 2, Data, checksum 1
                             writer.Write($"{0:X4}");
                             Array.ForEach(record.Data, delegate (byte element) { writer.Write($"{element:X2}"); });
                             break;
 
                         case 1:
-                            writer.Write($"{4 + record.Data.Length * 2 + 1:X2}");                                                   // Total Length, Hex as 2, Absolute Address = 2 bytes as 4, Data Length as 2, checksum length
+                            writer.Write($"{2 + record.Data.Length + 1:X2}");                                                       // Total Length in bytes: Address 2, Data, checksum 1
                             writer.Write($"{record.Address:X4}");
                             Array.ForEach(record.Data, delegate (byte element) { writer.Write($"{element:X2}"); });
                             break;
 
                         case 2:
-                            writer.Write($"{6 + record.Data.Length * 2 + 1:X2}");                                                   // Total Length, Hex as 2, Absolute Address = 3 bytes as 6, Data Length as 2, checksum length
+                            writer.Write($"{3 + record.Data.Length + 1:X2}");                                                       // Total Length in bytes: Address 3, Data, checksum 1
                             writer.Write($"{record.Address:X6}");
                             Array.ForEach(record.Data, delegate (byte element) { writer.Write($"{element:X2}"); });
                             break;
 
                         case 3:
-                            writer.Write($"{8 + record.Data.Length * 2 + 1:X2}");
-                            writer.Write($"{record.Address:X8}");                                                                   // Total Length, Hex as 2, Absolute Address = 4 bytes as 8, Data Length as 2, checksum length
+                            writer.Write($"{4 + record.Data.Length + 1:X2}");
+                            writer.Write($"{record.Address:X8}");                                                                   // Total Length in bytes: Address 4, Data, checksum 1
                             Array.ForEach(record.Data, delegate (byte element) { writer.Write($"{element:X2}"); });
                             break;
 
@@ -272,19 +276,19 @@ namespace CommonToolLibrary.CompilerFileFormats
                             break;
 
                         case 7:
-                            writer.Write($"{8 + record.Data.Length * 2 + 1:X2}");                                                   // Total Length, Hex as 2, Absolute Address = 4 bytes as 8, Data Length as 2, checksum length
+                            writer.Write($"{4 + record.Data.Length + 1:X2}");                                                       // Total Length in bytes: Address 4, Data, checksum 1
                             // Termination records write the address only; any Data is counted in
                             // the length but never written.
                             writer.Write($"{record.Address:X8}");
                             break;
 
                         case 8:
-                            writer.Write($"{6 + record.Data.Length * 2 + 1:X2}");                                                   // Total Length, Hex as 2, Absolute Address = 3 bytes as 6, Data Length as 2, checksum length
+                            writer.Write($"{3 + record.Data.Length + 1:X2}");                                                       // Total Length in bytes: Address 3, Data, checksum 1
                             writer.Write($"{record.Address:X6}");
                             break;
 
                         case 9:
-                            writer.Write($"{4 + record.Data.Length * 2 + 1:X2}");                                                   // Total Length, Hex as 2, Absolute Address = 2 bytes as 4, Data Length as 2, checksum length
+                            writer.Write($"{2 + record.Data.Length + 1:X2}");                                                       // Total Length in bytes: Address 2, Data, checksum 1
                             writer.Write($"{record.Address:X4}");
                             break;
 

@@ -110,8 +110,10 @@ namespace CommonToolLibrary.CompilerFileFormats
             int addressSum = BitConverter.GetBytes(m_address).Sum(x => x);
             int dataSum = m_data.Sum(x => x);
 
+            // The count byte covers the address field (2, 3 or 4 bytes by type), the data and the checksum.
+            int count = ((m_type == 2 || m_type == 8) ? 3 : (m_type == 3 || m_type == 7) ? 4 : 2) + m_data.Length + 1;
             // byte casting of a large number (generally) will pull off the negative overflow bits.
-            byte checksum = (byte)~((m_data.Length + addressSum + dataSum) & 0xFF);
+            byte checksum = (byte)~((count + addressSum + dataSum) & 0xFF);
 
             EventLogger.Add(() => $"Exiting {nameof(SRECRecord)}:{nameof(CalculateCheckSum)}()");
             return checksum;
