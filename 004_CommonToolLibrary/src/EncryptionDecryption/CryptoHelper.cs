@@ -66,7 +66,7 @@ namespace CommonToolLibrary.EncryptionDecryption
       while (!gotAllData)
       {
         int bytesRead = inputStream.Read(inData, 0, inData.Length);
-        gotAllData = ((bytesRead != READ_BLOCK_SIZE) || (bytesRead == 0));
+        gotAllData = (bytesRead == 0);
         encrBuffer.AddData(inData, 0, bytesRead, gotAllData);
         // get some data back
         byte[] outBuffer = encrBuffer.GetData();
@@ -109,7 +109,7 @@ namespace CommonToolLibrary.EncryptionDecryption
       while (!gotAllData)
       {
         int bytesRead = inputStream.Read(inData, 0, inData.Length);
-        gotAllData = ((bytesRead != READ_BLOCK_SIZE) || (bytesRead == 0));
+        gotAllData = (bytesRead == 0);
         decrBuffer.AddData(inData, 0, bytesRead, gotAllData);
         // get some data back
         byte[] outBuffer = decrBuffer.GetData();

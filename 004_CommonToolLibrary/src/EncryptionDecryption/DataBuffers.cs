@@ -124,7 +124,7 @@ namespace CommonToolLibrary.EncryptionDecryption
     {
       lock (m_lockObject)
       {
-        return m_outBuffer.GetElements(maxNrOfBytes);
+        return m_outBuffer.GetElements(Math.Min(maxNrOfBytes, m_outBuffer.Length));
       }
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace CommonToolLibrary.EndiannessAwareObjects
@@ -193,7 +194,14 @@ namespace CommonToolLibrary.EndiannessAwareObjects
         /// <returns>A character read from the current stream.</returns>
         public char ReadChar(Endianness endianness)
         {
-            return m_encoding.GetChars(this.ReadForEndianness(m_characterEncodedSize, endianness))[0];
+            byte[] bytes = this.ReadForEndianness(m_characterEncodedSize, endianness);
+            // a character may take several code units (up to 4 bytes in UTF-8): read on until the bytes make exactly one character
+            for (int i = 1; i < 4 && m_encoding.GetByteCount(m_encoding.GetChars(bytes)) != bytes.Length; i++)
+            {
+                byte[] next = this.ReadForEndianness(m_characterEncodedSize, endianness);
+                bytes = (endianness == Endianness.Big) == BitConverter.IsLittleEndian ? next.Concat(bytes).ToArray() : bytes.Concat(next).ToArray();
+            }
+            return m_encoding.GetChars(bytes)[0];
         }
 
         /// <summary>
