@@ -1,5 +1,4 @@
 using CANOpenManager.Components;
-using CANOpenManagerUtilityResources;
 using CommonToolLibrary;
 using System;
 

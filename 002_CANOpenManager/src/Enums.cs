@@ -396,6 +396,15 @@ namespace CANOpenManager
         WAIT_DOWNLOAD_BLOCK_END
     }
 
+    /// <summary>
+    /// The command specifier of a received SDO frame, as far as aborts are concerned.
+    /// </summary>
+    internal enum SDOAbortCommand
+    {
+        None = 0,
+        AbortTransfer = 4
+    }
+
     internal enum SDOServerSdoState
     {
         /// <summary>

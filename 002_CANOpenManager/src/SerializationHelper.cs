@@ -1,4 +1,3 @@
-using CANOpenManagerUtilityResources;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

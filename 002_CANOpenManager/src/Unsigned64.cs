@@ -2,7 +2,6 @@ using System;
 
 using CommonToolLibrary;
 using CommonToolLibrary.Components;
-using CommonToolLibrary.Extensions;
 
 using CANOpenManager.Components;
 

@@ -3,7 +3,6 @@ using System.Text;
 
 using CommonToolLibrary;
 using CommonToolLibrary.Components;
-using CommonToolLibrary.Extensions;
 
 using CANOpenManager.Components;
 

@@ -381,7 +381,7 @@ namespace CANOpenManager
 
                 foreach (ISDOElement item in objectDictionary.Values)
                 {
-                    if (item.Category != Category.EMPTY)
+                    if (item.Category != Category.HIDDEN)
                     {
                         // Create node.
                         sdo_element = doc.CreateElement("Element");
@@ -401,7 +401,7 @@ namespace CANOpenManager
                         {
                             // Sub-indexes are written as 0x plus two hex digits, so 26 becomes
                             // 0x1A.
-                            if (sub_item != null && sub_item.Category != Category.EMPTY)
+                            if (sub_item != null && sub_item.Category != Category.HIDDEN)
                             {
                                 // Create sub node.
                                 sdo_sub_element = doc.CreateElement("SubElement");

@@ -325,7 +325,8 @@ namespace CANOpenManager.Components
         {
             errorReport = string.Empty;
 
-            if (File.Exists(plugin))
+            // The full path lets Mono's MONO_IOMAP read the backslashes.
+            if (File.Exists(Path.GetFullPath(plugin)))
             {
                 // The plugin's declared platform flags are checked against the bitness of the
                 // running process.

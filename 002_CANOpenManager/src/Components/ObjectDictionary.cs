@@ -1,4 +1,3 @@
-using DBAccess;
 using System;
 using System.Collections;
 using System.Collections.Generic;

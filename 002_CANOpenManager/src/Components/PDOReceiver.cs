@@ -76,7 +76,7 @@ namespace CANOpenManager.Components
 
         public bool AddGuarding(FunctionCode functionCode, uint timeoutLength /* in milliseconds */)
         {
-            if (functionCode < FunctionCode.RxPDO1 || functionCode >= FunctionCode.RxSDO)
+            if (functionCode < FunctionCode.PDO1_Tx || functionCode >= FunctionCode.SDO_Tx)
             {
                 return false;
             }
@@ -97,7 +97,7 @@ namespace CANOpenManager.Components
 
         public bool RemoveGuarding(FunctionCode functionCode)
         {
-            if (functionCode < FunctionCode.RxPDO1 || functionCode >= FunctionCode.RxSDO)
+            if (functionCode < FunctionCode.PDO1_Tx || functionCode >= FunctionCode.SDO_Tx)
             {
                 return false;
             }
@@ -150,7 +150,7 @@ namespace CANOpenManager.Components
         protected override CANOpenStatus CanFrameConsumer(int id, byte[] data, uint dlc, CANMessageType flags, ulong timestamp)
         {
             // Sanity check
-            if (id > (int)FunctionCode.RxPDO1 && id < (int)FunctionCode.RxSDO)
+            if (id > (int)FunctionCode.PDO1_Tx && id < (int)FunctionCode.SDO_Tx)
             {
                 byte nodeId = (byte)(id & 0x7F);
 
@@ -185,7 +185,7 @@ namespace CANOpenManager.Components
                             }
 
                             // Record values
-                            if (this.ConnectionOptions.ObjectDictionary.PDOMappingMethod != PDOMappingMethod.NONE)
+                            if (this.ConnectionOptions.ObjectDictionary.PDOMappingMethod != PDOMappingMethod.Static)
                             {
                                 this.ConnectionOptions.ObjectDictionary.UpdateMapping(functionCode, data);
                             }

@@ -97,7 +97,7 @@ namespace CANOpenManager.Components
                 return false;
             }
             // Rx and Tx PDOs are valid here
-            if (code < FunctionCode.RxPDO1 || code >= FunctionCode.RxSDO)
+            if (code < FunctionCode.PDO1_Tx || code >= FunctionCode.SDO_Tx)
             {
                 CANStateRelay.Instance.AddMessage(this, String.Format("Provided PDO function code ({0}) falls outside of expected range.", code), MonitorMessageLevel.Warning);
                 return false;
@@ -159,7 +159,7 @@ namespace CANOpenManager.Components
             }
 
             // Rx and Tx PDOs are valid here
-            if (code < FunctionCode.RxPDO1 || code >= FunctionCode.RxSDO)
+            if (code < FunctionCode.PDO1_Tx || code >= FunctionCode.SDO_Tx)
             {
                 CANStateRelay.Instance.AddMessage(this, String.Format("Provided PDO function code ({0}) falls outside of expected range.", code), MonitorMessageLevel.Warning);
                 return CANOpenStatus.CANOPEN_ARG_ERROR;
@@ -197,7 +197,7 @@ namespace CANOpenManager.Components
 
             // Function code cannot be outside the range of RxPDO and TxSDO
             // This allow user to use custom CAN-IDs inbetween if desired
-            if (code < FunctionCode.RxPDO1 || code >= FunctionCode.RxSDO)
+            if (code < FunctionCode.PDO1_Tx || code >= FunctionCode.SDO_Tx)
             {
                 CANStateRelay.Instance.AddMessage(this, String.Format("Provided PDO function code ({0:X4}) falls outside of expected range.", (uint)code), MonitorMessageLevel.Warning);
                 return false;
@@ -234,7 +234,7 @@ namespace CANOpenManager.Components
 
             // When dictionary mapping is active, the payload comes from the object dictionary, and
             // the event fires first so handlers can update values before the PDO is generated.
-            if (this.ConnectionOptions.ObjectDictionary.PDOMappingMethod != PDOMappingMethod.NONE)
+            if (this.ConnectionOptions.ObjectDictionary.PDOMappingMethod != PDOMappingMethod.Static)
             {
                 this.PeriodicPDOGenerationExecuting?.Invoke(this, new PDOPeriodicSendEventArgs(nodeID, code, e.Elapsed));
 

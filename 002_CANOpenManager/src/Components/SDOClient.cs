@@ -1,4 +1,3 @@
-using SerializationManagement.Serialization;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -444,13 +443,14 @@ namespace CANOpenManager.Components {
             SetClientCommandSpecifierInitialUploadBlockRequest(m_crcRequested);
             SetMultiplexor(index, subIndex);
 
-            // The requested block size goes in the top byte of the data field and the protocol
-            // switch threshold (pst) in the byte below it. For example, blockSize 127 with pst 0
-            // gives 0x7F000000.
+            // The requested block size goes in byte 4 and the protocol switch threshold (pst) in
+            // byte 5. For example, blockSize 127 with pst 0 gives 0x0000007F.
             var d = 0u;
-            d |= ((uint)blockSize << 24);
-            d |= ((uint)pst << 16);
+            d |= ((uint)blockSize << 0);
+            d |= ((uint)pst << 8);
             SetData(d, 4);
+            m_blockSize = blockSize;
+            m_blockSegmentCount = 1;
 
             SetState(SDOClientWaitStates.WAIT_INITIATE_UPLOAD_BLOCK_RESPONSE, true);
 
@@ -893,7 +893,8 @@ namespace CANOpenManager.Components {
                 SetLatestEventTimestamp();
 
                 //an abort transfer can be trigger at any point in the transfer, so it is checked at forehand so the client can abort
-                if (GetClientServerCommandSpecifierAbortTransfer() == SDOAbortCommand.AbortTransfer) {
+                //(but for the segments of an upload block, which start with a sequence number)
+                if (m_state != SDOClientWaitStates.WAIT_UPLOAD_BLOCK_RESPONSE && GetClientServerCommandSpecifierAbortTransfer() == SDOAbortCommand.AbortTransfer) {
                     if (HandleRemoteAbort() != CANOpenStatus.CANOPEN_OK) {
                         SetState(SDOClientWaitStates.UNACTIVE);
                         m_transferNextStageOrErrored.Set();
@@ -1013,8 +1014,8 @@ namespace CANOpenManager.Components {
                     break;
                 }
 
+                // A handler that ends the transfer has already set its result.
                 if (m_state == SDOClientWaitStates.UNACTIVE) {
-                    m_transferResult = CANOpenStatus.CANOPEN_ERR_DEFINED_BY_APPL;
                     break;
                 }
             }
@@ -1725,8 +1726,22 @@ namespace CANOpenManager.Components {
             // in its low byte.
             m_blockSize = (byte)(settedData & 0xFF);
 
+            return SendDownloadBlock();
+        }
+
+        /// <summary>
+        /// Sends the segments of one block, up to the server's block size or the end of the data,
+        /// then waits for the server's acknowledgement.
+        /// </summary>
+        private CANOpenStatus SendDownloadBlock() {
             SetState(SDOClientWaitStates.SENDING_DOWNLOAD_BLOCK);
-            ret = SetBlockSegmentData();
+            CANOpenStatus ret = CANOpenStatus.CANOPEN_OK;
+            while (ret == CANOpenStatus.CANOPEN_OK && m_blockSegmentCount <= m_blockSize && GetRestAppBuffer() > 0) {
+                ret = SetBlockSegmentData();
+                if (ret == CANOpenStatus.CANOPEN_OK) {
+                    ret = WriteToCanBus();
+                }
+            }
             if (ret != CANOpenStatus.CANOPEN_OK) {
                 SetClientServerAbortTransfer(m_appIndex, m_appSubIndex, CANErrorCodes.GENERAL_ERROR);
                 WriteToCanBus();
@@ -1737,9 +1752,9 @@ namespace CANOpenManager.Components {
                 return ret;
             }
 
-            m_state = (GetRestAppBuffer() > 0) ? SDOClientWaitStates.WAIT_DOWNLOAD_BLOCK_RESPONSE : SDOClientWaitStates.WAIT_DOWNLOAD_END_BLOCK_RESPONSE;
+            SetState(SDOClientWaitStates.WAIT_DOWNLOAD_BLOCK_RESPONSE);
             m_transferNextStageOrErrored.Set();
-            return WriteToCanBus();
+            return ret;
         }
 
         private CANOpenStatus HandleDownloadBlockResponse() {
@@ -1762,7 +1777,7 @@ namespace CANOpenManager.Components {
             m_blockSize = blockSize;
 
             //if a part of the transmission was lost on the way, we need to retransmit from 
-            if (m_blockSegmentCount == 0 && ackSequence < m_blockSegmentCount - 1) {
+            if (ackSequence < m_blockSegmentCount - 1) {
                 U32 backTransmitSegments = (m_blockSegmentCount - 1u) - ackSequence;
 
                 if (GetRestAppBuffer() != 0) {
@@ -1780,7 +1795,7 @@ namespace CANOpenManager.Components {
 
                 if (m_blockSegmentCount >= backTransmitSegments) {
                     m_blockSegmentCount -= (byte)backTransmitSegments;
-                    SetState(SDOClientWaitStates.SENDING_DOWNLOAD_BLOCK);
+                    return SendDownloadBlock();
                 }
             } else if (ackSequence == m_blockSegmentCount - 1 && ss == 2) {
                 //we are at the end
@@ -1801,9 +1816,7 @@ namespace CANOpenManager.Components {
                     }
                 } else {
                     m_blockSegmentCount = 1;
-                    SetState(SDOClientWaitStates.SENDING_DOWNLOAD_BLOCK);
-                    m_transferNextStageOrErrored.Set();
-                    return CANOpenStatus.CANOPEN_OK;
+                    return SendDownloadBlock();
                 }
             } else {
                 SetClientServerAbortTransfer(m_appIndex, m_appSubIndex, CANErrorCodes.COMMAND_SPECIFIER_UNKNOWN);

@@ -12,10 +12,10 @@ namespace CANOpenManager.Components
         private static Dictionary<ObjectCode, Type> m_elementLookup = new Dictionary<ObjectCode, Type>()
         {
             { ObjectCode.ARRAY,    typeof(SDOArrayElement) },
-            { ObjectCode.STRUCT,   typeof(SDOStructElement) },
+            { ObjectCode.DEFSTRUCT, typeof(SDOStructElement) },
             { ObjectCode.DEFTYPE,  typeof(SDOStructElement) },
             { ObjectCode.DOMAIN,   typeof(SDODictionaryElement) },
-            { ObjectCode.DEFAULT,  typeof(SDODictionaryElement) },
+            { ObjectCode.NULL,     typeof(SDODictionaryElement) },
             { ObjectCode.RECORD,   typeof(SDORecordElement) },
             { ObjectCode.VAR,      typeof(SDODictionaryElement) },
         };

@@ -53,7 +53,7 @@ namespace CANOpenManager.Components
       m_crcSupported = crcSupported;
       // The timer is registered with a period of 0, which keeps it idle. SetState later sets the
       // real period when a transfer starts.
-      m_timer.Add(0, TimingPolicy.AUTO_RESET, null, NodeResponseTimeout);
+      m_timer.Add(m_uniqueTimerToken, 0, TimingPolicy.AUTO_RESET, null, NodeResponseTimeout);
     }
     #endregion
 
@@ -127,9 +127,11 @@ namespace CANOpenManager.Components
       {
         SetLatestEventTimestamp();
 
-        // The abort check is made before dispatching on state. If the remote side aborted and
-        // HandleRemoteAbort reports it, the current transfer is dropped and the frame is consumed.
-        if (GetClientServerCommandSpecifierAbortTransfer() != CANOpenStatus.CANOPEN_OK)
+        // The abort check is made before dispatching on state, except inside a download block,
+        // whose segments start with a sequence number instead of a command specifier. If the
+        // remote side aborted and HandleRemoteAbort reports it, the current transfer is dropped
+        // and the frame is consumed.
+        if (m_state != SDOServerSdoState.WAIT_DOWNLOAD_BLOCK && GetClientServerCommandSpecifierAbortTransfer() == SDOAbortCommand.AbortTransfer)
         {
           if (HandleRemoteAbort() != CANOpenStatus.CANOPEN_OK)
           {
@@ -543,7 +545,7 @@ namespace CANOpenManager.Components
       // and anything else as unsupported access.
       if (!flags.HasFlag(Access.WRITE))
       {
-        errorCode = flags.HasFlag(Access.READ) ? CANErrorCodes.READ_ONLY_OBJECT : CANErrorCodes.UNSUPPORTED_ACCESS_TO_AN_OBJECT;
+        errorCode = flags.HasFlag(Access.READ) ? CANErrorCodes.ATTEMPT_TO_WRITE_A_READ_ONLY_OBJ : CANErrorCodes.UNSUPPORTED_ACCESS_TO_AN_OBJECT;
         SetClientServerAbortTransfer(m_appIndex, m_appSubIndex, errorCode);
         WriteToCanBus();
         SetState(SDOServerSdoState.WAIT_ANY_CMD, false);
@@ -568,7 +570,7 @@ namespace CANOpenManager.Components
       // completes without a segment phase.
       if (expedited)
       {
-        byte[] buffer_data = new byte[4];
+        byte[] buffer_data = new byte[validBytes];
 
         SerializationHelper.ConvertValueToByteArray(data, buffer_data, 0, validBytes);
         status = HandleObjectWrite(buffer_data, out errorCode);
@@ -936,7 +938,8 @@ namespace CANOpenManager.Components
       CANOpenStatus status = CANOpenStatus.CANOPEN_ERROR;
       byte cs;
       byte ackseq;
-      status = GetServerCommandSpecifierBlockUploadResponse(out cs, out ackseq, out m_blockSize);
+      byte blockSize;
+      status = GetServerCommandSpecifierBlockUploadResponse(out cs, out ackseq, out blockSize);
       if (status != CANOpenStatus.CANOPEN_OK)
       {
         SetClientServerAbortTransfer(m_appIndex, m_appSubIndex, CANErrorCodes.COMMAND_SPECIFIER_UNKNOWN);
@@ -949,6 +952,7 @@ namespace CANOpenManager.Components
       switch (cs)
       {
         case 0x02:
+          m_blockSize = blockSize;
           long restAppBuffer = this.GetRestAppBuffer();
           // The client acknowledged fewer segments than were sent, so the stream position is moved
           // back to resend the unacknowledged ones. For example, with 5 sent (count 6) and ackseq
@@ -984,6 +988,10 @@ namespace CANOpenManager.Components
             {
               this.SetBlockSegmentData();
               this.WriteToCanBus();
+              if (this.GetRestAppBuffer() == 0)
+              {
+                break;
+              }
             }
             else
             {
@@ -1068,7 +1076,7 @@ namespace CANOpenManager.Components
 
       if (!flags.HasFlag(Access.READ))
       {
-        errorCode = flags.HasFlag(Access.WRITE) ? CANErrorCodes.WRITE_ONLY_OBJECT : CANErrorCodes.UNSUPPORTED_ACCESS_TO_AN_OBJECT;
+        errorCode = flags.HasFlag(Access.WRITE) ? CANErrorCodes.ATTEMPT_TO_READ_A_WRITE_ONLY_OBJ : CANErrorCodes.UNSUPPORTED_ACCESS_TO_AN_OBJECT;
         SetClientServerAbortTransfer(m_appIndex, m_appSubIndex, errorCode);
         WriteToCanBus();
         SetState(SDOServerSdoState.WAIT_ANY_CMD, false);
@@ -1163,7 +1171,7 @@ namespace CANOpenManager.Components
         SDOServerObjectAttributeRequestedEventArgs args = new SDOServerObjectAttributeRequestedEventArgs(index, subIndex);
         AttributeRequested(this, args);
         errorCode = args.ErrorCode;
-        if(errorCode == CANErrorCodes.NO_ERROR_DETECTED)
+        if(errorCode == CANErrorCodes.NO_ERROR)
         {
           flags = args.Flags;
 
@@ -1208,7 +1216,7 @@ namespace CANOpenManager.Components
         SDOServerReadRequestedEventArgs args = new SDOServerReadRequestedEventArgs(index, subIndex, int.MaxValue);
         ReadRequested(this, args);
         errorCode = args.ErrorCode;
-        if (errorCode == CANErrorCodes.NO_ERROR_DETECTED)
+        if (errorCode == CANErrorCodes.NO_ERROR)
         {
           data = args.Data;
 
@@ -1241,7 +1249,7 @@ namespace CANOpenManager.Components
         SDOServerWriteRequestedEventArgs args = new SDOServerWriteRequestedEventArgs(m_appIndex, m_appSubIndex, buffer_data);
         WriteRequested(this, args);
         errorCode = args.ErrorCode;
-        if (errorCode == CANErrorCodes.NO_ERROR_DETECTED)
+        if (errorCode == CANErrorCodes.NO_ERROR)
         {
           return CANOpenStatus.CANOPEN_OK;
         }
@@ -1255,7 +1263,7 @@ namespace CANOpenManager.Components
         {
           SDOSubElement subElement = od.RetrieveEntry(m_appIndex, m_appSubIndex);
           errorCode = subElement.Deserialize(buffer_data);
-          if(errorCode == CANErrorCodes.NO_ERROR_DETECTED)
+          if(errorCode == CANErrorCodes.NO_ERROR)
           {
             return CANOpenStatus.CANOPEN_OK;
           }
@@ -1272,7 +1280,7 @@ namespace CANOpenManager.Components
                                                        Access.READ_WRITE, 
                                                        PDOMappingOption.OPTIONAL);
           errorCode = subElement.Deserialize(buffer_data);
-          if (errorCode == CANErrorCodes.NO_ERROR_DETECTED)
+          if (errorCode == CANErrorCodes.NO_ERROR)
           {
             return subObjects.Add(subElement);
           }

@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using CANOpenManager;
+using CANOpenManager.Components;
+using Xunit;
+
+namespace Tests
+{
+    public class SdoTests
+    {
+        private static byte[] Bytes(int count) => Enumerable.Range(1, count).Select(i => (byte)i).ToArray();
+
+        /// <summary>An SDO server answering from its request events, and a client, on one channel.</summary>
+        private static void WithServerAndClient(Dictionary<(ushort, byte), byte[]> store, Action<SDOClient> test, bool crc = false)
+        {
+            var opts = new ConnectionOptions(0, BitRate.Rate_250KB, 5, 5, CANAdapter.PCAN, new ObjectDictionary());
+            using (var server = new SDOServer(crc))
+            using (var client = new SDOClient(crc))
+            {
+                server.AttributeRequested += (s, e) => { e.Flags = Access.READ_WRITE; e.ErrorCode = CANErrorCodes.NO_ERROR; };
+                server.ReadRequested += (s, e) =>
+                {
+                    if (store.TryGetValue((e.Index, e.SubIndex), out var d)) { e.Data = d; e.ErrorCode = CANErrorCodes.NO_ERROR; }
+                    else e.ErrorCode = CANErrorCodes.OBJECT_DOES_NOT_EXIST;
+                };
+                server.WriteRequested += (s, e) => { store[(e.Index, e.SubIndex)] = e.Data; e.ErrorCode = CANErrorCodes.NO_ERROR; };
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, server.CanHardwareConnect(opts));
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.CanHardwareConnect(opts));
+                test(client);
+            }
+        }
+
+        [Fact]
+        public void ExpeditedAndSegmentedTransfers()
+        {
+            var store = new Dictionary<(ushort, byte), byte[]>();
+            WithServerAndClient(store, client =>
+            {
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.ObjectWrite(0x2000, 1, 0x12345678u, out CANErrorCodes err));
+                Assert.Equal(new byte[] { 0x78, 0x56, 0x34, 0x12 }, store[(0x2000, 1)]);
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.ObjectRead(0x2000, 1, out uint value, out err));
+                Assert.Equal(0x12345678u, value);
+
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.ObjectWrite(0x2000, 2, (ushort)0xBEEF, out err));
+                Assert.Equal(new byte[] { 0xEF, 0xBE }, store[(0x2000, 2)]);
+
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.ObjectWrite(0x2001, 0, Bytes(20), out err));
+                Assert.Equal(Bytes(20), store[(0x2001, 0)]);
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.ObjectRead(5, 0x2001, 0, out byte[] data, out err));
+                Assert.Equal(Bytes(20), data);
+            });
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void BlockTransfers(bool crc)
+        {
+            var store = new Dictionary<(ushort, byte), byte[]>();
+            WithServerAndClient(store, client =>
+            {
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.ObjectWriteBlock(0x2002, 0, Bytes(80), out CANErrorCodes err));
+                Assert.Equal(Bytes(80), store[(0x2002, 0)]);
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.ObjectReadBlock(0x2002, 0, 4, 0, out byte[] data, out err));
+                Assert.Equal(Bytes(80), data);
+            }, crc);
+        }
+
+        [Fact]
+        public void AsynchronousTransfersReportTheirCompletion()
+        {
+            var store = new Dictionary<(ushort, byte), byte[]> { { (0x2003, 0), Bytes(9) } };
+            WithServerAndClient(store, client =>
+            {
+                var done = new List<SDOClientAsyncTransferCompletedEventArgs>();
+                var allDone = new CountdownEvent(2);
+                client.AsyncTransferComplete += (s, e) => { done.Add(e); allDone.Signal(); };
+                Assert.True(client.ObjectWriteAsync(0x2004, 0, (byte)7, "write"));
+                Assert.True(client.ObjectReadAsync(0x2003, 0, "read"));
+                Assert.True(allDone.Wait(5000));
+                Assert.Equal(new byte[] { 7 }, store[(0x2004, 0)]);
+                Assert.Equal(Bytes(9), done[1].Data);
+            });
+        }
+
+        [Fact]
+        public void AnAbortFromTheServerComesBackAsItsErrorCode()
+        {
+            WithServerAndClient(new Dictionary<(ushort, byte), byte[]>(), client =>
+            {
+                Assert.Equal(CANOpenStatus.CANOPEN_REMOTE_NODE_ABORT, client.ObjectRead(0x3000, 0, out byte[] data, out CANErrorCodes err));
+                Assert.Equal(CANErrorCodes.OBJECT_DOES_NOT_EXIST, err);
+            });
+        }
+    }
+}
