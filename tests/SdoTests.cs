@@ -94,5 +94,28 @@ namespace Tests
                 Assert.Equal(CANErrorCodes.OBJECT_DOES_NOT_EXIST, err);
             });
         }
+        [Fact]
+        public void AnUploadWithoutSizeIndicationIsReadInSegments()
+        {
+            // A server that answers the initiate upload without a size, then sends one last segment.
+            var opts = new ConnectionOptions(0, BitRate.Rate_250KB, 6, 6, CANAdapter.PCAN, new ObjectDictionary());
+            using (var server = new CANMonitor())
+            using (var client = new SDOClient())
+            {
+                server.CANMessageReceived += (s, e) =>
+                {
+                    if (e.FunctionCode != FunctionCode.SDO_Rx || e.NodeID != 6) return;
+                    if (e.Data[0] == 0x40)
+                        server.CanWrite(0x586, new byte[] { 0x40, e.Data[1], e.Data[2], e.Data[3], 0, 0, 0, 0 }, CANMessageType.Standard);
+                    else if ((e.Data[0] & 0xE0) == 0x60)
+                        server.CanWrite(0x586, new byte[] { (byte)((e.Data[0] & 0x10) | (5 << 1) | 1), 0xAB, 0xCD, 0, 0, 0, 0, 0 }, CANMessageType.Standard);
+                };
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, server.CanHardwareConnect(opts));
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.CanHardwareConnect(opts));
+
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.ObjectRead(0x2100, 0, out byte[] data, out CANErrorCodes err));
+                Assert.Equal(new byte[] { 0xAB, 0xCD }, data);
+            }
+        }
     }
 }

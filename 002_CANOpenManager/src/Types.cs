@@ -128,7 +128,7 @@ namespace CANOpenManager
         /// <summary>
         /// All states, neutral set.
         /// </summary>
-        All = 0xffff
+        All = 0x1fff
     }
     /// <summary>
     /// Write/Read access values for Object Dictionary access.

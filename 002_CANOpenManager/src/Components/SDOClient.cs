@@ -1225,24 +1225,18 @@ namespace CANOpenManager.Components {
                 return CANOpenStatus.CANOPEN_OK;
             }
 
-            // A non-expedited reply that indicates its size switches to segmented upload. The
+            // A non-expedited reply, with or without its size, switches to segmented upload. The
             // first segment request always carries toggle 0.
-            if (dataSizeIncluded) {
-                //we setup for the next request
-                m_toggle = false;
+            //we setup for the next request
+            m_toggle = false;
 
-                SetClientCommandSpecifierUploadSegmentRequest();
-                ClearTxCanDataField(1, 7);
+            SetClientCommandSpecifierUploadSegmentRequest();
+            ClearTxCanDataField(1, 7);
 
-                //we can proceed to the next state
-                SetState(SDOClientWaitStates.WAIT_UPLOAD_SEGMENT_RESPONSE);
-                m_transferNextStageOrErrored.Set();
-                return WriteToCanBus();
-            }
-
-            //undecied
-            ret = CANOpenStatus.CANOPEN_ERR_DEFINED_BY_APPL;
-            return ret;
+            //we can proceed to the next state
+            SetState(SDOClientWaitStates.WAIT_UPLOAD_SEGMENT_RESPONSE);
+            m_transferNextStageOrErrored.Set();
+            return WriteToCanBus();
         }
 
         private CANOpenStatus HandleSegmentUploadResponse() {
