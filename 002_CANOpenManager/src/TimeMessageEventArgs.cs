@@ -8,14 +8,14 @@ namespace CANOpenManager
     /// </summary>
     public class TimeMessageEventArgs : EventArgs
     {
-        private TimeOfDay m_timeOfDay;
+        private DateTime m_timeOfDay;
         private ulong m_timestamp;
 
         /// <summary>
         /// Timestamp is local milliseconds and is unrelated to the time of day carried in the
         /// message.
         /// </summary>
-        internal TimeMessageEventArgs(TimeOfDay timeOfDay, ulong timestamp)
+        internal TimeMessageEventArgs(DateTime timeOfDay, ulong timestamp)
         {
             m_timeOfDay = timeOfDay;
             m_timestamp = timestamp;
@@ -24,7 +24,7 @@ namespace CANOpenManager
         /// <summary>
         /// The time of day retrieved from the message
         /// </summary>
-        public TimeOfDay TimeOfDay
+        public DateTime TimeOfDay
         {
             get { return m_timeOfDay; }
         }

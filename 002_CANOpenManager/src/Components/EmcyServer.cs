@@ -26,7 +26,7 @@ namespace CANOpenManager.Components {
                     EMCYErrorCodes EMCYErrorCode = (EMCYErrorCodes)SerializationHelper.GetUshortValue(data, 0);
                     EMCYErrorRegistry ErrorRegister = (EMCYErrorRegistry)data[2];
 
-                    Array.ConstrainedCopy(data, 3, ErrorFields, 0, 5);
+                    Array.ConstrainedCopy(data, 3, ErrorFields, 0, Math.Min(5, (Int32)dlc - 3));
 
                     CANStateRelay.Instance.AddMessage(this, String.Format("Emergency message received. EmcyCode: {0}, Error Register: {1}, Field: {2}.", EMCYErrorCode, ErrorRegister.ToString(), BitConverter.ToString(ErrorFields)));
 

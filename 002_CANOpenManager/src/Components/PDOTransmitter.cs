@@ -112,9 +112,9 @@ namespace CANOpenManager.Components
             if (enable)
             {
                 m_periodicPDONames.Add(periodicTaskName);
-                // Enabling resets the periodic payload to 8 zero bytes, replacing any data set
-                // earlier through SetPeriodicPDOMessages.
-                m_periodicPDOMapping[cobID] = pdoBuffer;
+                // Enabling keeps a payload set earlier through SetPeriodicPDOMessages; without
+                // one, the periodic payload is 8 zero bytes.
+                m_periodicPDOMapping.TryAdd(cobID, pdoBuffer);
 
                 return m_timer.Add(periodicTaskName, interval, TimingPolicy.LossLess, cobID, (sender, e) =>
                 {

@@ -24,7 +24,7 @@ namespace CANOpenManager.Components {
 
                 CANOpenStatus status = SerializationHelper.Deserialize(data, DataType.TIME_OF_DAY, out timestamplist);
                 if(status == CANOpenStatus.CANOPEN_OK) {
-                    this.MessageReceived?.Invoke(this, new TimeMessageEventArgs((TimeOfDay)timestamplist, timestamp));
+                    this.MessageReceived?.Invoke(this, new TimeMessageEventArgs((DateTime)timestamplist, timestamp));
                     return CANOpenStatus.CANOPEN_OK;
                 }
                 return status;
