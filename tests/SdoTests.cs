@@ -50,6 +50,11 @@ namespace Tests
                 Assert.Equal(Bytes(20), store[(0x2001, 0)]);
                 Assert.Equal(CANOpenStatus.CANOPEN_OK, client.ObjectRead(5, 0x2001, 0, out byte[] data, out err));
                 Assert.Equal(Bytes(20), data);
+
+                // An empty value can't go expedited; it is read as a segmented upload of no bytes.
+                store[(0x2001, 1)] = new byte[0];
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.ObjectRead(0x2001, 1, out data, out err));
+                Assert.Empty(data);
             });
         }
 

@@ -126,7 +126,7 @@ namespace CANGeneratedDisplay
             {
                 //All new values successfully written, now commit into Non-Volatile memory...
                 byte[] dataArray = System.Text.Encoding.ASCII.GetBytes("save");
-                if (m_sdoClient.ObjectWrite(0x1010, 0x01, dataArray, ref errCode) != CANOpenManager.CANOpenStatus.Success)
+                if (m_sdoClient.ObjectWrite(0x1010, 0x01, dataArray, out errCode) != CANOpenManager.CANOpenStatus.CANOPEN_OK)
                 {
                     EventLogger.Add("'Save' command not accepted by device.", MsgType.Error, ExitCodes.SDOParameterWriteError);
                     GeneratedDisplayForm.ShowDialog("Save Command not accepted, please power-cycle device.", "Communication Error");
@@ -230,8 +230,8 @@ namespace CANGeneratedDisplay
             CANOpenManager.CANErrorCodes errorCode = default(CANOpenManager.CANErrorCodes);
             if (GeneratedDisplayForm.ShowDialog("All unsubmitted information will be lost and control states will be reset to saved values. Proceed?", "Confirm", MessageBoxButtons.OKCancel, MessageBoxIcon.Asterisk) == DialogResult.OK)
             {
-                CANOpenManager.CANOpenStatus canStatus = m_sdoClient.ObjectWrite(0x5001, 0x03, true, ref errorCode);
-                if (canStatus == CANOpenManager.CANOpenStatus.Success)
+                CANOpenManager.CANOpenStatus canStatus = m_sdoClient.ObjectWrite(0x5001, 0x03, true, out errorCode);
+                if (canStatus == CANOpenManager.CANOpenStatus.CANOPEN_OK)
                 {
                     // Gives the device time to apply the reset before the controls read their
                     // values back.
@@ -308,7 +308,7 @@ namespace CANGeneratedDisplay
             //Download the extended attribute array...
             for (ushort i = 0x5002; i < 0x5002 + numberOfControls; i++)
             {
-                IDynamicParameters parameters = new DynamicParameters_v30(m_sdoClient, i);
+                IDynamicParameters parameters = CreateParameters(m_sdoClient, i);
                 if (parameters.DownLoadAttributes() != ExitCodes.Success)
                 {
                     GeneratedDisplayForm.CleanDialogs();
@@ -360,7 +360,7 @@ namespace CANGeneratedDisplay
                             ushort bank = (ushort)(i + 1);
                             for (ushort j = bank; j < bank + parameters.Value; j++)
                             {
-                                IDynamicParameters bankParameters = new DynamicParameters_v30(m_sdoClient, j);
+                                IDynamicParameters bankParameters = CreateParameters(m_sdoClient, j);
                                 if (bankParameters.DownLoadAttributes() != ExitCodes.Success)
                                 {
                                     GeneratedDisplayForm.CleanDialogs();
@@ -430,6 +430,14 @@ namespace CANGeneratedDisplay
             m_pollingTimer.Interval = DetermineBestFitRefreshRate((uint)m_pollingQueue.Count, m_desiredRefreshRate);
 
             return ExitCodes.Success;
+        }
+
+        /// <summary>
+        /// The attributes of the widget object at index, in this layout version.
+        /// </summary>
+        protected virtual IDynamicParameters CreateParameters(SDOClient client, ushort index)
+        {
+            return new DynamicParameters_v30(client, index);
         }
 
         /// <summary>

@@ -70,9 +70,9 @@ namespace CANGeneratedDisplay
             var result = SerializationHelper.Serialize(1, m_dynamicControlParameters.ValueDataType, out data);
 
             CANErrorCodes abortCode = new CANErrorCodes();
-            var opStatus = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, (byte)0x0D, data, ref abortCode);
+            var opStatus = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, (byte)0x0D, data, out abortCode);
             // On failure the error is logged and shown, and no reread or recreate is requested.
-            if (opStatus != CANOpenStatus.Success)
+            if (opStatus != CANOpenStatus.CANOPEN_OK)
             {
                 var info = string.Format("Unable to submit requested data due to communications error \n\tIndex 0x{0:X4} \n\tSub Index 0x{1:X2} \n\tResult :{2}.", m_dynamicControlParameters.SDOIndex, 0x0D, opStatus);
                 EventLogger.Add(info, MsgType.Error, opStatus);
@@ -102,7 +102,7 @@ namespace CANGeneratedDisplay
             ControlButton.Text = m_dynamicControlParameters.Caption;
 
             // Enable/Disable control
-            ControlButton.Enabled = m_dynamicControlParameters.Access.HasFlag(Access.ReadWrite);
+            ControlButton.Enabled = m_dynamicControlParameters.Access.HasFlag(Access.READ_WRITE);
 
             // Set tooltip
             ControlToolTip.SetToolTip(ControlButton, m_dynamicControlParameters.Description);

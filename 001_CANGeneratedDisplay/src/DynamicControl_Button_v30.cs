@@ -114,7 +114,7 @@ namespace CANGeneratedDisplay
 
             // Filled by the write call with the remote node's link-layer code; it is only reported
             // when the write fails.
-            CANOpenManager.CANErrorCodes carryOnResult = CANOpenManager.CANErrorCodes.None;  // This is used for link-layer responses only
+            CANOpenManager.CANErrorCodes carryOnResult = CANOpenManager.CANErrorCodes.NO_ERROR;  // This is used for link-layer responses only
 
             byte[] bytes;
             int one = 1;
@@ -125,7 +125,7 @@ namespace CANGeneratedDisplay
             // Sub-index 13 holds the value for this object; the same sub-index is used in the
             // error text and when polling.
             CANOpenManager.CANOpenStatus writeResult = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, 13, bytes, out carryOnResult);
-            if (writeResult != CANOpenManager.CANOpenStatus.Success)
+            if (writeResult != CANOpenManager.CANOpenStatus.CANOPEN_OK)
             {
                 // Index and sub-index appear in hex, padded to four and two digits, e.g. index
                 // 4096 shows as 0x1000 and sub-index 13 as 0x0D.
@@ -158,7 +158,7 @@ namespace CANGeneratedDisplay
             ControlButton.Text = m_dynamicControlParameters.Caption;
 
             //Policy is to enable any control configured as write-able, even if this value is not normally writable
-            ControlButton.Enabled = m_dynamicControlParameters.Access.HasFlag(CANOpenManager.Access.ReadWrite);
+            ControlButton.Enabled = m_dynamicControlParameters.Access.HasFlag(CANOpenManager.Access.READ_WRITE);
 
             // The description is attached to the button as hover text.
             ControlToolTip.SetToolTip(ControlButton, m_dynamicControlParameters.Description);
@@ -177,12 +177,12 @@ namespace CANGeneratedDisplay
             // upper limit on attempts.
             while (value != 3)
             {
-                CANOpenManager.CANOpenStatus carryOnResult = CANOpenManager.CANOpenStatus.Failed;
-                CANOpenManager.CANErrorCodes carryOnLinkLayerResult = CANOpenManager.CANErrorCodes.None;
+                CANOpenManager.CANOpenStatus carryOnResult = CANOpenManager.CANOpenStatus.CANOPEN_ERROR;
+                CANOpenManager.CANErrorCodes carryOnLinkLayerResult = CANOpenManager.CANErrorCodes.NO_ERROR;
 
                 byte[] bytes = new byte[8];
 
-                while (carryOnResult != CANOpenManager.CANOpenStatus.Success)
+                while (carryOnResult != CANOpenManager.CANOpenStatus.CANOPEN_OK)
                 {
                     // Each read attempt is preceded by a one-second delay, so the first read
                     // happens a full second after the call.

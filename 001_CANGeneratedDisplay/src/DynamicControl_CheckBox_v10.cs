@@ -50,8 +50,8 @@ namespace CANGeneratedDisplay
             // The bool is encoded in the parameter's declared data type, for example BOOLEAN or
             // VISIBLE_STRING.
             SerializationHelper.Serialize(ControlCheckBox.Checked, m_dynamicControlParameters.ValueDataType, out txdata);
-            var opStatus = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, (byte)0x0D, txdata, ref opErrorCode);
-            if (opStatus != CANOpenStatus.Success)
+            var opStatus = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, (byte)0x0D, txdata, out opErrorCode);
+            if (opStatus != CANOpenStatus.CANOPEN_OK)
             {
                 // Client must be a CANConnection here, or the cast throws while the error message
                 // is being built.
@@ -190,7 +190,7 @@ namespace CANGeneratedDisplay
             ControlCheckBox.Click += ControlCheckBox_Click;
 
             // Flip the enabled flag if read-only
-            ControlCheckBox.Enabled = m_dynamicControlParameters.Access.HasFlag(Access.ReadWrite);
+            ControlCheckBox.Enabled = m_dynamicControlParameters.Access.HasFlag(Access.READ_WRITE);
 
             // Set the tool tip on the control.
             ControlToolTip.SetToolTip(ControlCheckBox, m_dynamicControlParameters.Description);

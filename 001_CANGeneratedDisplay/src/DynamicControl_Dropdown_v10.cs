@@ -47,8 +47,8 @@ namespace CANGeneratedDisplay
                 // The value written is the 0-based position in the DropItems list, not the item
                 // text.
                 SerializationHelper.Serialize(ControlComboBox.SelectedIndex, m_dynamicControlParameters.ValueDataType, out txdata);
-                var opStatus = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, (byte)0x0D, txdata, ref opErrorCode);
-                if (opStatus != CANOpenStatus.Success)
+                var opStatus = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, (byte)0x0D, txdata, out opErrorCode);
+                if (opStatus != CANOpenStatus.CANOPEN_OK)
                 {
                     var msg = string.Format("Unable to commit values\n\tControl Type: DropDown\n\tRemote Node: {0:X2}\n\tIndex: 0x{1:X2}\n\tSubIndex: 0x{2:X2}\n\tExitCode: ({3})",
                                                         ((CANConnection)m_dynamicControlParameters.Client).ConnectionOptions.ClientID,
@@ -135,7 +135,7 @@ namespace CANGeneratedDisplay
             m_selectedIndex = ControlComboBox.SelectedIndex;
 
             ControlComboBox.SelectionChangeCommitted += ControlComboBox_SelectionChangeCommitted;
-            ControlComboBox.Enabled = m_dynamicControlParameters.Access.HasFlag(Access.ReadWrite);
+            ControlComboBox.Enabled = m_dynamicControlParameters.Access.HasFlag(Access.READ_WRITE);
 
             // Units Label
             UnitsLabel.Text = m_dynamicControlParameters.ValueUnits;

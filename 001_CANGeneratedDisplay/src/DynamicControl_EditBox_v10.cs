@@ -50,7 +50,7 @@ namespace CANGeneratedDisplay
         public ExitCodes Validate(out string result)
         {
             if (!InternalValidate(out result)) { 
-                if (m_dynamicControlParameters.ValueDataType == CANOpenManager.DataType.Domain)
+                if (m_dynamicControlParameters.ValueDataType == CANOpenManager.DataType.DOMAIN)
                 {
                     result = string.IsNullOrWhiteSpace(m_dynamicControlParameters.MaskText) 
                         ? $"'{m_dynamicControlParameters.Caption}' Editbox: \\Text {result}" 
@@ -80,20 +80,20 @@ namespace CANGeneratedDisplay
             //only update if we were not set to read only
             if (m_editBoxControl.Enabled)
             {
-                if (m_dynamicControlParameters.ValueDataType == CANOpenManager.DataType.Domain)
+                if (m_dynamicControlParameters.ValueDataType == CANOpenManager.DataType.DOMAIN)
                 {
                     CANOpenManager.SerializationHelper.Serialize(
                         (m_editBoxControl as TextBoxBase).Text,
-                        CANOpenManager.DataType.Domain,
+                        CANOpenManager.DataType.DOMAIN,
                         out payload);
 
                     var status = m_dynamicControlParameters.Client.ObjectWrite(
                         m_dynamicControlParameters.SDOIndex, 
                         ValueSubIndex,
                         payload,
-                        ref error);
+                        out error);
 
-                    if (status != CANOpenManager.CANOpenStatus.Success)
+                    if (status != CANOpenManager.CANOpenStatus.CANOPEN_OK)
                     {
                         EventLogger.Add(
                             string.Format(
@@ -120,9 +120,9 @@ namespace CANGeneratedDisplay
                         m_dynamicControlParameters.SDOIndex, 
                         ValueSubIndex, 
                         payload, 
-                        ref error);
+                        out error);
 
-                    if (status != CANOpenManager.CANOpenStatus.Success)
+                    if (status != CANOpenManager.CANOpenStatus.CANOPEN_OK)
                     {
                         EventLogger.Add(
                             string.Format(
@@ -149,7 +149,7 @@ namespace CANGeneratedDisplay
         {
             m_dynamicControlParameters.Value = m_dynamicControlParameters.DefaultValue;
 
-            if (m_dynamicControlParameters.ValueDataType == CANOpenManager.DataType.Domain)
+            if (m_dynamicControlParameters.ValueDataType == CANOpenManager.DataType.DOMAIN)
             {
                 (m_editBoxControl as TextBoxBase).Text = (string)m_dynamicControlParameters.DefaultValue;
                 m_value = m_dynamicControlParameters.DefaultValue;
@@ -181,7 +181,7 @@ namespace CANGeneratedDisplay
             {
                 m_dynamicControlParameters.Value = result;
 
-                if (m_dynamicControlParameters.ValueDataType == CANOpenManager.DataType.Domain)
+                if (m_dynamicControlParameters.ValueDataType == CANOpenManager.DataType.DOMAIN)
                 {
                     (m_editBoxControl as TextBoxBase).Text = (string)m_dynamicControlParameters.Value;
                     m_value = m_dynamicControlParameters.Value;
@@ -225,7 +225,7 @@ namespace CANGeneratedDisplay
         /// </summary>
         private void EditBoxControl_LostFocus(object sender, EventArgs e)
         {
-            if (m_dynamicControlParameters.ValueDataType == CANOpenManager.DataType.Domain)
+            if (m_dynamicControlParameters.ValueDataType == CANOpenManager.DataType.DOMAIN)
             {
                 var control = m_editBoxControl as TextBoxBase;
 
@@ -264,7 +264,7 @@ namespace CANGeneratedDisplay
         {
             result = string.Empty;
 
-            if (m_dynamicControlParameters.ValueDataType == CANOpenManager.DataType.Domain)
+            if (m_dynamicControlParameters.ValueDataType == CANOpenManager.DataType.DOMAIN)
             {
                 if (!string.IsNullOrWhiteSpace(m_dynamicControlParameters.MaskText))
                 {
@@ -299,7 +299,7 @@ namespace CANGeneratedDisplay
             ControlTableLayoutPanel.SuspendLayout();
             ControlTableLayoutPanel.Controls.Remove(ControlTextBox);
 
-            if (m_dynamicControlParameters.ValueDataType == CANOpenManager.DataType.Domain)
+            if (m_dynamicControlParameters.ValueDataType == CANOpenManager.DataType.DOMAIN)
             {
                 if (string.IsNullOrWhiteSpace(m_dynamicControlParameters.MaskText))
                 {
@@ -369,7 +369,7 @@ namespace CANGeneratedDisplay
 
             // The editor is enabled only when the access flags include Write. CommitChanges relies
             // on this flag.
-            m_editBoxControl.Enabled = (m_dynamicControlParameters.Access & CANOpenManager.Access.Write) != 0;
+            m_editBoxControl.Enabled = (m_dynamicControlParameters.Access & CANOpenManager.Access.WRITE) != 0;
 
             ControlTableLayoutPanel.ResumeLayout();
         }

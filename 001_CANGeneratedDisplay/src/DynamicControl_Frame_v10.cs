@@ -68,7 +68,7 @@ namespace CANGeneratedDisplay
         private void SetupControl()
         {
             ControlGroupBox.Text = m_dynamicControlParameters.Caption;
-            ControlGroupBox.Enabled = (m_dynamicControlParameters.Access & CANOpenManager.Access.Write) != 0;
+            ControlGroupBox.Enabled = (m_dynamicControlParameters.Access & CANOpenManager.Access.WRITE) != 0;
             this.ControlToolTip.SetToolTip(ControlGroupBox, m_dynamicControlParameters.Description);
         }
 

@@ -81,14 +81,14 @@ namespace CANGeneratedDisplay
             {
                 var m_dataType = m_dynamicControlParameters.ValueDataType;
 
-                if (m_dataType == DataType.VisibleString)
+                if (m_dataType == DataType.VISIBLE_STRING)
                 {
                     byte[] bytes;
-                    SerializationHelper.Serialize(ControlTextBox.Text, DataType.VisibleString, out bytes);
+                    SerializationHelper.Serialize(ControlTextBox.Text, DataType.VISIBLE_STRING, out bytes);
                     // This write and the read in RereadControlParameters both use subindex 0x0D,
                     // so keep them matched.
-                    var statusCode = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, 0x0D, bytes, ref abortReason);
-                    if (statusCode != CANOpenStatus.Success)
+                    var statusCode = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, 0x0D, bytes, out abortReason);
+                    if (statusCode != CANOpenStatus.CANOPEN_OK)
                     {
                         EventLogger.Add(string.Format("Unable to commit values\n\tControl Type: PasswordBox(String)\n\tRemote Node: {0:X2}\n\tIndex: 0x{1:X2}\n\tSubIndex: 0x{2:X2}\n\tExitCode: ({3})", ((CANConnection)m_dynamicControlParameters.Client).ConnectionOptions.ClientID, m_dynamicControlParameters.SDOIndex, 0x0D, statusCode), MsgType.Error, statusCode);
                         return ExitCodes.SDOParameterWriteError;
@@ -109,8 +109,8 @@ namespace CANGeneratedDisplay
 
                     byte[] bytes;
                     SerializationHelper.Serialize(valueObj, m_dynamicControlParameters.ValueDataType, out bytes);
-                    var statusCode = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, 0x0D, bytes, ref abortReason);
-                    if (statusCode != CANOpenStatus.Success)
+                    var statusCode = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, 0x0D, bytes, out abortReason);
+                    if (statusCode != CANOpenStatus.CANOPEN_OK)
                     {
                         EventLogger.Add(string.Format("Unable to commit values\n\tControl Type: PasswordBox(Numeric)\n\tRemote Node: {0:X2}\n\tIndex: 0x{1:X2}\n\tSubIndex: 0x{2:X2}\n\tExitCode: ({3})",
                                     ((CANConnection)m_dynamicControlParameters.Client).ConnectionOptions.ClientID, m_dynamicControlParameters.SDOIndex, "0x0D", statusCode), MsgType.Error, statusCode);
@@ -252,7 +252,7 @@ namespace CANGeneratedDisplay
 
             // Only ReadWriteOutput access enables editing, and CommitChanges writes only while the
             // box is enabled.
-            ControlTextBox.Enabled = m_dynamicControlParameters.Access.HasFlag(Access.ReadWriteOutput);
+            ControlTextBox.Enabled = m_dynamicControlParameters.Access.HasFlag(Access.READ_WRITE);
         }
         //-----------------------
 
@@ -274,7 +274,7 @@ namespace CANGeneratedDisplay
 
 
             // 2) Validate if the value is within the allowable bounds of the provided data type
-            if (m_dataType != DataType.VisibleString)
+            if (m_dataType != DataType.VISIBLE_STRING)
             {
                 if (string.IsNullOrWhiteSpace(control.Text))
                 {

@@ -126,13 +126,13 @@ namespace CANGeneratedDisplay
             switch (m_dynamicControlParameters.ValueDataType)
             {
                 // Boolean values are shown as their text form, e.g. True or False.
-                case DataType.Boolean:
+                case DataType.BOOLEAN:
                     // This is displayed as a textbox as there's no way to anticipate anything really here.
                     ControlTextBox.Text = ((bool)m_dynamicControlParameters.Value).ToString();
                     ControlTextBox.BackColor = Color.Empty;
                     break;
 
-                case DataType.String:
+                case DataType.VISIBLE_STRING:
                     // This bit is a little trickier. We will have a drop down items field, but in this case,
                     // the value needs to be used as an index into this array, where the items are delimited
                     // by a | character.
@@ -241,7 +241,7 @@ namespace CANGeneratedDisplay
             {
                 // The initial display comes from the parameter's preset value, not from a device
                 // read.
-                case DataType.Boolean:
+                case DataType.BOOLEAN:
                     // Set this up to display the string version of the value at this point,
                     // or the initial value that's provided.
                     ControlTextBox.Text = ((bool)m_dynamicControlParameters.Value).ToString();
@@ -249,7 +249,7 @@ namespace CANGeneratedDisplay
 
                 // For strings, a non-empty DropItems turns the value into an index into the
                 // |-separated list.
-                case DataType.String:
+                case DataType.VISIBLE_STRING:
 
                     // Check the drop down for items. They are delimited by a |
                     if (string.IsNullOrEmpty(m_dynamicControlParameters.DropItems))

@@ -106,7 +106,7 @@ namespace CANGeneratedDisplay
             ControlButton.Text = m_dynamicControlParameters.Caption;
             // Without ReadWriteOutput access the button is disabled, so the reset cannot be
             // requested.
-            ControlButton.Enabled = m_dynamicControlParameters.Access.HasFlag(Access.ReadWriteOutput);
+            ControlButton.Enabled = m_dynamicControlParameters.Access.HasFlag(Access.READ_WRITE);
             ControlToolTip.SetToolTip(ControlButton, m_dynamicControlParameters.Description);
         }
         //-----------------------

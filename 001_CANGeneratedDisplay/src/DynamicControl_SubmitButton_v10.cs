@@ -132,7 +132,7 @@ namespace CANGeneratedDisplay
         {
             ResetDefaultButton.Text = m_dynamicControlParameters.Caption;
             // Without ReadWriteOutput access the button is disabled and submitting is impossible.
-            ResetDefaultButton.Enabled = m_dynamicControlParameters.Access.HasFlag(Access.ReadWriteOutput);
+            ResetDefaultButton.Enabled = m_dynamicControlParameters.Access.HasFlag(Access.READ_WRITE);
             ControlToolTip.SetToolTip(ResetDefaultButton, m_dynamicControlParameters.Description);
         }
         //-----------------------

@@ -186,7 +186,7 @@ namespace CANGeneratedDisplay
                 (ExitCodes)Environment.ExitCode != ExitCodes.ConnectionError)
             {
                 // Attempts to reset remote node.
-                if(m_nmtMaster.SetNodeState(NMTCommandedState.ResetNode, m_connectionOptions.ClientID) != CANOpenStatus.Success)
+                if(m_nmtMaster.SetNodeState(NMTCommandedState.Reset, m_connectionOptions.ClientID) != CANOpenStatus.CANOPEN_OK)
                 {
                     CleanDialogs();
                     EventLogger.Add("Unable to reset remote node, please power-cycle device.", MsgType.Error, (ExitCodes)Environment.ExitCode);
@@ -213,7 +213,7 @@ namespace CANGeneratedDisplay
             {
                 switch (e.ChangeReason)
                 {
-                    case NMTNodeStateChangeReason.InitialHeartbeat :
+                    case NMTNodeStateChangeReason.Initialization :
                         m_awaitingTimeoutRecovery   = false;
                         EventLogger.Add("Received initial NMT heartbeat message.", MsgType.Debug);
                         if(e.CurrentState == NMTNodeState.PreOperational)
@@ -229,7 +229,7 @@ namespace CANGeneratedDisplay
                             StartControlPolling();
                         }
                         break;
-                    case NMTNodeStateChangeReason.ChangedFromTimeout:
+                    case NMTNodeStateChangeReason.TimeoutRecovery:
                         if (e.CurrentState == NMTNodeState.PreOperational)
                         {
                             m_awaitingTimeoutRecovery = false;
@@ -245,7 +245,7 @@ namespace CANGeneratedDisplay
                             StartControlPolling();
                         }
                         break;
-                    case NMTNodeStateChangeReason.NonHeartbeatMessage:
+                    case NMTNodeStateChangeReason.StateChange:
                         if (e.CurrentState == NMTNodeState.PreOperational)
                         {
                             EventLogger.Add(string.Format("Connected device entered {0} state.", e.CurrentState), MsgType.Debug);
@@ -274,7 +274,7 @@ namespace CANGeneratedDisplay
                             {
                                 // On Yes, only communication is restarted and the existing
                                 // controls are kept.
-                                m_nmtMaster.SetNodeState(NMTCommandedState.EnterPreOperational, m_connectionOptions.ClientID);
+                                m_nmtMaster.SetNodeState(NMTCommandedState.PreOperational, m_connectionOptions.ClientID);
                                 StartHeartbeatMonitoring();
                                 StartControlPolling();
                             }
@@ -414,7 +414,7 @@ namespace CANGeneratedDisplay
         /// </summary>
         public void ConnectToDevice(ConnectionOptions connectionOptions)
         {
-            if (m_nmtMaster.CanHardwareConnect(connectionOptions) != CANOpenStatus.Success)
+            if (m_nmtMaster.CanHardwareConnect(connectionOptions) != CANOpenStatus.CANOPEN_OK)
             {
                 CleanDialogs();
                 EventLogger.Add(string.Format("Unable to connect to device using: \n\tChannel: {0}\n\tBitrate: {1}\n\tRemote ID: 0x{2:X2}",
@@ -426,7 +426,7 @@ namespace CANGeneratedDisplay
                 Environment.ExitCode = 0x02;
                 Close();
             }
-            else if (m_sdoClient.CanHardwareConnect(connectionOptions) != CANOpenStatus.Success)
+            else if (m_sdoClient.CanHardwareConnect(connectionOptions) != CANOpenStatus.CANOPEN_OK)
             {
                 CleanDialogs();
                 EventLogger.Add(string.Format("Unable to connect to device using: \n\tChannel: {0}\n\tBitrate: {1}\n\tRemote ID: 0x{2:X2}",
@@ -440,14 +440,14 @@ namespace CANGeneratedDisplay
             {
                 // The node is put into PreOperational before any SDO reads. The state handler
                 // builds the controls only when it sees the node in PreOperational.
-                m_nmtMaster.SetNodeState(NMTCommandedState.EnterPreOperational, m_connectionOptions.ClientID);
+                m_nmtMaster.SetNodeState(NMTCommandedState.PreOperational, m_connectionOptions.ClientID);
 
                 ushort newRate              = 0;
                 CANErrorCodes errorCode     = default(CANErrorCodes);
                 // Index 0x1017 is the CANopen producer heartbeat time. If the read fails,
                 // m_heartbeatRate keeps its default of 300, so the rate-based timeout is still
                 // well defined.
-                if(m_sdoClient.ObjectRead(0x1017, 0x00, ref newRate, ref errorCode) == CANOpenStatus.Success)
+                if(m_sdoClient.ObjectRead(0x1017, 0x00, out newRate, out errorCode) == CANOpenStatus.CANOPEN_OK)
                 {
                     m_heartbeatRate         = newRate;
                 }
@@ -510,8 +510,8 @@ namespace CANGeneratedDisplay
             byte[] value                    = null;
             CANErrorCodes errorCode         = default(CANErrorCodes);
             // Read back configuration string.
-            CANOpenStatus result            = m_sdoClient.ObjectRead(0x5000, 0x00, ref value, ref errorCode);
-            if ( result!= CANOpenStatus.Success)
+            CANOpenStatus result            = m_sdoClient.ObjectRead(0x5000, 0x00, out value, out errorCode);
+            if ( result!= CANOpenStatus.CANOPEN_OK)
             {
                 EventLogger.Add(string.Format("Unable to read: \n\tIndex 0x5000 \n\tSub Index 0x0 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), MsgType.Error, ExitCodes.SDOIndexReadError);
                 ShowDialog(string.Format("Unable to read: \n\tIndex 0x5000 \n\tSub Index 0x0 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), "SDO Read failure");
@@ -522,8 +522,8 @@ namespace CANGeneratedDisplay
             {
                 // Confirms value is of type $str and equals: 'VELTETRA'
                 object configKey        = null;
-                result                  = SerializationHelper.Deserialize(value, DataType.VisibleString, out configKey);
-                if (result != CANOpenStatus.Success)
+                result                  = SerializationHelper.Deserialize(value, DataType.VISIBLE_STRING, out configKey);
+                if (result != CANOpenStatus.CANOPEN_OK)
                 {
                     EventLogger.Add(string.Format("Connection verification failed: \n\tIndex 0x5000 \n\tSub Index 0x0 \n\tNode ID 0x{0:X2} \n\tValue type not visible string data type.", m_connectionOptions.ClientID), MsgType.Error, ExitCodes.ParameterTypeConflict);
                     ShowDialog(string.Format("Connection verification failed: \n\tIndex 0x5000 \n\tSub Index 0x0 \n\tNode ID 0x{0:X2} \n\tValue type not visible string data type.", m_connectionOptions.ClientID), "SDO Read failure");
@@ -543,8 +543,8 @@ namespace CANGeneratedDisplay
                     uint numberWidgets      = 0;
                     // Sub-index 1 holds the widget count. It sizes the progress dialog and is
                     // passed to the panel builder.
-                    result                  = m_sdoClient.ObjectRead(0x5001, 0x01, ref numberWidgets, ref errorCode);
-                    if (result != CANOpenStatus.Success)
+                    result                  = m_sdoClient.ObjectRead(0x5001, 0x01, out numberWidgets, out errorCode);
+                    if (result != CANOpenStatus.CANOPEN_OK)
                     {
                         EventLogger.Add(string.Format("Unable to read: \n\tIndex 0x5001 \n\tSub Index 0x1 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), MsgType.Error, ExitCodes.SDOIndexReadError);
                         ShowDialog(string.Format("Unable to read: \n\tIndex 0x5001 \n\tSub Index 0x1 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), "SDO Read failure");
@@ -556,8 +556,8 @@ namespace CANGeneratedDisplay
                         uint versionNumber  = 0;
                         // Sub-index 2 holds the layout specification version, which selects the
                         // panel class below.
-                        result              = m_sdoClient.ObjectRead(0x5001, 0x02, ref versionNumber, ref errorCode);
-                        if(result != CANOpenStatus.Success)
+                        result              = m_sdoClient.ObjectRead(0x5001, 0x02, out versionNumber, out errorCode);
+                        if(result != CANOpenStatus.CANOPEN_OK)
                         {
                             EventLogger.Add(string.Format("Unable to read: \n\tIndex 0x5001 \n\tSub Index 0x2 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), MsgType.Error, ExitCodes.SDOIndexReadError);
                             ShowDialog(string.Format("Unable to read: \n\tIndex 0x5001 \n\tSub Index 0x2 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), "SDO Read failure");
@@ -603,8 +603,8 @@ namespace CANGeneratedDisplay
                                     bool usabilityFeatures                          = false;
                                     // Versions 2 and 3 also need the usability flag at sub-index
                                     // 4. Failing to read it is fatal.
-                                    result                                          = m_sdoClient.ObjectRead(0x5001, 0x04, ref usabilityFeatures, ref errorCode);
-                                    if (result != CANOpenStatus.Success)
+                                    result                                          = m_sdoClient.ObjectRead(0x5001, 0x04, out usabilityFeatures, out errorCode);
+                                    if (result != CANOpenStatus.CANOPEN_OK)
                                     {
                                         CleanDialogs();
                                         EventLogger.Add(string.Format("Unable to read: \n\tIndex 0x5001 \n\tSub Index 0x4 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), MsgType.Error, ExitCodes.SDOIndexReadError);
@@ -635,8 +635,8 @@ namespace CANGeneratedDisplay
                                 case 0x03:
                                     // Usability
                                     bool v3Usability                                = false;
-                                    result                                          = m_sdoClient.ObjectRead(0x5001, 0x04, ref v3Usability, ref errorCode);
-                                    if (result != CANOpenStatus.Success)
+                                    result                                          = m_sdoClient.ObjectRead(0x5001, 0x04, out v3Usability, out errorCode);
+                                    if (result != CANOpenStatus.CANOPEN_OK)
                                     {
                                         CleanDialogs();
                                         EventLogger.Add(string.Format("Unable to read: \n\tIndex 0x5001 \n\tSub Index 0x4 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), MsgType.Error, ExitCodes.SDOIndexReadError);
@@ -651,8 +651,8 @@ namespace CANGeneratedDisplay
                                         uint timeOut                                    = 0;
                                         // The timeout at sub-index 5 is optional. If the read
                                         // fails, NMT_MISSED_MSG_ALLOWED (5) is used instead.
-                                        result                                          = m_sdoClient.ObjectRead(0x5001, 0x05, ref timeOut, ref errorCode);
-                                        if (result == CANOpenStatus.Success)
+                                        result                                          = m_sdoClient.ObjectRead(0x5001, 0x05, out timeOut, out errorCode);
+                                        if (result == CANOpenStatus.CANOPEN_OK)
                                         {
                                             v3TimeOut                                   = timeOut;
                                         }

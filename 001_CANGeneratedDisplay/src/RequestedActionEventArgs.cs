@@ -12,7 +12,7 @@ namespace CANGeneratedDisplay
         private Object m_parameters;
         private Object m_result;
 
-        public RequestedActionEventArgs(RequestedAction action, Object parameters)
+        public RequestedActionEventArgs(RequestedAction action, Object parameters = null)
         {
             m_action = action;
             m_parameters = parameters;

@@ -177,7 +177,11 @@ namespace CANOpenManager
         /// <summary>
         /// Castor (Ontario, Canada).
         /// </summary>
-        CASTOR = 4
+        CASTOR = 4,
+        /// <summary>
+        /// Kvaser (Molndal, Sweden).
+        /// </summary>
+        Kvaser = 5
     }
     /// <summary>
     /// Definitions of catagories, should be placed in column of EDS/DCF file.

@@ -301,6 +301,10 @@ namespace CANOpenManager.Components
                     m_pluginInterface = LoadLibrary("Components\\Plugin_Castor.dll", PlatformType.x86, out errorReport);
                     break;
 
+                case CANAdapter.Kvaser:
+                    m_pluginInterface = LoadLibrary("Components\\Plugin_Kvaser.dll", PlatformType.x86, out errorReport);
+                    break;
+
                 default:
                     errorReport = string.Format("CAN Adapter type ({0}) not currently supported. See project lead for additional details.", options.Device);
                     m_pluginInterface = null;

@@ -1298,9 +1298,9 @@ namespace CANOpenManager.Components
       m_toggle        = false;
       uint data;
 
-      // A value of up to 4 bytes goes out expedited, inside this single frame. Anything longer
+      // A value of 1 to 4 bytes goes out expedited, inside this single frame. Anything else
       // sends its length instead, and the client then reads it in 7-byte segments.
-      if (dataBuffer.Length <= 4)
+      if (dataBuffer.Length > 0 && dataBuffer.Length <= 4)
       {
         expidit = true;
         validBytes = (byte)dataBuffer.Length;
