@@ -10,6 +10,9 @@ namespace CANOpenManager.Components {
         private volatile NMTNetworkNodeData[] m_nodeList = new NMTNetworkNodeData[128];
         private ConcurrentDictionary<byte, NMTNetworkNodeData> m_watchedNodeList = new ConcurrentDictionary<byte, NMTNetworkNodeData>();
         private Byte[] m_data = new Byte[8];
+        // The guard request has its own buffer: it is sent from the status thread while
+        // SetNodeState may be filling m_data on the caller's thread.
+        private readonly Byte[] m_guardRequest = new Byte[8];
 
         public event System.EventHandler<NMTOperationStateChangedMessageEventArgs> StateReceived;
 
@@ -26,14 +29,17 @@ namespace CANOpenManager.Components {
         }
 
         protected override void Dispose(Boolean disposing) {
-            this.m_exitEvent.Set();
-            this.m_waitHandle.Set();
+            // A second Dispose finds the thread already ended and the events closed.
+            if(this.m_statusThread != null) {
+                this.m_exitEvent.Set();
+                this.m_waitHandle.Set();
 
-            this.m_statusThread.Join();
+                this.m_statusThread.Join();
 
-            this.m_statusThread = null;
-            this.m_waitHandle.Dispose();
-            this.m_exitEvent.Dispose();
+                this.m_statusThread = null;
+                this.m_waitHandle.Dispose();
+                this.m_exitEvent.Dispose();
+            }
 
             base.Dispose(disposing);
         }
@@ -80,6 +86,9 @@ namespace CANOpenManager.Components {
                 if(this.m_nodeList[nodeId].HeartbeatMonitor == true) {
                     if(this.m_nodeList[nodeId].Initialized == false) { // Initialize
                         this.m_nodeList[nodeId].Initialized = true;
+                        // A timeout seen before this first heartbeat is answered by this report,
+                        // not by a later TimeoutRecovery.
+                        this.m_nodeList[nodeId].HeartbeatAwaitingRecovery = false;
 
                         CANStateRelay.Instance.AddMessage(this, String.Format("Node {0:X2} sent initialization state of ({1}).", nodeId, this.m_nodeList[nodeId].NodeState));
 
@@ -265,10 +274,9 @@ namespace CANOpenManager.Components {
                             unixTimestamp = SerializationHelper.GetTimestamp();
                         }
 
-                        // Request Operator State
-                        m_data[0] = 0;
-                        m_data[1] = pair.Key;
-                        this.Write(0, m_data, 0x2, CANMessageType.RTR);
+                        // Request the node's state: a remote frame on its error control COB-ID
+                        // 0x700 + node (CiA 301), with the length of the one-byte answer.
+                        this.Write(0x700 + pair.Key, m_guardRequest, 0x1, CANMessageType.RTR);
                     }
                 }
                 

@@ -75,6 +75,15 @@ namespace CANOpenManager.Components {
 
                 return this.Write(0x700 + this.ConnectionOptions.NmtID, new Byte[] { state }, 0x1, CANMessageType.Standard);
             } else if(id == 0 && dlc == 0x2) {
+                if(data[1] == this.ConnectionOptions.NmtID || data[1] == 0) {
+                    // CiA 301: the guarding toggle bit starts again at 0 after a reset of the
+                    // communication (which a node reset includes).
+                    NMTCommandedState command = (NMTCommandedState)data[0];
+                    if(command == NMTCommandedState.ResetCommunication || command == NMTCommandedState.Reset) {
+                        m_toggle = 0;
+                    }
+                }
+
                 if(data[1] == this.ConnectionOptions.NmtID) {
                     this.MessageReceived?.Invoke(this, new NMTLocalStateChangeMessageEventArgs((NMTCommandedState)data[0], timestamp));
                     return CANOpenStatus.CANOPEN_OK;
