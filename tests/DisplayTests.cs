@@ -1,0 +1,213 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using CANGeneratedDisplay;
+using CANOpenManager;
+using Device;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Runs the display from its entry point on a UI thread of its own, against a simulated
+    /// device, and works its window and dialogs from the test thread.
+    /// </summary>
+    public sealed class Display : IDisposable
+    {
+        public const byte Channel = 1;
+        public const byte Node = 0x20;
+
+        private readonly Thread m_ui;
+        public int? ExitCode { get; private set; }
+
+        public Display(params string[] args)
+        {
+            GeneratedDisplayForm.TopForm.Clear();
+            Environment.ExitCode = 0;
+            m_ui = new Thread(() => ExitCode = (int)typeof(GeneratedDisplayForm).Assembly.EntryPoint.Invoke(null, new object[] { args })) { IsBackground = true };
+            m_ui.SetApartmentState(ApartmentState.STA);
+            m_ui.Start();
+        }
+
+        public static Display For(byte node = Node, string device = "PCAN") =>
+            new Display("--name", "Pump", "--channel", Channel.ToString(), "--bitrate", "Rate_250KB", "--remoteNode", node.ToString(), "--device", device);
+
+        public static SimulatedDevice Device(string eds, byte node = Node)
+        {
+            var device = new SimulatedDevice(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, eds), node, Channel, BitRate.Rate_250KB);
+            Assert.Equal(CANOpenStatus.CANOPEN_OK, device.Start());
+            return device;
+        }
+
+        public Form Window => GeneratedDisplayForm.TopForm.LastOrDefault();
+
+        /// <summary>Runs f on the window's UI thread.</summary>
+        public T Ui<T>(Func<T> f) => (T)Window.Invoke(f);
+
+        public void Ui(Action a) => Window.Invoke(a);
+
+        public static void WaitFor(Func<bool> condition, string what, int timeout = 10000)
+        {
+            var until = DateTime.Now.AddMilliseconds(timeout);
+            while (!condition())
+            {
+                if (DateTime.Now > until) throw new TimeoutException("waiting for " + what);
+                Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>Waits until the program has ended and returns its exit code.</summary>
+        public int Exit(int timeout = 10000)
+        {
+            Assert.True(m_ui.Join(timeout), "the display did not end");
+            return ExitCode.Value;
+        }
+
+        private static IEnumerable<Form> OpenForms()
+        {
+            try { return Application.OpenForms.Cast<Form>().ToList(); }
+            catch (InvalidOperationException) { return new Form[0]; }
+        }
+
+        /// <summary>Waits for the dialog with this caption, answers it and returns its text.</summary>
+        public string Answer(string caption, DialogResult answer = DialogResult.OK, int timeout = 10000)
+        {
+            Form dialog = null;
+            WaitFor(() => (dialog = OpenForms().FirstOrDefault(f => f.Text == caption && f.Visible)) != null,
+                "dialog " + caption + " (open: " + string.Join(", ", OpenForms().Select(f => f.Text)) + ")", timeout);
+            string text = (string)dialog.Invoke((Func<string>)(() => string.Join("\n", Controls(dialog).Select(c => c.Text).Append(MessageText(dialog)))));
+            dialog.BeginInvoke((Action)(() => dialog.DialogResult = answer));
+            WaitFor(() => !OpenForms().Contains(dialog), "dialog " + caption + " to close");
+            return text;
+        }
+
+        private static string MessageText(Form dialog) =>
+            dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) as string ?? string.Empty;
+
+        public static IEnumerable<Control> Controls(Control parent) =>
+            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
+
+        /// <summary>The built control of this type whose caption label reads caption.</summary>
+        public T Control<T>(string caption) where T : Control =>
+            Ui(() => Controls(Window).OfType<T>().First(c => Controls(c).Any(l => l.Text == caption)));
+
+        public void WaitForControls() => WaitFor(() => Window != null && Ui(() => Controls(Window).OfType<IDynamicControl>().Any()), "the controls");
+
+        /// <summary>The input of the control whose label reads caption.</summary>
+        public T Input<T>(string caption) where T : Control => Ui(() => Controls(Widget(caption)).OfType<T>().First());
+
+        public string Units(string caption) => Ui(() => Controls(Widget(caption)).OfType<Label>().Last().Text);
+
+        /// <summary>The innermost built control that holds a label reading caption.</summary>
+        private Control Widget(string caption) =>
+            Controls(Window).OfType<IDynamicControl>().Cast<Control>()
+                .Where(c => Controls(c).Any(l => l is Label && l.Text == caption)).OrderBy(c => Controls(c).Count()).First();
+
+        /// <summary>Clicks the button with this text without waiting for what it opens.</summary>
+        public void Click(string text)
+        {
+            Button button = Ui(() => Controls(Window).OfType<Button>().First(b => b.Text == text));
+            MethodInfo onClick = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+            Window.BeginInvoke((Action)(() => onClick.Invoke(button, new object[] { EventArgs.Empty })));
+        }
+
+        public static byte[] Value(SimulatedDevice device, ushort index, byte subIndex = 0x0D)
+        {
+            device.ObjectDictionary.RetrieveEntry(index, subIndex).Serialize(out byte[] data);
+            return data;
+        }
+
+        public void Dispose()
+        {
+            if (m_ui.IsAlive && Window != null)
+            {
+                try { Window.BeginInvoke((Action)(() => Window.Close())); } catch (InvalidOperationException) { }
+            }
+            m_ui.Join(10000);
+            GeneratedDisplayForm.TopForm.Clear();
+        }
+    }
+
+    public class DisplayTests
+    {
+        [Fact]
+        public void WrongArgumentsEndWithTheArgumentErrorAndExitCode1()
+        {
+            using (var display = new Display("--name", "Pump", "--channel", "1"))
+            {
+                Assert.Contains("not valid", display.Answer("Invalid Command Line Arguments"));
+                Assert.Equal(1, display.Exit());
+            }
+        }
+
+        [Fact]
+        public void AnAdapterThatCantBeOpenedEndsWithTheConnectionErrorAndExitCode2()
+        {
+            using (var display = new Display("--name", "Pump", "--channel", "4", "--bitrate", "Rate_250KB", "--remoteNode", "5"))
+            {
+                Assert.Contains("Unable to connect", display.Answer("Connection Error"));
+                Assert.Equal(2, display.Exit());
+            }
+        }
+
+        [Fact]
+        public void ALayout3DeviceShowsEveryControlWithItsValues()
+        {
+            using (var device = Display.Device("Layout3.eds"))
+            using (var display = Display.For())
+            {
+                display.WaitForControls();
+                Assert.Equal("Pump", display.Ui(() => display.Window.Text));
+                Assert.True(display.Ui(() => display.Input<CheckBox>("Pump enabled").Checked));
+                Assert.Equal(25.0m, display.Ui(() => display.Input<NumericUpDown>("Flow rate").Value));
+                Assert.Equal("l/min", display.Units("Flow rate"));
+                Assert.Equal("PU-1234", display.Ui(() => display.Input<MaskedTextBox>("Serial number").Text));
+                Assert.Equal("1234", display.Ui(() => display.Input<TextBox>("PIN").Text));
+                Assert.Equal("Auto", display.Ui(() => display.Input<ComboBox>("Mode").Text));
+                var frame = display.Ui(() => Display.Controls(display.Window).OfType<GroupBox>().Single(g => g.Text == "Limits"));
+                Assert.Equal(new[] { "High limit", "Pressure" }, display.Ui(() => Display.Controls(frame).OfType<Label>().Select(l => l.Text).Where(t => t == "High limit" || t == "Pressure").ToArray()));
+                Assert.Equal(80m, display.Ui(() => display.Input<NumericUpDown>("High limit").Value));
+                Assert.Equal("1.23", display.Ui(() => display.Input<TextBox>("Pressure").Text));
+                Assert.Equal("bar", display.Units("Pressure"));
+                Assert.All(new[] { "Start pump", "Submit", "Reset to default", "Reread Parameters" },
+                    text => Assert.True(display.Ui(() => Display.Controls(display.Window).OfType<Button>().Any(b => b.Text == text))));
+            }
+        }
+
+        [Fact]
+        public void SubmitRefusesAnOutOfRangeValueAndWritesValidOnes()
+        {
+            using (var device = Display.Device("Layout3.eds"))
+            using (var display = Display.For())
+            {
+                display.WaitForControls();
+                display.Ui(() => display.Input<NumericUpDown>("Flow rate").Value = 200.0m);
+                display.Click("Submit");
+                display.Answer("Confirm", DialogResult.Yes);
+                Assert.Contains("Flow rate", display.Answer("Errors in page found!"));
+                Assert.Equal(new byte[] { 250, 0 }, Display.Value(device, 0x5003));
+
+                display.Ui(() =>
+                {
+                    display.Input<NumericUpDown>("Flow rate").Value = 30.5m;
+                    display.Input<CheckBox>("Pump enabled").Checked = false;
+                    display.Input<ComboBox>("Mode").SelectedIndex = 2;
+                    display.Input<MaskedTextBox>("Serial number").Text = "XY-9876";
+                });
+                display.Click("Submit");
+                display.Answer("Confirm", DialogResult.Yes);
+                display.Answer("Operation Status");
+                Assert.Equal(new byte[] { 0x31, 0x01 }, Display.Value(device, 0x5003));
+                Assert.Equal(new byte[] { 0 }, Display.Value(device, 0x5002));
+                Assert.Equal(new byte[] { 2 }, Display.Value(device, 0x5006));
+                Assert.Equal("XY-9876", System.Text.Encoding.ASCII.GetString(Display.Value(device, 0x5004)));
+                // The usability flag is set, so the store command follows.
+                Assert.Equal("save", System.Text.Encoding.ASCII.GetString(Display.Value(device, 0x1010, 1)));
+            }
+        }
+    }
+}
