@@ -29,7 +29,7 @@ namespace CANOpenManager
 
         public override UInt64 BitPack(object data, int offset)
         {
-            return (Convert.ToUInt32(data) & (UInt64)UInt32.MaxValue) << offset;
+            return ((data is PDOMappingStruct mapping ? (UInt32)mapping : Convert.ToUInt32(data)) & (UInt64)UInt32.MaxValue) << offset;
         }
 
         public override bool Parse(string s, out object value)
@@ -64,8 +64,8 @@ namespace CANOpenManager
 
         public override CANOpenStatus Serialize(object data, out byte[] result)
         {
-            // Serialize takes the raw 32-bit number from data, not a PDOMappingStruct.
-            result = BitConverter.GetBytes(Convert.ToUInt32(data));
+            // Takes a PDOMappingStruct or the raw 32-bit number.
+            result = BitConverter.GetBytes(data is PDOMappingStruct mapping ? (UInt32)mapping : Convert.ToUInt32(data));
             return CANOpenStatus.CANOPEN_OK;
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using CommonToolLibrary;
 using CommonToolLibrary.Components;
 
@@ -41,7 +42,13 @@ namespace CANOpenManager
             try
             {
                 Int32 temp;
-                // The text is read as the raw 32-bit pattern; for example 0x3F800000 gives 1.0.
+                // Decimal text is read as a number; other bases give the raw 32-bit pattern, for
+                // example 0x3F800000 gives 1.0.
+                if (radix == 10)
+                {
+                    value = Single.Parse(str, CultureInfo.InvariantCulture);
+                    return true;
+                }
                 temp = Convert.ToInt32(str, radix);                
                 value = BitConverter.ToSingle(BitConverter.GetBytes(temp), 0);
                 return true;

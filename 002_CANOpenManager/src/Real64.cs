@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using CommonToolLibrary;
 using CommonToolLibrary.Components;
 
@@ -40,8 +41,13 @@ namespace CANOpenManager
 
             try
             {
-                // The text is read as the raw 64-bit IEEE pattern, not as a decimal number; for
-                // example 0x3FF0000000000000 gives 1.0.
+                // Decimal text is read as a number; other bases give the raw 64-bit IEEE pattern,
+                // for example 0x3FF0000000000000 gives 1.0.
+                if (radix == 10)
+                {
+                    value = Double.Parse(str, CultureInfo.InvariantCulture);
+                    return true;
+                }
                 long temp = Convert.ToInt64(str, radix);
                 value = BitConverter.Int64BitsToDouble(temp);
                 return true;

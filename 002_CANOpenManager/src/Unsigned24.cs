@@ -67,9 +67,6 @@ namespace CANOpenManager
             // The value is taken as Int32, so values above Int32.MaxValue throw here.
             byte[] temp = BitConverter.GetBytes(Convert.ToInt32(data));
             Array.Copy(temp, result, 3);
-            // Bit 7 of the third byte is set from the sign bit of the 32-bit value; for example -1
-            // serializes as FF FF FF.
-            result[2] = result[2].BitwiseModify(7, (temp[3] & 0x80) == 0x80);
             return CANOpenStatus.CANOPEN_OK;
         }
 

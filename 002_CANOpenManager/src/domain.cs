@@ -100,9 +100,12 @@ namespace CANOpenManager
             Stream target = data as Stream;
             using (MemoryStream ms = new MemoryStream())
             {
-                // Copying starts at the stream's current Position, so a stream not rewound to the
-                // start yields only the bytes after it.
-                target.CopyTo(ms);
+                // The whole stream is copied from its start; a null value gives no bytes.
+                if (target != null)
+                {
+                    target.Position = 0;
+                    target.CopyTo(ms);
+                }
                 result = ms.ToArray();
             }
 

@@ -108,7 +108,7 @@ namespace CANOpenManager.Components
             if (this.Initialized && m_pdoMappingRecordType != PDOMappingOption.NONE)
             {
                 // Get mapping entry to lookup object mapped in PDO
-                PDOMappingStruct headerEntry = (PDOMappingStruct)(uint)(value.Data);
+                PDOMappingStruct headerEntry = value.Data is PDOMappingStruct entry ? entry : (PDOMappingStruct)Convert.ToUInt32(value.Data);
 
                 // Make sure mapping index and subindex are registered in dictionary
                 SDOSubElement mappedSubElement = this.Parent.RetrieveEntry(headerEntry.Index, headerEntry.SubIndex);
@@ -131,7 +131,7 @@ namespace CANOpenManager.Components
                 // replaced, its old length is still counted.
                 for (byte i = 1; i < this.Count; ++i)
                 {
-                    total += ((PDOMappingStruct)(this[i].Data)).Length;
+                    total += (this[i].Data is PDOMappingStruct mapped ? mapped : (PDOMappingStruct)Convert.ToUInt32(this[i].Data)).Length;
                 }
 
                 if (total > MAX_MAPPING_SIZE)
