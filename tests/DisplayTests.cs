@@ -78,7 +78,7 @@ namespace Tests
         {
             Form dialog = null;
             WaitFor(() => (dialog = OpenForms().FirstOrDefault(f => f.Text == caption && f.Visible)) != null,
-                "dialog " + caption + " (open: " + string.Join(", ", OpenForms().Select(f => f.Text)) + ")", timeout);
+                "dialog " + caption + " (open: " + string.Join(", ", OpenForms().Select(f => f.Text + "/" + MessageText(f) + "/" + f.Visible)) + ")", timeout);
             string text = (string)dialog.Invoke((Func<string>)(() => string.Join("\n", Controls(dialog).Select(c => c.Text).Append(MessageText(dialog)))));
             dialog.BeginInvoke((Action)(() => dialog.DialogResult = answer));
             WaitFor(() => !OpenForms().Contains(dialog), "dialog " + caption + " to close");
@@ -121,13 +121,25 @@ namespace Tests
             return data;
         }
 
+        /// <summary>
+        /// Closes the window, cancelling the dialogs that closing raises (leaving the password box
+        /// asks to confirm it), and waits for the program to end.
+        /// </summary>
         public void Dispose()
         {
-            if (m_ui.IsAlive && Window != null)
+            Form window = Window;
+            if (m_ui.IsAlive && window != null)
             {
-                try { Window.BeginInvoke((Action)(() => Window.Close())); } catch (InvalidOperationException) { }
+                try { window.BeginInvoke((Action)(() => window.Close())); } catch (InvalidOperationException) { }
             }
-            m_ui.Join(10000);
+            var until = DateTime.Now.AddSeconds(10);
+            while (!m_ui.Join(50) && DateTime.Now < until)
+            {
+                foreach (Form dialog in OpenForms().Where(f => f.Modal))
+                {
+                    try { dialog.BeginInvoke((Action)(() => dialog.DialogResult = DialogResult.Cancel)); } catch (InvalidOperationException) { }
+                }
+            }
             GeneratedDisplayForm.TopForm.Clear();
         }
     }

@@ -162,9 +162,6 @@ DefaultValue=-5
         {
             Assert.Equal(CANOpenStatus.CANOPEN_REMOTE_NODE_ABORT, status);
             Assert.Equal(expected ?? err, err);
-            // SDOClient.CanFrameConsumer still runs its state switch on an abort frame after it has ended the
-            // transfer, so a transfer started at once can take that frame as its reply (UNEXPECTED_SCS).
-            Thread.Sleep(10);
         }
 
         [Fact]
@@ -197,9 +194,8 @@ DefaultValue=-5
                 Refused(client.ObjectWrite(0x2000, 0, (ushort)1001, out err), err, CANErrorCodes.VALUE_OF_PARAMETER_WRITTEN_TOO_HIGH);
                 Refused(client.ObjectWrite(0x2000, 0, (ushort)9, out err), err, CANErrorCodes.VALUE_OF_PARAMETER_WRITTEN_TOO_LOW);
                 Assert.Equal((ushort)100, od.RetrieveEntry(0x2000, 0).Data);
-                // CiA 301 names OBJECT_DOES_NOT_EXIST / SUBINDEX_DOES_NOT_EXIST here; SDOServer answers UNSUPPORTED_ACCESS_TO_AN_OBJECT.
-                Refused(client.ObjectRead(0x3000, 0, out byte[] missing, out err), err);
-                Refused(client.ObjectWrite(0x1018, 5, 1u, out err), err);
+                Refused(client.ObjectRead(0x3000, 0, out byte[] missing, out err), err, CANErrorCodes.OBJECT_DOES_NOT_EXIST);
+                Refused(client.ObjectWrite(0x1018, 5, 1u, out err), err, CANErrorCodes.SUBINDEX_DOES_NOT_EXIST);
             }
         }
 

@@ -97,7 +97,8 @@ namespace CANOpenManager
 
         public override CANOpenStatus Serialize(object data, out byte[] result)
         {
-            Stream target = data as Stream;
+            // Text, as the display's edit boxes hand it in, is taken as its ASCII bytes.
+            Stream target = data is string text ? new MemoryStream(System.Text.Encoding.ASCII.GetBytes(text)) : data as Stream;
             using (MemoryStream ms = new MemoryStream())
             {
                 // The whole stream is copied from its start; a null value gives no bytes.

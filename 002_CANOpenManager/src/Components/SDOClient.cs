@@ -898,6 +898,8 @@ namespace CANOpenManager.Components {
                     if (HandleRemoteAbort() != CANOpenStatus.CANOPEN_OK) {
                         SetState(SDOClientWaitStates.UNACTIVE);
                         m_transferNextStageOrErrored.Set();
+                        // The abort frame ends the transfer; it is no reply to a later one.
+                        return CANOpenStatus.CANOPEN_REMOTE_NODE_ABORT;
                     }
                 }
 

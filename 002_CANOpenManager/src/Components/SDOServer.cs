@@ -1200,6 +1200,12 @@ namespace CANOpenManager.Components
         return CANOpenStatus.CANOPEN_OK;
       }
 
+      // Without a handler, a loaded dictionary tells a missing object from a missing sub-index.
+      if (AttributeRequested == null && od.IsLoaded)
+      {
+        errorCode = od.ContainsKey(index) ? CANErrorCodes.SUBINDEX_DOES_NOT_EXIST : CANErrorCodes.OBJECT_DOES_NOT_EXIST;
+      }
+
       return status;
     }
 
