@@ -43,7 +43,7 @@ namespace Tests
             return device;
         }
 
-        public Form Window => GeneratedDisplayForm.TopForm.LastOrDefault();
+        public Form Window => GeneratedDisplayForm.TopForm.ToArray().LastOrDefault();
 
         /// <summary>Runs f on the window's UI thread.</summary>
         public T Ui<T>(Func<T> f) => (T)Window.Invoke(f);
@@ -114,6 +114,15 @@ namespace Tests
             MethodInfo onClick = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
             Window.BeginInvoke((Action)(() => onClick.Invoke(button, new object[] { EventArgs.Empty })));
         }
+
+        /// <summary>Raises the control's Validating, as leaving it does, without waiting.</summary>
+        public void Leave(Control control)
+        {
+            MethodInfo onValidating = typeof(Control).GetMethod("OnValidating", BindingFlags.NonPublic | BindingFlags.Instance);
+            Window.BeginInvoke((Action)(() => onValidating.Invoke(control, new object[] { new System.ComponentModel.CancelEventArgs() })));
+        }
+
+        public static T OpenForm<T>() where T : Form => (T)OpenForms().FirstOrDefault(f => f is T && f.Visible);
 
         public static byte[] Value(SimulatedDevice device, ushort index, byte subIndex = 0x0D)
         {
@@ -219,6 +228,149 @@ namespace Tests
                 Assert.Equal("XY-9876", System.Text.Encoding.ASCII.GetString(Display.Value(device, 0x5004)));
                 // The usability flag is set, so the store command follows.
                 Assert.Equal("save", System.Text.Encoding.ASCII.GetString(Display.Value(device, 0x1010, 1)));
+            }
+        }
+        [Fact]
+        public void ResetRereadAndDeviceButtons()
+        {
+            using (var device = Display.Device("Layout3.eds"))
+            using (var display = Display.For())
+            {
+                display.WaitForControls();
+                // Reset to default shows the defaults without writing them.
+                display.Click("Reset to default");
+                display.Answer("Confirm", DialogResult.Yes);
+                Display.WaitFor(() => display.Ui(() => display.Input<NumericUpDown>("Flow rate").Value) == 20.0m, "the default flow rate");
+                Assert.Equal(new byte[] { 250, 0 }, Display.Value(device, 0x5003));
+
+                // Reread rebuilds the controls from the device.
+                display.Click("Reread Parameters");
+                display.Answer("Confirm");
+                Display.WaitFor(() => display.Ui(() => display.Input<NumericUpDown>("Flow rate").Value) == 25.0m, "the device's flow rate");
+
+                // The device resets its passwords when 0x5001:03 is written; the display rereads them.
+                display.Click("Reset Passwords to Factory Defaults");
+                display.Answer("Confirm");
+                Display.WaitFor(() => display.Ui(() => display.Input<TextBox>("PIN").Text) == "0000", "the default PIN");
+                Assert.Equal(new byte[] { 1 }, Display.Value(device, 0x5001, 3));
+
+                // A device button writes 1, then rereads the parameters.
+                display.Click("Start pump");
+                Assert.Contains("unsubmitted", display.Answer("Confirm"));
+                Assert.Equal(new byte[] { 1 }, Display.Value(device, 0x500A));
+            }
+        }
+
+        [Fact]
+        public void APasswordIsConfirmedAndAMaskedValueIsChecked()
+        {
+            using (var device = Display.Device("Layout3.eds"))
+            using (var display = Display.For())
+            {
+                display.WaitForControls();
+                TextBox pin = display.Input<TextBox>("PIN");
+                display.Ui(() => pin.Text = "4321");
+                display.Leave(pin);
+                Display.WaitFor(() => Display.OpenForm<ConfirmPasswordDialog>() != null, "the confirmation dialog");
+                var confirm = Display.OpenForm<ConfirmPasswordDialog>();
+                TextBox entry = (TextBox)confirm.Invoke((Func<TextBox>)(() => Display.Controls(confirm).OfType<TextBox>().Single()));
+                Button ok = (Button)confirm.Invoke((Func<Button>)(() => Display.Controls(confirm).OfType<Button>().Single(b => b.Text == "OK")));
+                confirm.BeginInvoke((Action)(() => { entry.Text = "9999"; ok.PerformClick(); }));
+                Assert.Contains("do not match", display.Answer("Confirm"));
+                confirm.BeginInvoke((Action)(() => { entry.Text = "4321"; ok.PerformClick(); }));
+                Display.WaitFor(() => Display.OpenForm<ConfirmPasswordDialog>() == null, "the confirmation to close");
+
+                display.Ui(() => display.Input<MaskedTextBox>("Serial number").Text = "1X-12AB");
+                display.Click("Submit");
+                display.Answer("Confirm", DialogResult.Yes);
+                Assert.Contains("Serial number", display.Answer("Errors in page found!"));
+
+                display.Ui(() => display.Input<MaskedTextBox>("Serial number").Text = "AB-0042");
+                display.Click("Submit");
+                display.Answer("Confirm", DialogResult.Yes);
+                display.Answer("Operation Status");
+                Assert.Equal("4321", System.Text.Encoding.ASCII.GetString(Display.Value(device, 0x5005)));
+                Assert.Equal("AB-0042", System.Text.Encoding.ASCII.GetString(Display.Value(device, 0x5004)));
+            }
+        }
+
+        [Fact]
+        public void PollEditBoxesFollowTheDevice()
+        {
+            using (var device = Display.Device("Layout3.eds"))
+            using (var display = Display.For())
+            {
+                display.WaitForControls();
+                device.ObjectDictionary.RetrieveEntry(0x5009, 0x0D).Deserialize(new byte[] { 0xC8, 0x01 });
+                Display.WaitFor(() => display.Ui(() => display.Input<TextBox>("Pressure").Text) == "4.56", "the polled pressure", 3000);
+            }
+        }
+
+        [Fact]
+        public void HeartbeatLossRecoveryStateChangeAndReset()
+        {
+            using (var device = Display.Device("Layout3.eds"))
+            using (var monitor = new CANOpenManager.Components.CANMonitor())
+            {
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, monitor.CanHardwareConnect(new ConnectionOptions(Display.Channel, BitRate.Rate_250KB, 1, 1, CANAdapter.PCAN, new CANOpenManager.Components.ObjectDictionary())));
+                using (var display = Display.For())
+                {
+                    display.WaitForControls();
+                    // A silent device brings up the waiting dialog; its heartbeat rebuilds the controls.
+                    device.Stop();
+                    Display.WaitFor(() => Display.OpenForm<ActionCompletionProgressDialog>() != null, "the waiting dialog");
+                    Assert.Equal(CANOpenStatus.CANOPEN_OK, device.Start());
+                    Display.WaitFor(() => Display.OpenForm<ActionCompletionProgressDialog>() == null, "the waiting dialog to close");
+                    display.WaitForControls();
+
+                    // A node that leaves PreOperational brings up the question; Yes commands it back.
+                    monitor.CanWrite(0, new byte[] { (byte)NMTCommandedState.Operational, Display.Node }, CANMessageType.Standard);
+                    Assert.Contains("Operational", display.Answer("Communication Error", DialogResult.Yes));
+                    Display.WaitFor(() => device.State == NMTNodeState.PreOperational, "the node back in PreOperational");
+                }
+                // Closing the window resets the node.
+                Assert.Equal(NMTCommandedState.Reset, device.LastCommand);
+            }
+        }
+
+        [Theory]
+        [InlineData("Layout1.eds", false)]
+        [InlineData("Layout2.eds", true)]
+        public void Layouts1And2BuildAndSubmit(string eds, bool storeCommand)
+        {
+            using (var device = Display.Device(eds))
+            using (var display = Display.For())
+            {
+                display.WaitForControls();
+                Assert.Equal("Auto", display.Ui(() => display.Input<ComboBox>("Mode").Text));
+                display.Ui(() => display.Input<NumericUpDown>("Flow rate").Value = 12.3m);
+                display.Click("Submit");
+                display.Answer("Confirm", DialogResult.Yes);
+                display.Answer("Operation Status");
+                Assert.Equal(new byte[] { 123, 0 }, Display.Value(device, 0x5003));
+                Assert.Equal(storeCommand, System.Text.Encoding.ASCII.GetString(Display.Value(device, 0x1010, 1)) == "save");
+            }
+        }
+
+        [Theory]
+        [InlineData(@"(\[5001sub2\][^\[]*DefaultValue=)\d+", "${1}4", "Unrecognized specification version", 6)]
+        [InlineData("VELTETRA", "VELOCITY", "SDO Read failure", 8)]
+        public void AnUnsupportedVersionOrAWrongVerificationStringEndsTheProgram(string pattern, string replacement, string caption, int exitCode)
+        {
+            string eds = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".eds");
+            File.WriteAllText(eds, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Layout1.eds")), pattern, replacement));
+            try
+            {
+                using (var device = Display.Device(eds))
+                using (var display = Display.For())
+                {
+                    display.Answer(caption);
+                    Assert.Equal(exitCode, display.Exit());
+                }
+            }
+            finally
+            {
+                File.Delete(eds);
             }
         }
     }

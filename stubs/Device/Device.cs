@@ -171,8 +171,8 @@ namespace Device
         }
 
         /// <summary>
-        /// Writing true to 0x5001:03 resets every password box to its default value; all other
-        /// writes go to the dictionary.
+        /// Writing true to 0x5001:03 resets every password box to its default value; every write
+        /// then goes on to the dictionary.
         /// </summary>
         private void SdoServer_WriteRequested(object sender, SDOServerWriteRequestedEventArgs e)
         {
@@ -189,7 +189,6 @@ namespace Device
                     m_objectDictionary.RetrieveEntry(index, VALUE_SUB_INDEX).Deserialize(value);
                 }
             }
-            e.ErrorCode = CANErrorCodes.NO_ERROR;
         }
     }
 

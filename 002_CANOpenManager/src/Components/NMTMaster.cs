@@ -84,7 +84,11 @@ namespace CANOpenManager.Components {
                 }
 
                 if(this.m_nodeList[nodeId].HeartbeatMonitor == true) {
-                    if(this.m_nodeList[nodeId].Initialized == false) { // Initialize
+                    if((NMTNodeState)nodeState == NMTNodeState.BootUp) {
+                        // A boot-up message starts the node anew, so its next heartbeat reports
+                        // its initialization state.
+                        this.m_nodeList[nodeId].Initialized = false;
+                    } else if(this.m_nodeList[nodeId].Initialized == false) { // Initialize
                         this.m_nodeList[nodeId].Initialized = true;
                         // A timeout seen before this first heartbeat is answered by this report,
                         // not by a later TimeoutRecovery.
