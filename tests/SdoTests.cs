@@ -122,5 +122,24 @@ namespace Tests
                 Assert.Equal(new byte[] { 0xAB, 0xCD }, data);
             }
         }
+        [Fact]
+        public void TheServerAbortsATransferThatStalls()
+        {
+            // A client that starts a segmented download and then says nothing more.
+            var opts = new ConnectionOptions(0, BitRate.Rate_250KB, 7, 7, CANAdapter.PCAN, new ObjectDictionary());
+            var aborts = new System.Collections.Concurrent.BlockingCollection<byte[]>();
+            using (var server = new SDOServer { ResponseTimeout = 50 })
+            using (var client = new CANMonitor())
+            {
+                server.AttributeRequested += (s, e) => { e.Flags = Access.READ_WRITE; e.ErrorCode = CANErrorCodes.NO_ERROR; };
+                client.CANMessageReceived += (s, e) => { if (e.FunctionCode == FunctionCode.SDO_Tx && e.NodeID == 7 && e.Data[0] == 0x80) aborts.Add(e.Data); };
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, server.CanHardwareConnect(opts));
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.CanHardwareConnect(opts));
+                client.CanWrite(0x607, new byte[] { 0x21, 0x00, 0x20, 0x01, 20, 0, 0, 0 }, CANMessageType.Standard);
+
+                Assert.True(aborts.TryTake(out byte[] abort, 2000));
+                Assert.Equal((uint)CANErrorCodes.SDO_PROTOCOL_TIMED_OUT, BitConverter.ToUInt32(abort, 4));
+            }
+        }
     }
 }
