@@ -44,6 +44,11 @@ namespace CommonToolLibrary.SerialPort
         private nint m_handle = IntPtr.Zero;
 
         /// <summary>
+        /// What CreateFile returns when it fails.
+        /// </summary>
+        private const nint INVALID_HANDLE_VALUE = -1;
+
+        /// <summary>
         /// RxChar Thread.
         /// </summary>
         private Thread m_rxThread = null;
@@ -169,11 +174,14 @@ namespace CommonToolLibrary.SerialPort
                         0,
                         IntPtr.Zero);
 
-            if (m_handle == IntPtr.Zero)
+            // CreateFile reports failure as INVALID_HANDLE_VALUE (-1), not 0.
+            if (m_handle == INVALID_HANDLE_VALUE)
             {
                 // The error is read straight after CreateFile so no later call can overwrite it;
                 // the cast keeps only the low 16 bits before mapping to SystemErrorCodes.
                 err = (SystemErrorCodes)((ushort)Marshal.GetLastWin32Error());
+                // No handle was opened, so the port stays closed.
+                m_handle = IntPtr.Zero;
                 return err;
             }
 
@@ -311,10 +319,8 @@ namespace CommonToolLibrary.SerialPort
 
             if (NativeMethods.ReadFile(m_handle, bytDataPointer, count, out int bytesRead, IntPtr.Zero))
             {
-                // All count bytes are copied, not just bytesRead. Positions past the returned
-                // count are overwritten with zeros, so callers should rely only on the returned
-                // value.
-                Array.ConstrainedCopy(bytDataPointer, 0, data, offset, count);
+                // Only the bytes read are copied; the rest of data keeps what it held.
+                Array.ConstrainedCopy(bytDataPointer, 0, data, offset, bytesRead);
                 return bytesRead;
             }
             return -1;
@@ -566,7 +572,8 @@ namespace CommonToolLibrary.SerialPort
             _ = new AutoResetEvent(false);
 
             // Unmanaged buffer that WaitCommEvent fills with the mask of events that occurred.
-            IntPtr mask = Marshal.AllocHGlobal(Marshal.SizeOf(m_eventMask));
+            // Marshal.SizeOf refuses an enum, so the size is that of its underlying DWORD.
+            IntPtr mask = Marshal.AllocHGlobal(Marshal.SizeOf(Enum.GetUnderlyingType(typeof(CommEventMask))));
 
             for (; ; )
             {
