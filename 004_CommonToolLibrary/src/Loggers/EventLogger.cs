@@ -352,11 +352,24 @@ namespace CommonToolLibrary.Loggers
             // Robust messages go to the console and the file but are never sent to the event log.
             if (logType != MsgType.Robust)
             {
-                // The MsgType value is passed directly as the event type, so its numeric values
-                // must match the event log's type values.
-                NativeMethods.ReportEvent(options.EventLogPointer, (ushort)logType, 0, errorID, IntPtr.Zero, 1, (uint)0,
+                // MsgType is ordered by severity, the event log's types are not (error 1,
+                // warning 2, information 4), so the level is translated.
+                NativeMethods.ReportEvent(options.EventLogPointer, EventType(logType), 0, errorID, IntPtr.Zero, 1, (uint)0,
                     new[] { text }, null);
             }
+        }
+
+        /// <summary>
+        /// The event log type of a level: EVENTLOG_ERROR_TYPE for errors and worse,
+        /// EVENTLOG_WARNING_TYPE for warnings, EVENTLOG_INFORMATION_TYPE below.
+        /// </summary>
+        private static ushort EventType(MsgType type)
+        {
+            if (type >= MsgType.Error)
+                return 0x0001;
+            if (type >= MsgType.Warning)
+                return 0x0002;
+            return 0x0004;
         }
 
         private static void WriteConsoleMessage(MsgType type, string text)
