@@ -159,13 +159,11 @@ namespace CommonToolLibrary.HighResolutionTimer
                                     // Change the scope of the callback so that the async call implicitely holds the reference
                                     TickCallback userCallback = func.Value.Callback;
 
-                                    // The handler runs both on the thread pool and again
-                                    // synchronously just below, so it is called twice per tick.
+                                    // The handler runs on the thread pool only, once per tick.
                                     System.Threading.ThreadPool.QueueUserWorkItem( ( a ) => { 
                                         userCallback( this, tickTime );
                                     });
 
-                                    userCallback( this, tickTime );
                                     break; 
                                 }
                             }
