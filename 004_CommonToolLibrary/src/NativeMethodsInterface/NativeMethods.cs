@@ -139,6 +139,23 @@ namespace CommonToolLibrary.NativeMethodsInterface
         public static extern bool GetMonitorInfo(IntPtr hMonitor, ref MonitorInfo info);
 
         [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool EnumWindows(EnumWindowsDelegate callback, IntPtr data);
+
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool IsWindowVisible(IntPtr hWnd);
+
+        /// <summary>GW_OWNER: the window's owner.</summary>
+        public const uint GW_OWNER = 4;
+
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern IntPtr GetWindow(IntPtr hWnd, uint command);
+
+        [DllImport("user32.dll")]
         public static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
@@ -151,6 +168,11 @@ namespace CommonToolLibrary.NativeMethodsInterface
     /// Called by EnumDisplayMonitors once per monitor; returning false stops the enumeration.
     /// </summary>
     public delegate bool MonitorEnumDelegate(IntPtr hMonitor, IntPtr hdcMonitor, ref RECT monitorRect, IntPtr data);
+
+    /// <summary>
+    /// Called by EnumWindows once per top-level window; returning false stops the enumeration.
+    /// </summary>
+    public delegate bool EnumWindowsDelegate(IntPtr hWnd, IntPtr data);
 
     public enum SystemMetric
     {

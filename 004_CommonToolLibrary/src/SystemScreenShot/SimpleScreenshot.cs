@@ -82,8 +82,14 @@ namespace CommonToolLibrary.SystemScreenShot
 
             if(procs.Length > 0)
             {
+                IntPtr window = procs[0].MainWindowHandle;
+                // Mono reports no main window for any process, so it is looked up as .NET
+                // Framework does: the first visible top-level window of the process without owner.
+                if (window == IntPtr.Zero)
+                    window = FindMainWindow(procs[0].Id);
+
                 RECT rect = new RECT();
-                NativeMethods.GetWindowRect(procs[0].MainWindowHandle, ref rect);
+                NativeMethods.GetWindowRect(window, ref rect);
 
                 // A window without a main handle leaves rect empty, giving a zero size, which
                 // Bitmap rejects.
@@ -93,12 +99,32 @@ namespace CommonToolLibrary.SystemScreenShot
                     IntPtr hdcBitmap = gfx.GetHdc();
                     // PrintWindow renders the window itself, so overlapping windows do not appear
                     // in the image.
-                    NativeMethods.PrintWindow(procs[0].MainWindowHandle, hdcBitmap, 0);
+                    NativeMethods.PrintWindow(window, hdcBitmap, 0);
+                    // GetHdc and ReleaseHdc go in pairs; Mono's Graphics refuses to be disposed
+                    // while its HDC is still held.
+                    gfx.ReleaseHdc(hdcBitmap);
                 }
             }
             return img;
         }
         #region Private Methods
+        private static IntPtr FindMainWindow(int processId)
+        {
+            IntPtr found = IntPtr.Zero;
+            NativeMethods.EnumWindows(delegate (IntPtr hWnd, IntPtr data)
+            {
+                NativeMethods.GetWindowThreadProcessId(hWnd, out uint windowProcessId);
+                if (windowProcessId == processId && NativeMethods.IsWindowVisible(hWnd)
+                    && NativeMethods.GetWindow(hWnd, NativeMethods.GW_OWNER) == IntPtr.Zero)
+                {
+                    found = hWnd;
+                    return false;
+                }
+                return true;
+            }, IntPtr.Zero);
+            return found;
+        }
+
         private static DisplayInfoCollection GetDisplays()
         {
             DisplayInfoCollection col = new DisplayInfoCollection();
