@@ -19,7 +19,14 @@
 #include <stdio.h>
 #include <unistd.h>
 
+#ifndef EXPORT
 #define EXPORT __attribute__((visibility("default")))
+#endif
+/* A library that builds this file in (evrarex.c) numbers its ports apart, so that its frames
+   and those of a plugin in the same process are not taken for each other's own. */
+#ifndef VCAN_PORT_BASE
+#define VCAN_PORT_BASE 0
+#endif
 
 /* CANOpenStatus values of 002 */
 #define CANOPEN_OK 0
@@ -116,7 +123,7 @@ EXPORT int canPortOpen(int channel, int *handle)
             memset(&ports[i], 0, sizeof ports[i]);
             ports[i].used = 1;
             ports[i].bus = bus;
-            ports[i].sender = ((uint64_t)getpid() << 16) | (uint64_t)(i + 1);
+            ports[i].sender = ((uint64_t)getpid() << 16) | (uint64_t)(VCAN_PORT_BASE + i + 1);
             *handle = i;
             pthread_mutex_unlock(&portsLock);
             return CANOPEN_OK;

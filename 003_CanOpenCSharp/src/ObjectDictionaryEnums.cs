@@ -215,7 +215,12 @@ namespace CanOpenCSharp
       /// <summary>
       /// Common data type for a record with identity information.
       /// </summary>
-      IDENTITY = 0x23
+      IDENTITY = 0x23,
+
+      /// <summary>
+      /// Common data type for an emergency (EMCY) record.
+      /// </summary>
+      EMCY = 0x24
    }
 
    /// <summary>

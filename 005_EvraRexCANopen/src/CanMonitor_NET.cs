@@ -9,6 +9,11 @@ namespace EvraRex.CANopen
     /// </summary>
     public unsafe class CanMonitor_NET : IDisposable 
     {
+      public CanMonitor_NET()
+      {
+        cpp_CanMonitor = new_CanMonitor();
+      }
+
       //---* Destructor *
       protected virtual void Dispose(bool disposing)
       {

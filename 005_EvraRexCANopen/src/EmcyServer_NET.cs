@@ -7,6 +7,11 @@ namespace EvraRex.CANopen {
     /// EmcyServer_NET receives emergency messages and hands each one to a single managed delegate.
     /// </summary>
     public unsafe class EmcyServer_NET : IDisposable {
+      public EmcyServer_NET()
+      {
+        cpp_EmcyServer = new_EmcyServer();
+      }
+
       //---* Destructor *
       protected virtual void Dispose(bool disposing)
       {

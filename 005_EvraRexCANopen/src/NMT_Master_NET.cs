@@ -26,6 +26,14 @@ namespace EvraRex.CANopen
         Object nmtOperationalStateDelegateObject;
         NMT_Master_NET.NMTOperationalStateDelegate_CPP nmtOperationalStateDelegateCPP;
 
+        ///
+        /// Constructor
+        ///
+        public unsafe NMT_Master_NET()
+        {
+            cpp_NMTMaster = NativeMethods.new_NMTMaster();
+        }
+
         /// <summary>
         /// Order matters: the handle is freed first, then the native object is torn down and its
         /// memory released, and the pointer is cleared so a second call does nothing.

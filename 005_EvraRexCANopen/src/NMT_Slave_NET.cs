@@ -22,6 +22,14 @@ namespace EvraRex.CANopen
         Object nmtLocalNodeOperationalStateDelegateObject;
         NMT_Slave_NET.NMTLocalNodeOperationalStateDelegate_CPP nmtLocalNodeOperationalStateDelegatCPP;
 
+        ///
+        /// Constructor
+        ///
+        public unsafe NMT_Slave_NET()
+        {
+            cpp_NMTSlave = NativeMethods.new_NMTSlave();
+        }
+
         /// <summary>
         /// Frees the handle before deleting the native object and clears the pointer, so repeated
         /// disposal is harmless.

@@ -9,6 +9,11 @@ namespace EvraRex.CANopen
     /// </summary>
     public unsafe class ReceivePDO_NET : IDisposable 
     {
+      public ReceivePDO_NET()
+      {
+        cpp_ReceivePDO = new_ReceivePDO();
+      }
+
       //---* Destructor *
       protected virtual void Dispose(bool disposing)
       {

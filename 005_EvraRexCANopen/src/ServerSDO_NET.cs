@@ -9,6 +9,11 @@ namespace EvraRex.CANopen
     /// </summary>
     public unsafe class ServerSDO_NET : IDisposable 
     { 
+      public ServerSDO_NET()
+      {
+        cpp_ServerSDO = new_ServerSDO();
+      }
+
       //---* Destructor *
       protected virtual void Dispose(bool disposing)
       {

@@ -77,7 +77,7 @@ namespace EvraRex.CANopen {
     {
         // Unlike the setters, this has no null check, so after Dispose it passes a null pointer to
         // native code.
-        return (CanOpenStatus) PeriodicTransmitter_startPeriodicTransmission(cpp_SyncProducer, enabled);
+        return (CanOpenStatus) PeriodicTransmitter_startPeriodicTransmission((PeriodicTransmitter*) cpp_SyncProducer, enabled);
     }
 
         //---* Fields * {

@@ -9,6 +9,11 @@ namespace EvraRex.CANopen {
     /// </summary>
     public unsafe class SyncServer_NET : IDisposable {
 
+      public SyncServer_NET()
+      {
+        cpp_SyncServer = new_SyncServer();
+      }
+
       //---* Destructor *
       protected virtual void Dispose(bool disposing)
       {
