@@ -1150,16 +1150,15 @@ namespace CommonToolLibrary
         /// <returns></returns>
         public static Uri Append(this Uri basePath, params string[] parts)
         {
-            // Only the absolute path is kept, so the scheme, host and query are dropped. The new
-            // Uri is built from the path alone and throws UriFormatException unless that path
-            // parses as an absolute URI.
+            // The parts are added to the base's path; its scheme and host are kept and its query
+            // is dropped.
             var toAppend = new StringBuilder(basePath.AbsolutePath.TrimEnd('/', '\\'));
             foreach (var part in parts)
             {
                 toAppend.Append("/");
                 toAppend.Append(part.TrimStart('/', '\\'));
             }
-            return new Uri(toAppend.ToString());
+            return new Uri(basePath, toAppend.ToString());
         }
 
         #endregion

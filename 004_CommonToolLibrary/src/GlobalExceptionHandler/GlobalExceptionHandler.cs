@@ -55,6 +55,7 @@ namespace CommonToolLibrary.GlobalExceptionHandler
         {
             m_display = display;
             AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
+            Application.ThreadException += OnThreadException;
         }
 
         /// <summary>
@@ -63,6 +64,7 @@ namespace CommonToolLibrary.GlobalExceptionHandler
         public static void Detach()
         {
             AppDomain.CurrentDomain.UnhandledException -= OnUnhandledException;
+            Application.ThreadException -= OnThreadException;
         }
 
         /// <summary>
@@ -212,7 +214,6 @@ namespace CommonToolLibrary.GlobalExceptionHandler
 #endif
             }
 
-            userInfo.AppendLine(string.Join(Environment.NewLine, userInfo));
             using (MemoryStream userInfoError = new MemoryStream(Encoding.Unicode.GetBytes(userInfo.ToString())))
             {
                 SimplePackage.AddFile(zipFileName,

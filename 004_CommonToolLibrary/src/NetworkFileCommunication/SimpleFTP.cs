@@ -54,10 +54,10 @@ namespace CommonToolLibrary.NetworkFileCommunication
             {
                 using (FtpWebResponse response = (FtpWebResponse)CreateConnection(remoteFile, WebRequestMethods.Ftp.DownloadFile).GetResponse())
                 {
-                    // Only CommandOK and FileActionOK count as success. Any other status the
-                    // library returns without throwing, including other 2xx codes, is reported as
+                    // Preliminary (1xx) and completion (2xx) replies count as success. Any other
+                    // status the library returns without throwing is reported as
                     // Comm_CommandNotRecognized.
-                    if (response.StatusCode != FtpStatusCode.CommandOK && response.StatusCode != FtpStatusCode.FileActionOK)
+                    if ((int)response.StatusCode >= 300)
                     {
                         EventLogger.Add(String.Format("FTP command not executed with status of '{0}'", response.StatusDescription), MsgType.Warning);
                         EventLogger.Add(() => String.Format("Exiting SimpleFTP:Download({0}, {1})", remoteFile, localFile), MsgType.Trace);
@@ -163,26 +163,25 @@ namespace CommonToolLibrary.NetworkFileCommunication
             {
                 FtpWebRequest request = CreateConnection(remoteFolder, WebRequestMethods.Ftp.UploadFile);
 
-                // The file is written to the request stream before the response is read, because
-                // the server reports the outcome only after the data has been sent.
+                // The request stream is closed before the response is read, because the server
+                // reports the outcome only after the data has ended.
                 using (Stream requestStream = request.GetRequestStream())
                 {
-                    using (FileStream readStream = new FileStream(localFile, FileMode.Open))
+                    using (FileStream readStream = new FileStream(localFile, FileMode.Open, FileAccess.Read))
                     {
                         readStream.CopyTo(requestStream);
-
-                        using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
-                        {
-                            if (response.StatusCode != FtpStatusCode.CommandOK
-                                && response.StatusCode != FtpStatusCode.FileActionOK)
-                            {
-                                EventLogger.Add(String.Format("FTP command not executed with status of '{0}'", response.StatusDescription), MsgType.Warning);
-                                EventLogger.Add(() => String.Format("Exiting SimpleFTP:Upload({0}, {1})", remoteFolder, localFile), MsgType.Trace);
-                                return CommonErrorCodes.Comm_CommandNotRecognized;
-                            }
-                        } // response
                     } // readStream
                 } // requestStream
+
+                using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
+                {
+                    if ((int)response.StatusCode >= 300)
+                    {
+                        EventLogger.Add(String.Format("FTP command not executed with status of '{0}'", response.StatusDescription), MsgType.Warning);
+                        EventLogger.Add(() => String.Format("Exiting SimpleFTP:Upload({0}, {1})", remoteFolder, localFile), MsgType.Trace);
+                        return CommonErrorCodes.Comm_CommandNotRecognized;
+                    }
+                } // response
 
                 EventLogger.Add(() => String.Format("Exiting SimpleFTP:Upload({0}, {1})", remoteFolder, localFile), MsgType.Trace);
                 return CommonErrorCodes.Success;
@@ -309,7 +308,7 @@ namespace CommonToolLibrary.NetworkFileCommunication
             {
                 using (FtpWebResponse response = (FtpWebResponse)CreateConnection(newDirectory, WebRequestMethods.Ftp.MakeDirectory).GetResponse())
                 {
-                    if (response.StatusCode != FtpStatusCode.CommandOK && response.StatusCode != FtpStatusCode.FileActionOK)
+                    if ((int)response.StatusCode >= 300)
                     {
                         EventLogger.Add(String.Format("FTP command not executed with status of '{0}'", response.StatusDescription), MsgType.Warning);
                         EventLogger.Add(() => String.Format("Exiting SimpleFTP:CreateDirectory({0})", newDirectory), MsgType.Trace);
@@ -354,17 +353,15 @@ namespace CommonToolLibrary.NetworkFileCommunication
             {
                  using (FtpWebResponse response = (FtpWebResponse)CreateConnection(fileName, WebRequestMethods.Ftp.GetDateTimestamp).GetResponse())
                  {
-                     if (response.StatusCode != FtpStatusCode.CommandOK && response.StatusCode != FtpStatusCode.FileActionOK)
+                     if ((int)response.StatusCode >= 300)
                      {
                          EventLogger.Add(String.Format("FTP command not executed with status of '{0}'", response.StatusDescription), MsgType.Warning);
                          EventLogger.Add(() => String.Format("Exiting SimpleFTP:GetFileCreatedDateTime({0})", fileName), MsgType.Trace);
                          return CommonErrorCodes.Comm_CommandNotRecognized;
                      }
                      
-                     // The reply body is returned as raw text, unparsed. Callers must interpret
-                     // its format themselves.
-                     StreamReader reader = new StreamReader(response.GetResponseStream());
-                     creationDate = reader.ReadToEnd();
+                     // The time comes in the reply, not in a body; it is returned as text.
+                     creationDate = response.LastModified.ToString();
                  }
 
                  EventLogger.Add(() => String.Format("Exiting SimpleFTP:GetFileCreatedDateTime({0})", fileName), MsgType.Trace);
@@ -392,7 +389,7 @@ namespace CommonToolLibrary.NetworkFileCommunication
         } // GetFileCreatedDateTime (Uri, out string)
 
         /// <summary>
-        /// As with the timestamp, the size is returned as the server's raw text, not as a number.
+        /// As with the timestamp, the size is returned as text, not as a number.
         /// It is empty on any failure.
         /// </summary>
         public CommonErrorCodes GetFileSize(Uri fileName, out String fileSize)
@@ -404,15 +401,14 @@ namespace CommonToolLibrary.NetworkFileCommunication
             {
                 using (FtpWebResponse response = (FtpWebResponse)CreateConnection(fileName, WebRequestMethods.Ftp.GetFileSize).GetResponse())
                 {
-                    if (response.StatusCode != FtpStatusCode.CommandOK && response.StatusCode != FtpStatusCode.FileActionOK)
+                    if ((int)response.StatusCode >= 300)
                     {
                         EventLogger.Add(String.Format("FTP command not executed with status of '{0}'", response.StatusDescription), MsgType.Warning);
                         EventLogger.Add(() => String.Format("exiting SimpleFTP:GetFileSize({0})", fileName), MsgType.Trace);
                         return CommonErrorCodes.Comm_CommandNotRecognized;
                     }
 
-                    StreamReader reader = new StreamReader(response.GetResponseStream());
-                    fileSize = reader.ReadToEnd();
+                    fileSize = response.ContentLength.ToString();
                 }
 
                 EventLogger.Add(() => String.Format("exiting SimpleFTP:GetFileSize({0})", fileName), MsgType.Trace);
@@ -451,7 +447,7 @@ namespace CommonToolLibrary.NetworkFileCommunication
             {
                 using (FtpWebResponse response = (FtpWebResponse)CreateConnection(directory, WebRequestMethods.Ftp.ListDirectory).GetResponse())
                 {
-                    if (response.StatusCode != FtpStatusCode.CommandOK && response.StatusCode != FtpStatusCode.FileActionOK)
+                    if ((int)response.StatusCode >= 300)
                     {
                         EventLogger.Add(String.Format("FTP command not executed with status of '{0}'", response.StatusDescription), MsgType.Warning);
                         EventLogger.Add(() => String.Format("Exiting SimpleFTP:DirectoryListSimple({0})", directory), MsgType.Trace);
@@ -504,7 +500,7 @@ namespace CommonToolLibrary.NetworkFileCommunication
             {
                 using (FtpWebResponse response = (FtpWebResponse)CreateConnection(directory, WebRequestMethods.Ftp.ListDirectoryDetails).GetResponse())
                 {
-                    if (response.StatusCode != FtpStatusCode.CommandOK && response.StatusCode != FtpStatusCode.FileActionOK)
+                    if ((int)response.StatusCode >= 300)
                     {
                         EventLogger.Add(String.Format("FTP command not executed with status of '{0}'", response.StatusDescription), MsgType.Warning);
                         EventLogger.Add(() => String.Format("Exiting SimpleFTP:DirectoryListDetailed({0})", directory), MsgType.Trace);

@@ -166,11 +166,11 @@ namespace CommonToolLibrary.NetworkFileCommunication
         /// <returns>error code result after adding.</returns>
         public static CommonErrorCodes AddFile(string zipFileName, Uri fileToAdd)
         {
-            // The same Uri serves both as the local file path to read and as the part name inside
-            // the package.
+            // The Uri names the local file to read; its file name becomes the part name at the root
+            // of the package.
             using (FileStream fs = new FileStream(fileToAdd.LocalPath, FileMode.Open, FileAccess.Read))
             {
-                return AddFile(zipFileName, fileToAdd, fs);
+                return AddFile(zipFileName, new Uri("/" + Path.GetFileName(fileToAdd.LocalPath), UriKind.Relative), fs);
             }
         }
 
