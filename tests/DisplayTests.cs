@@ -91,10 +91,6 @@ namespace Tests
         public static IEnumerable<Control> Controls(Control parent) =>
             parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
 
-        /// <summary>The built control of this type whose caption label reads caption.</summary>
-        public T Control<T>(string caption) where T : Control =>
-            Ui(() => Controls(Window).OfType<T>().First(c => Controls(c).Any(l => l.Text == caption)));
-
         public void WaitForControls() => WaitFor(() => Window != null && Ui(() => Controls(Window).OfType<IDynamicControl>().Any()), "the controls");
 
         /// <summary>The input of the control whose label reads caption.</summary>
