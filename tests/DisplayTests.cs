@@ -325,7 +325,7 @@ namespace Tests
                     Display.WaitFor(() => device.State == NMTNodeState.PreOperational, "the node back in PreOperational");
                 }
                 // Closing the window resets the node.
-                Assert.Equal(NMTCommandedState.Reset, device.LastCommand);
+                Display.WaitFor(() => device.LastCommand == NMTCommandedState.Reset, "the node reset");
             }
         }
 
