@@ -124,10 +124,8 @@ namespace CANOpenManager.Components {
             }
 
             //Before queueing a value to be transfered, we need to set the counter event signal to false (so we can wait on it)
-            if (m_asyncTransferCounterEvent.IsSet) {
+            if (!m_asyncTransferCounterEvent.TryAddCount()) {
                 m_asyncTransferCounterEvent.Reset(1);
-            } else {
-                m_asyncTransferCounterEvent.AddCount();
             }
             //Then queue the transfer
             m_asyncTransferQueue.Enqueue(new SDOAsyncTransferItem(SDOClientAsyncTransferOperation.Read, nodeID, index, subIndex, null, 0, 0, context));
@@ -150,10 +148,8 @@ namespace CANOpenManager.Components {
             }
 
             //Before queueing a value to be transfered, we need to set the counter event signal to false (so we can wait on it)
-            if (m_asyncTransferCounterEvent.IsSet) {
+            if (!m_asyncTransferCounterEvent.TryAddCount()) {
                 m_asyncTransferCounterEvent.Reset(1);
-            } else {
-                m_asyncTransferCounterEvent.AddCount();
             }
             //Then queue the transfer
             m_asyncTransferQueue.Enqueue(new SDOAsyncTransferItem(SDOClientAsyncTransferOperation.ReadBlock, nodeID, index, subIndex, null, blockSize, pst, context));
@@ -582,10 +578,8 @@ namespace CANOpenManager.Components {
             }
 
             //Before queueing a value to be transfered, we need to set the counter event signal to false (so we can wait on it)
-            if (m_asyncTransferCounterEvent.IsSet) {
+            if (!m_asyncTransferCounterEvent.TryAddCount()) {
                 m_asyncTransferCounterEvent.Reset(1);
-            } else {
-                m_asyncTransferCounterEvent.AddCount();
             }
             //Then queue the transfer
             m_asyncTransferQueue.Enqueue(new SDOAsyncTransferItem(SDOClientAsyncTransferOperation.Write, nodeID, index, subIndex, data, 0, 0, context));
@@ -608,10 +602,8 @@ namespace CANOpenManager.Components {
             }
 
             //Before queueing a value to be transfered, we need to set the counter event signal to false (so we can wait on it)
-            if (m_asyncTransferCounterEvent.IsSet) {
+            if (!m_asyncTransferCounterEvent.TryAddCount()) {
                 m_asyncTransferCounterEvent.Reset(1);
-            } else {
-                m_asyncTransferCounterEvent.AddCount();
             }
             //Then queue the transfer
             m_asyncTransferQueue.Enqueue(new SDOAsyncTransferItem(SDOClientAsyncTransferOperation.WriteBlock, nodeID, index, subIndex, data, 0, 0, context));
