@@ -138,8 +138,16 @@ namespace Tests
                 try { window.BeginInvoke((Action)(() => window.Close())); } catch (InvalidOperationException) { }
             }
             var until = DateTime.Now.AddSeconds(10);
+            DateTime? closed = null;
             while (!m_ui.Join(50) && DateTime.Now < until)
             {
+                // Mono's message loop at times misses the quit that closing the main window posts
+                // and waits on after the window is gone; left running, it takes X events meant for
+                // the windows of later tests.
+                if (window != null && window.IsDisposed && (closed = closed ?? DateTime.Now) < DateTime.Now.AddSeconds(-2))
+                {
+                    m_ui.Abort();
+                }
                 foreach (Form dialog in OpenForms().Where(f => f.Modal))
                 {
                     try { dialog.BeginInvoke((Action)(() => dialog.DialogResult = DialogResult.Cancel)); } catch (InvalidOperationException) { }

@@ -59,6 +59,9 @@ namespace Tests
         public void Dispose()
         {
             Ui(() => Form.Close());
+            // As in Display.Dispose: a message loop that misses its quit is ended.
+            if (!m_ui.Join(2000))
+                m_ui.Abort();
             m_ui.Join(10000);
         }
     }
