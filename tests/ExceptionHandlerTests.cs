@@ -56,6 +56,8 @@ namespace Tests
                 Assert.True(SimplePackage.HasPart(zip, new Uri("/ErrorImage.jpg", UriKind.Relative)));
                 var log = Part(zip, "/Application_" + time + ".log");
                 Assert.Contains("Start failed", log);
+                Assert.DoesNotContain("<?xml", log); // plain text sections hold the stack trace as it is
+                Assert.Matches(@"StackTrace:\s+at .*<Main>b__", log);
                 Assert.Contains(Environment.UserName, log);
                 var user = Part(zip, "/UserProvided.log");
                 Assert.Equal(1, Count(user, "user@example.com"));

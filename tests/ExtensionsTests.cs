@@ -77,6 +77,14 @@ namespace Tests
         }
 
         [Fact]
+        public void IsNumeric_TakesALoneZeroAsADecimal()
+        {
+            Assert.True("0".IsNumeric());
+            Assert.True("0,10,-3".IsNumeric(','));
+            Assert.False("08".IsNumeric()); // neither octal nor a decimal
+        }
+
+        [Fact]
         public void Structure_RoundTripsThroughBytes()
         {
             var packet = new Packet { Id = 1, Length = 0x0203, Value = 0x04050607 };

@@ -168,5 +168,16 @@ namespace Tests
             Assert.False(SimplePackage.HasPart(zip, inMemory));
             Assert.Equal(CommonErrorCodes.Process_ResourceNotFound, SimplePackage.GetFile(zip, inMemory, out _));
         }
+
+        [Fact]
+        public void SimplePackage_AShorterFileReplacesAPartWhole()
+        {
+            var zip = Path.Combine(Path.GetDirectoryName(Servers.Temp("replaced.txt", "")), "replaced.zip");
+            var part = new Uri("/values.bin", UriKind.Relative);
+            Assert.Equal(CommonErrorCodes.Success, SimplePackage.AddFile(zip, part, new MemoryStream(new byte[32])));
+            Assert.Equal(CommonErrorCodes.Success, SimplePackage.AddFile(zip, part, new MemoryStream(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 })));
+            Assert.Equal(CommonErrorCodes.Success, SimplePackage.GetFile(zip, part, out var values));
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, ((MemoryStream)values).ToArray());
+        }
     }
 }

@@ -221,6 +221,21 @@ DefaultValue=-5
             Assert.Equal((byte)1, copy.RetrieveEntry(0x1A00, 0).Data);
         }
 
+        [Theory]
+        [InlineData(ODFileType.EDS)]
+        [InlineData(ODFileType.XML)]
+        public void DomainValuesComeBackFromTheirSavedFile(ODFileType type)
+        {
+            var od = new ObjectDictionary(); // its 0x5004 sub 8 and sub 0x0D are DOMAIN
+            Assert.True(od.Load(ODFileType.EDS, File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Layout3.eds"))));
+            var file = new MemoryStream();
+            Assert.True(od.Save(type, file));
+            var copy = new ObjectDictionary();
+            Assert.True(copy.Load(type, file));
+            Assert.Equal(Describe(od), Describe(copy));
+            Assert.Equal("41-41-2D-30-30-30-30", Value(copy.RetrieveEntry(0x5004, 8).DefaultValue, DataType.DOMAIN));
+        }
+
         [Fact]
         public void WithoutAFileTheStandardCommunicationObjectsLoad()
         {

@@ -123,6 +123,32 @@ namespace Tests
             }
         }
         [Fact]
+        public void ABlockUploadWithAWrongCrcIsAnError()
+        {
+            // A server that sends 4 bytes in one block, then an end frame with a CRC that does not match them.
+            var opts = new ConnectionOptions(0, BitRate.Rate_250KB, 8, 8, CANAdapter.PCAN, new ObjectDictionary());
+            var aborts = new System.Collections.Concurrent.BlockingCollection<byte[]>();
+            using (var server = new CANMonitor())
+            using (var client = new SDOClient(true))
+            {
+                server.CANMessageReceived += (s, e) =>
+                {
+                    if (e.FunctionCode != FunctionCode.SDO_Rx || e.NodeID != 8) return;
+                    byte[] reply = e.Data[0] == 0xA4 ? new byte[] { 0xC6, e.Data[1], e.Data[2], e.Data[3], 4, 0, 0, 0 }
+                        : e.Data[0] == 0xA3 ? new byte[] { 0x81, 1, 2, 3, 4, 0, 0, 0 }
+                        : e.Data[0] == 0xA2 ? new byte[] { 0xC1 | (3 << 2), 0x34, 0x12, 0, 0, 0, 0, 0 } : null;
+                    if (reply != null) server.CanWrite(0x588, reply, CANMessageType.Standard);
+                    else if (e.Data[0] == 0x80) aborts.Add(e.Data);
+                };
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, server.CanHardwareConnect(opts));
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.CanHardwareConnect(opts));
+
+                Assert.Equal(CANOpenStatus.CANOPEN_ERROR, client.ObjectReadBlock(0x2000, 0, 4, 0, out byte[] data, out CANErrorCodes err));
+                Assert.True(aborts.TryTake(out byte[] abort, 2000));
+                Assert.Equal((uint)CANErrorCodes.CRC_ERROR, BitConverter.ToUInt32(abort, 4));
+            }
+        }
+        [Fact]
         public void TheServerAbortsATransferThatStalls()
         {
             // A client that starts a segmented download and then says nothing more.

@@ -416,12 +416,12 @@ namespace CANOpenManager
                                 // Save default, min and max values if specified (not null and not equal to base type default value).
                                 if (sub_item.DefaultValue != null && !sub_item.DefaultValue.Equals(SerializationHelper.GetDefaultValue(sub_item.DataType)))
                                 {
-                                    // Values are written with ToString and read back by
-                                    // SerializationHelper.Parse using the sub-element's data type.
-                                    // Equals on boxed values also compares their types, so a value
-                                    // boxed as a different type than the helper returns is always
-                                    // written.
-                                    sdo_sub_element.SetAttribute("default_value", sub_item.DefaultValue.ToString());
+                                    // Values are written with ToString, a DOMAIN stream as hex, and
+                                    // read back by SerializationHelper.Parse using the sub-element's
+                                    // data type. Equals on boxed values also compares their types, so
+                                    // a value boxed as a different type than the helper returns is
+                                    // always written.
+                                    sdo_sub_element.SetAttribute("default_value", sub_item.DefaultValue is MemoryStream stream ? BitConverter.ToString(stream.ToArray()).Replace("-", "") : sub_item.DefaultValue.ToString());
                                 }
                                 if (sub_item.LowLimit != null && !sub_item.LowLimit.Equals(SerializationHelper.GetMinimumValue(sub_item.DataType)))
                                 {

@@ -57,7 +57,7 @@ namespace CommonToolLibrary
         /// no spaces are allowed anywhere.
         /// </summary>
         private static readonly Regex m_IsNumbericRegex = new Regex(
-            @"^(0x[0-9a-fA-F]+|0b[01]+|0[0-7]+|((?!0)|[-+]|(?=0+\.))(\d*\.)?\d+(e\d+)?)$",
+            @"^(0x[0-9a-fA-F]+|0b[01]+|0[0-7]+|((?!0)|[-+]|(?=0+\.|0$))(\d*\.)?\d+(e\d+)?)$",
             RegexOptions.Compiled);
 
         #endregion

@@ -537,10 +537,11 @@ namespace CANOpenManager.Components
             // A value is written only when it differs from the type's own default, minimum or
             // maximum. Load restores omitted settings from those same defaults, so leaving them
             // out keeps a round trip stable. The comparison uses object.Equals, so the boxed types
-            // must match for equal values to be treated as equal.
+            // must match for equal values to be treated as equal. A DOMAIN stream is written as
+            // the hex that Load parses.
             if (value != null && !value.Equals(defaultValue))
             {
-                section.Add(new Setting(settingName, value));
+                section.Add(new Setting(settingName, value is MemoryStream stream ? BitConverter.ToString(stream.ToArray()).Replace("-", "") : value));
             }
         }
 

@@ -1346,6 +1346,7 @@ namespace CANOpenManager.Components {
                     SetClientServerAbortTransfer(m_appIndex, m_appSubIndex, CANErrorCodes.INVALID_BLOCK_SIZE);
                     WriteToCanBus();
 
+                    m_transferResult = CANOpenStatus.CANOPEN_ERROR;
                     SetState(SDOClientWaitStates.UNACTIVE);
                     return CANOpenStatus.CANOPEN_ERROR;
                 }
@@ -1389,6 +1390,7 @@ namespace CANOpenManager.Components {
                 SetClientServerAbortTransfer(m_appIndex, m_appSubIndex, CANErrorCodes.COMMAND_SPECIFIER_UNKNOWN);
                 WriteToCanBus();
 
+                m_transferResult = ret;
                 SetState(SDOClientWaitStates.UNACTIVE);
                 return ret;
             }
@@ -1405,6 +1407,7 @@ namespace CANOpenManager.Components {
                     SetClientServerAbortTransfer(m_appIndex, m_appSubIndex, CANErrorCodes.CRC_ERROR);
                     WriteToCanBus();
 
+                    m_transferResult = CANOpenStatus.CANOPEN_ERROR;
                     SetState(SDOClientWaitStates.UNACTIVE);
                     return CANOpenStatus.CANOPEN_ERROR;
                 }

@@ -200,7 +200,7 @@ namespace CommonToolLibrary.NetworkFileCommunication
                     }
 
                     // Create parts (streams) within the package that are to be compressed.  This allows us to 'address' each file that's part of the package using a unique ID.
-                    using (Stream fileEntry = package.CreatePart(fileToAdd, string.Empty, CompressionOption.Normal).GetStream())
+                    using (Stream fileEntry = package.CreatePart(fileToAdd, string.Empty, CompressionOption.Normal).GetStream(FileMode.Create))
                     {
                         fileInMemory.CopyTo(fileEntry);
                     }

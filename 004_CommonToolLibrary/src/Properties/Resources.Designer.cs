@@ -75,7 +75,7 @@ namespace CommonToolLibrary.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string containing an XML-serialized error log template.
+        ///   Looks up a localized string containing a plain-text error log template.
         /// </summary>
         internal static string TemplateErrorLog {
             get {
