@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.IO;
 using System.Xml;
+using CommonToolLibrary;
 
 namespace CANOpenManager
 {
@@ -421,7 +422,7 @@ namespace CANOpenManager
                                     // data type. Equals on boxed values also compares their types, so
                                     // a value boxed as a different type than the helper returns is
                                     // always written.
-                                    sdo_sub_element.SetAttribute("default_value", sub_item.DefaultValue is MemoryStream stream ? BitConverter.ToString(stream.ToArray()).Replace("-", "") : sub_item.DefaultValue.ToString());
+                                    sdo_sub_element.SetAttribute("default_value", sub_item.DefaultValue is MemoryStream stream ? stream.ToArray().ToHexString() : sub_item.DefaultValue.ToString());
                                 }
                                 if (sub_item.LowLimit != null && !sub_item.LowLimit.Equals(SerializationHelper.GetMinimumValue(sub_item.DataType)))
                                 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Globalization;
+using CommonToolLibrary;
 using CommonToolLibrary.ConfigurationLoaders.INI;
 using System.Reflection;
 
@@ -541,7 +542,7 @@ namespace CANOpenManager.Components
             // the hex that Load parses.
             if (value != null && !value.Equals(defaultValue))
             {
-                section.Add(new Setting(settingName, value is MemoryStream stream ? BitConverter.ToString(stream.ToArray()).Replace("-", "") : value));
+                section.Add(new Setting(settingName, value is MemoryStream stream ? stream.ToArray().ToHexString() : value));
             }
         }
 
