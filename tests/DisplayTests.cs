@@ -204,6 +204,22 @@ namespace Tests
         }
 
         [Fact]
+        public void AFrameHiddenFromTheUserHidesItsChildren()
+        {
+            using (var device = Display.Device("Layout3.eds"))
+            {
+                // PassKey 0xFFFFFFFF hides the Limits frame, whose children are High limit and Pressure.
+                device.ObjectDictionary.RetrieveEntry(0x5007, 0x11).Deserialize(BitConverter.GetBytes(uint.MaxValue));
+                using (var display = Display.For())
+                {
+                    display.WaitForControls();
+                    Assert.DoesNotContain(display.Ui(() => Display.Controls(display.Window).Select(c => c.Text).ToArray()), t => t == "Limits" || t == "High limit" || t == "Pressure");
+                    Assert.True(display.Ui(() => Display.Controls(display.Window).OfType<Button>().Any(b => b.Text == "Start pump")));
+                }
+            }
+        }
+
+        [Fact]
         public void SubmitRefusesAnOutOfRangeValueAndWritesValidOnes()
         {
             using (var device = Display.Device("Layout3.eds"))

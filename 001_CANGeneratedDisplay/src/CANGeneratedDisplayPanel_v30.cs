@@ -314,6 +314,8 @@ namespace CANGeneratedDisplay
                     GeneratedDisplayForm.CleanDialogs();
                     EventLogger.Add(string.Format("Unable to read and/or parse all necessary attributes from Index 0x{0:X4}. Unable to continue.", i), MsgType.Error, ExitCodes.SDOParameterReadError);
                     GeneratedDisplayForm.ShowDialog(string.Format("Unable to read and/or parse all necessary attributes from Index 0x{0:X4}. Unable to continue.", i), "Invalid Operation");
+                    ControlsTableLayoutPanel.ResumeLayout();
+                    ButtonsTableLayoutPanel.ResumeLayout();
                     return ExitCodes.SDOParameterReadError;
                 }
 
@@ -323,6 +325,8 @@ namespace CANGeneratedDisplay
                     GeneratedDisplayForm.CleanDialogs();
                     EventLogger.Add(string.Format("Unknown Parameter type from Index 0x{0:X4} resulted in corrupted control design. Unable to continue.", i), MsgType.Error, ExitCodes.ParameterTypeConflict);
                     GeneratedDisplayForm.ShowDialog(string.Format("Unknown Parameter type from Index 0x{0:X4} resulted in corrupted control design. Unable to continue.", i), "Invalid Operation");
+                    ControlsTableLayoutPanel.ResumeLayout();
+                    ButtonsTableLayoutPanel.ResumeLayout();
                     return ExitCodes.ParameterTypeConflict;
                 }
 
@@ -366,6 +370,8 @@ namespace CANGeneratedDisplay
                                     GeneratedDisplayForm.CleanDialogs();
                                     EventLogger.Add(string.Format("Unable to read and/or parse all necessary attributes from Index 0x{0:X4}. Unable to continue.", j), MsgType.Error, ExitCodes.SDOParameterReadError);
                                     GeneratedDisplayForm.ShowDialog(string.Format("Unable to read and/or parse all necessary attributes from Index 0x{0:X4}. Unable to continue.", j), "Invalid Operation");
+                                    ControlsTableLayoutPanel.ResumeLayout();
+                                    ButtonsTableLayoutPanel.ResumeLayout();
                                     return ExitCodes.SDOParameterReadError;
                                 }
 
@@ -375,6 +381,8 @@ namespace CANGeneratedDisplay
                                     GeneratedDisplayForm.CleanDialogs();
                                     EventLogger.Add(string.Format("Unknown Parameter type from Index 0x{0:X4} resulted in corrupted control design. Unable to continue.", j), MsgType.Error, ExitCodes.ParameterTypeConflict);
                                     GeneratedDisplayForm.ShowDialog(string.Format("Unknown Parameter type from Index 0x{0:X4} resulted in corrupted control design. Unable to continue.", j), "Invalid Operation");
+                                    ControlsTableLayoutPanel.ResumeLayout();
+                                    ButtonsTableLayoutPanel.ResumeLayout();
                                     return ExitCodes.ParameterTypeConflict;
                                 }
 
@@ -416,6 +424,11 @@ namespace CANGeneratedDisplay
                             control.Anchor = anchorStyle;
                             break;
                     }
+                }
+                else if (parameters.ControlType == ControlType.Frame)
+                {
+                    // A hidden frame hides its children too, so their indices are skipped.
+                    i = (ushort)(i + parameters.Value);
                 }
                 progressDialog.UpdateProgress(++currentProgress);
             }
