@@ -68,6 +68,13 @@ namespace CANGeneratedDisplay
             byte[] data;
             // The execute payload is the value 1, encoded in the parameter's own data type.
             var result = SerializationHelper.Serialize(1, m_dynamicControlParameters.ValueDataType, out data);
+            if (result != CANOpenStatus.CANOPEN_OK || data == null)
+            {
+                var serializeInfo = string.Format("Unable to prepare execute command data \n\tIndex 0x{0:X4} \n\tSub Index 0x{1:X2} \n\tResult :{2}.", m_dynamicControlParameters.SDOIndex, 0x0D, result);
+                EventLogger.Add(serializeInfo, MsgType.Error);
+                GeneratedDisplayForm.ShowDialog(serializeInfo, "Data submittal failed");
+                return;
+            }
 
             CANErrorCodes abortCode = new CANErrorCodes();
             var opStatus = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, (byte)0x0D, data, out abortCode);
