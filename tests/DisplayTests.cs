@@ -28,7 +28,15 @@ namespace Tests
         {
             GeneratedDisplayForm.TopForm.Clear();
             Environment.ExitCode = 0;
-            m_ui = new Thread(() => ExitCode = (int)typeof(GeneratedDisplayForm).Assembly.EntryPoint.Invoke(null, new object[] { args })) { IsBackground = true };
+            m_ui = new Thread(() =>
+            {
+                // Mono's WindowsFormsSynchronizationContext posts through one control, made on the
+                // first UI thread; each display's thread needs its own, or awaits never resume.
+                var control = new Control();
+                control.CreateControl();
+                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, control);
+                ExitCode = (int)typeof(GeneratedDisplayForm).Assembly.EntryPoint.Invoke(null, new object[] { args });
+            }) { IsBackground = true };
             m_ui.SetApartmentState(ApartmentState.STA);
             m_ui.Start();
         }
@@ -274,10 +282,11 @@ namespace Tests
                 Display.WaitFor(() => display.Ui(() => display.Input<TextBox>("PIN").Text) == "0000", "the default PIN");
                 Assert.Equal(new byte[] { 1 }, Display.Value(device, 0x5001, 3));
 
-                // A device button writes 1, then rereads the parameters.
+                // A device button writes 1, waits until the device reports the action done with 3,
+                // then rereads the parameters.
                 display.Click("Start pump");
                 Assert.Contains("unsubmitted", display.Answer("Confirm"));
-                Assert.Equal(new byte[] { 1 }, Display.Value(device, 0x500A));
+                Assert.Equal(new byte[] { 3 }, Display.Value(device, 0x500A));
             }
         }
 

@@ -137,6 +137,8 @@ namespace CANGeneratedDisplay
                 return;
             }
 
+            await PollActionCompletion();
+
             // DeviceReread takes precedence; when both flags are set only the control rebuild is
             // requested, never the parameter re-read.
             if (m_dynamicControlParameters.Options.HasFlag(BitmaskOptions.DeviceReread))

@@ -47,12 +47,16 @@ namespace Device
         private const byte DEFAULT_VALUE_SUB_INDEX = 0x08;
         private const byte VALUE_SUB_INDEX = 0x0D;
         private const byte PASSWORD_BOX = 3;
+        private const byte BUTTON = 5;
+        private const byte ACTION_DONE = 3;
+        private const int ACTION_TIME = 500;
 
         private readonly string m_edsFile;
         private readonly ConnectionOptions m_options;
         private ObjectDictionary m_objectDictionary;
         private SDOServer m_sdoServer;
         private NMTSlave m_nmtSlave;
+        private Timer m_actionTimer;
 
         public SimulatedDevice(string edsFile, byte node, byte channel, BitRate bitrate, CANAdapter adapter = CANAdapter.PCAN)
         {
@@ -171,11 +175,21 @@ namespace Device
         }
 
         /// <summary>
-        /// Writing true to 0x5001:03 resets every password box to its default value; every write
-        /// then goes on to the dictionary.
+        /// Writing true to 0x5001:03 resets every password box to its default value. Writing a
+        /// button's value starts its action, which runs for ACTION_TIME ms and then leaves the
+        /// value at ACTION_DONE. Every write then goes on to the dictionary.
         /// </summary>
         private void SdoServer_WriteRequested(object sender, SDOServerWriteRequestedEventArgs e)
         {
+            if (e.Index > WIDGETS_INDEX && e.SubIndex == VALUE_SUB_INDEX
+                && m_objectDictionary.RetrieveEntry(e.Index, CONTROL_TYPE_SUB_INDEX)?.Serialize(out byte[] control) == CANOpenStatus.CANOPEN_OK && control[0] == BUTTON)
+            {
+                byte[] done = new byte[e.Data.Length];
+                done[0] = ACTION_DONE;
+                SDOSubElement value = m_objectDictionary.RetrieveEntry(e.Index, VALUE_SUB_INDEX);
+                m_actionTimer = new Timer(state => value.Deserialize(done), null, ACTION_TIME, Timeout.Infinite);
+                return;
+            }
             if (e.Index != WIDGETS_INDEX || e.SubIndex != PASSWORD_RESET_SUB_INDEX || e.Data.Length == 0 || e.Data[0] == 0)
             {
                 return;
