@@ -155,7 +155,7 @@ namespace CANGeneratedDisplay
 
                     // Indexes at or beyond the list length are rejected; e.g. with 3 items, value
                     // 3 is invalid while 0 to 2 are shown.
-                    if (decimalValue >= m_stringValues.Length)
+                    if (decimalValue < 0 || decimalValue >= m_stringValues.Length)
                     {
                         ControlTextBox.BackColor = Color.Orange;
                         return ExitCodes.ParameterValueInvalid;
@@ -189,7 +189,7 @@ namespace CANGeneratedDisplay
                         // The lookup list comes from setup; this path only indexes it with the
                         // freshly read value.
                         decimalValue = (decimal)Convert.ChangeType(m_dynamicControlParameters.Value, typeof(decimal));
-                        if (decimalValue >= m_stringValues.Length)
+                        if (decimalValue < 0 || decimalValue >= m_stringValues.Length)
                         {
                             ControlTextBox.BackColor = Color.Orange;
                             return ExitCodes.ParameterValueInvalid;
