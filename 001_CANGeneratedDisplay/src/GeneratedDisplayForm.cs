@@ -154,6 +154,10 @@ namespace CANGeneratedDisplay
             // Needs to be done up here, device connection sets it in 
             // the provide connection options.
             ParseCommandLineArguments(m_args);
+            if (!m_commandLineOptions.IsValid)
+            {
+                return;
+            }
             // The remote node value is used both as the client ID and for the other node fields.
             // Later code reads ClientID from these options.
             m_connectionOptions                     = new ConnectionOptions (m_commandLineOptions.Channel,
