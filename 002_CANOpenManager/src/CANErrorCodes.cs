@@ -34,7 +34,7 @@ namespace CANOpenManager
         OBJECT_DOES_NOT_EXIST                           = 0x06020000,    // 06 02 00 00 
         OBJECT_CANNOT_BE_MAPPED_TO_PDO                  = 0x06040041,    // 06 04 00 41 
         NUMBER_AND_LENGTH_OF_OBJECT_EXCEED_PDO_LENGTH   = 0x06040042,    // 06 04 00 42 
-        GENERAL_PARAMETER_INCOMPATIBILITY               = 0x06040047,    // 06 04 00 47 
+        GENERAL_PARAMETER_INCOMPATIBILITY               = 0x06040043,    // 06 04 00 43 
         ACCESS_FAILED_DUE_TO_HARDWARE                   = 0x06060000,    // 06 06 00 00 
         LENGTH_OF_PARAMETER_DOES_NOT_MATCH              = 0x06070010,    // 06 07 00 10 
         LENGTH_OF_PARAMETER_TOO_HIGH                    = 0x06070012,    // 06 07 00 12 
