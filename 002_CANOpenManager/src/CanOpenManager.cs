@@ -12,12 +12,12 @@ namespace CANOpenManager
     {
         #region Member Instances
         // Connection State
-        private static ConnectionState m_connectionState;
+        private ConnectionState m_connectionState;
         /// <summary>
-        /// Both the connection state and the options are static, so every CanOpenManager instance
-        /// shares them; connecting or disconnecting one instance changes what the others see.
+        /// Both the connection state and the options belong to this CanOpenManager instance;
+        /// connecting or disconnecting one instance does not change what the others see.
         /// </summary>
-        private static ConnectionOptions m_connectionOptions;
+        private ConnectionOptions m_connectionOptions;
 
         // CANOpen Services
         private CANMonitor m_canMonitor = new CANMonitor();
@@ -202,7 +202,7 @@ namespace CANOpenManager
             if (components.Has(ConnectionState.TimeReceiver))
                 m_connectionState |= m_timeReceiver.CanHardwareConnect(m_connectionOptions) == CANOpenStatus.CANOPEN_OK ? ConnectionState.TimeReceiver : 0;
 
-            // True only if the requested set equals the connected set. Flags left in the shared
+            // True only if the requested set equals the connected set. Flags left in this instance's
             // state by an earlier Connect also count, so connecting a smaller set afterwards
             // returns false.
             return m_connectionState == components;
