@@ -558,6 +558,7 @@ namespace CANOpenManager.Components
 
                 int readConstraint = 100;
 
+                this.m_waitHandle.Reset();
                 lock (m_readEventLock)
                 {
                     while ((readConstraint-- > 0) && (CanRead(out id, out msg, out dlc, out flags) == CANOpenStatus.CANOPEN_OK))
@@ -574,8 +575,10 @@ namespace CANOpenManager.Components
                 }
                 // The 1 s timeout lets the thread notice the exit event and retry reading even if
                 // no read event arrives.
-                this.m_waitHandle.Reset();
-                this.m_waitHandle.WaitOne(1000, true);
+                if (readConstraint >= 0)
+                {
+                    this.m_waitHandle.WaitOne(1000, true);
+                }
             }
         }
         #endregion
