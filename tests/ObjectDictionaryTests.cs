@@ -221,6 +221,19 @@ DefaultValue=-5
             Assert.Equal((byte)1, copy.RetrieveEntry(0x1A00, 0).Data);
         }
 
+        [Fact]
+        public void AnObjectWithoutSubEntriesDoesNotStopItsSavedFileLoading()
+        {
+            var od = Load(ODFileType.EDS, Eds);
+            // The file lists it in OptionalObjects but writes no section for it.
+            Assert.True(od.Add(new SDOStructElement("Empty", 0x2100, ObjectCode.RECORD, DataType.NULL, Category.OPTIONAL)));
+            var file = new MemoryStream();
+            Assert.True(od.Save(ODFileType.EDS, file));
+            var copy = new ObjectDictionary();
+            Assert.True(copy.Load(ODFileType.EDS, file));
+            Assert.Equal(Describe(od).Where(line => !line.StartsWith("2100")), Describe(copy));
+        }
+
         [Theory]
         [InlineData(ODFileType.EDS)]
         [InlineData(ODFileType.XML)]

@@ -115,12 +115,12 @@ namespace CANOpenManager.Components
                 fileInfo.FileRevision = GetSettingValue(root, "FileRevision", (Byte)0);
                 fileInfo.EdsVersion = GetSettingValue(root, "EdsVersion", "4.0");
                 fileInfo.Description = GetSettingValue<string>(root, "Description");
-                // The date and time are joined with a space and parsed with the current culture.
+                // The date and time are joined with a space and parsed with the invariant culture.
                 // Save writes the date as MM/dd/yyyy and the time as HH:mm:ss. When both settings
                 // are missing, the result is 01/01/0001 at 12:00:00.
-                fileInfo.CreationTime = DateTime.Parse(GetSettingValue(root, "CreationDate", "01/01/0001") + " " + GetSettingValue(root, "CreationTime", "12:00:00"));
+                fileInfo.CreationTime = DateTime.Parse(GetSettingValue(root, "CreationDate", "01/01/0001") + " " + GetSettingValue(root, "CreationTime", "12:00:00"), CultureInfo.InvariantCulture);
                 fileInfo.CreatedBy = GetSettingValue(root, "CreatedBy", "Unknown");
-                fileInfo.LastModified = DateTime.Parse(GetSettingValue(root, "ModificationDate", "01/01/0001") + " " + GetSettingValue(root, "ModificationTime", "12:00:00"));
+                fileInfo.LastModified = DateTime.Parse(GetSettingValue(root, "ModificationDate", "01/01/0001") + " " + GetSettingValue(root, "ModificationTime", "12:00:00"), CultureInfo.InvariantCulture);
                 fileInfo.ModifiedBy = GetSettingValue(root, "ModifiedBy", "Unknown");
             }
         }
@@ -213,6 +213,10 @@ namespace CANOpenManager.Components
                     // index of 0x1018 is looked up as section "1018". The match is
                     // case-insensitive.
                     Section objectRoot = root.FirstOrDefault(section => section.Name.Equals(index.ToString("X4"), StringComparison.OrdinalIgnoreCase));
+                    if (objectRoot == null)
+                    {
+                        continue;
+                    }
 
                     // Determine if this section should add a single index element, or a variable
                     // number of subindex elements by checking for the SubNumber element
@@ -357,11 +361,11 @@ namespace CANOpenManager.Components
             fileInfoSection.Add(new Setting("CreatedBy", fiileInfo.CreatedBy));
             // The date and time are split into separate settings in MM/dd/yyyy and HH:mm:ss form,
             // matching the keys LoadFileInfo joins back together.
-            fileInfoSection.Add(new Setting("CreationDate", fiileInfo.CreationTime.ToString("MM/dd/yyyy")));
-            fileInfoSection.Add(new Setting("CreationTime", fiileInfo.CreationTime.ToString("HH:mm:ss")));
+            fileInfoSection.Add(new Setting("CreationDate", fiileInfo.CreationTime.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture)));
+            fileInfoSection.Add(new Setting("CreationTime", fiileInfo.CreationTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture)));
             fileInfoSection.Add(new Setting("ModifiedBy", fiileInfo.ModifiedBy));
-            fileInfoSection.Add(new Setting("ModificationDate", fiileInfo.LastModified.ToString("MM/dd/yyyy")));
-            fileInfoSection.Add(new Setting("ModificationTime", fiileInfo.LastModified.ToString("HH:mm:ss")));
+            fileInfoSection.Add(new Setting("ModificationDate", fiileInfo.LastModified.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture)));
+            fileInfoSection.Add(new Setting("ModificationTime", fiileInfo.LastModified.ToString("HH:mm:ss", CultureInfo.InvariantCulture)));
             root.Add(fileInfoSection);
         }
 
