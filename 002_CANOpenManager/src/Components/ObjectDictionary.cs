@@ -180,6 +180,11 @@ namespace CANOpenManager.Components
                     {
                         instance = (PDOMappingStruct)Convert.ToUInt32(mapping[idx].Data);
                         element = RetrieveEntry(instance.Index, instance.SubIndex);
+                        if (element == null)
+                        {
+                            pdo = new byte[] { };
+                            return CANOpenStatus.CANOPEN_OBJECT_MISSMATCH;
+                        }
                         // Entries are packed from bit 0 upward in mapping order. For example,
                         // lengths 8 then 16 place the second object at bit 8 and end at bit 24.
                         // Bits past 64 cannot be held in the ulong.
@@ -217,7 +222,10 @@ namespace CANOpenManager.Components
                         // Each object gets the full remaining bit field starting at its own lowest
                         // bit, and its Deserialize is relied on to take only its own width. The
                         // field is then shifted right by that object's mapped length.
-                        RetrieveEntry(instance.Index, instance.SubIndex).Deserialize(BitConverter.GetBytes(bits));
+                        SDOSubElement target = RetrieveEntry(instance.Index, instance.SubIndex);
+                        if (target == null)
+                            return CANOpenStatus.CANOPEN_OBJECT_MISSMATCH;
+                        target.Deserialize(BitConverter.GetBytes(bits));
                         bits >>= instance.Length;
                     }
                     return CANOpenStatus.CANOPEN_OK;
@@ -232,10 +240,16 @@ namespace CANOpenManager.Components
             if (m_objDictCreatorMap.ContainsKey(fileType))
             {
                 // Events are suppressed only while the creator loads. If Load throws, the flag
-                // stays set and later element events are silently dropped.
+                // is still cleared so later element events are raised.
                 m_suspendEvents = true; // *** Prevents crazy amounts of events popping if loading changes existing defaults manifolds!
-                m_isLoaded = m_objDictCreatorMap[fileType].Load(file, this);
-                m_suspendEvents = false;
+                try
+                {
+                    m_isLoaded = m_objDictCreatorMap[fileType].Load(file, this);
+                }
+                finally
+                {
+                    m_suspendEvents = false;
+                }
                 return m_isLoaded;
             }
             return false;
