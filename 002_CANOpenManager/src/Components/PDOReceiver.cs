@@ -25,6 +25,9 @@ namespace CANOpenManager.Components
         /// </summary>
         private ConcurrentDictionary<int, PDOTimeoutNodeData> m_pdoTimeoutGuarding = new ConcurrentDictionary<int, PDOTimeoutNodeData>();
 
+        [ThreadStatic]
+        private static bool t_inTimerCallback;
+
         #endregion
 
         #region Constructors
@@ -110,10 +113,13 @@ namespace CANOpenManager.Components
             {
                 // Dealloc timer object
                 WaitHandle handle = new ManualResetEvent(false);
-                // Waits until any callback in progress has finished before returning, so no
-                // timeout event fires afterwards.
+                // Outside a timer callback, waits until any callback in progress has finished
+                // before returning, so no timeout event fires afterwards.
                 pdoData.TimerObject.Dispose(handle);
-                handle.WaitOne();
+                if (!t_inTimerCallback)
+                {
+                    handle.WaitOne();
+                }
             }
 
             return removed;
@@ -125,9 +131,9 @@ namespace CANOpenManager.Components
             int key = (int)stateInfo;
 
             //// Reset the timer for each run
-            if (m_pdoTimeoutGuarding.ContainsKey(key))
+            PDOTimeoutNodeData pdoData;
+            if (m_pdoTimeoutGuarding.TryGetValue(key, out pdoData))
             {
-                PDOTimeoutNodeData pdoData = m_pdoTimeoutGuarding[key];
                 // The timer is stopped after a timeout. Only a received frame restarts it, so one
                 // outage raises a single Timeout event.
                 pdoData.TimerObject.Change(pdoData.CycleTime, pdoData.CycleTime);
@@ -138,7 +144,15 @@ namespace CANOpenManager.Components
                 pdoData.TimerObject.Change(Timeout.Infinite, Timeout.Infinite);
 
                 PDOGuardingStateChangedEventArgs evnt = new PDOGuardingStateChangedEventArgs(pdoData.NodeID, pdoData.FunctionCode, PDOGuardStateChangeReason.Timeout, SerializationHelper.GetTimestamp());
-                this.MonitoredPDOStateChanged?.Invoke(this, evnt);
+                t_inTimerCallback = true;
+                try
+                {
+                    this.MonitoredPDOStateChanged?.Invoke(this, evnt);
+                }
+                finally
+                {
+                    t_inTimerCallback = false;
+                }
             }
         }
 
