@@ -138,12 +138,12 @@ namespace CANOpenManager.Components
         }
 
         /// <summary>
-        /// Sub-index 0 cannot be removed, since key must be 1 to Count-1. Unlike adding, sub-index
+        /// Sub-index 0 cannot be removed, since key must be the highest sub-index, Count-1, and at least 1. Unlike adding, sub-index
         /// 0 is updated before observers are notified, so they see the new count.
         /// </summary>
         private CANOpenStatus TryRemoveWithNotification(byte key)
         {
-            if (key > 0 && key < m_subElements.Count)
+            if (key > 0 && key == m_subElements.Count - 1)
             {
                 SDOSubElement value = m_subElements[key];
                 // Remove item.
@@ -168,7 +168,7 @@ namespace CANOpenManager.Components
         /// </summary>
         private CANOpenStatus ClearWithNotifications()
         {
-            for (byte i = 1; i < m_subElements.Count; i++)
+            for (int i = 1; i < m_subElements.Count; i++)
             {
                 // Detach changed events.
                 m_subElements[i].PropertyChanged -= NotifyObservers_PropertyChanged;
