@@ -164,13 +164,13 @@ namespace CANOpenManager.Components
         }
 
         /// <summary>
-        /// Returns CANOPEN_ARG_ERROR when the sub-index is absent. Removing sub-index 0 would make
-        /// the count update below throw.
+        /// Returns CANOPEN_ARG_ERROR when the sub-index is absent. Sub-index 0 is never removed and
+        /// also returns CANOPEN_ARG_ERROR.
         /// </summary>
         private CANOpenStatus RemoveWithNotification(SDOSubElement value)
         {
             // Remove entry from dictionary
-            if (m_subElements.ContainsKey(value.SubIndex))
+            if (value.SubIndex != 0 && m_subElements.ContainsKey(value.SubIndex))
             {
                 m_subElements[value.SubIndex].PropertyChanged -= this.NotifyObservers_PropertyChanged;
                 m_subElements[value.SubIndex].PropertyChanging -= this.NotifyObservers_PropertyChanging;
