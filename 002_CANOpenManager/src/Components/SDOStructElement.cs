@@ -99,11 +99,11 @@ namespace CANOpenManager.Components
             if (!this.Initialized)
             {
                 // Make sure the key is a valid element pointing to our object
-                if (key < m_subElements.Count)
+                if (key == m_subElements.Count - 1)
                 {
                     SDOSubElement subElement = m_subElements[key];
-                    // RemoveAt shifts later items down, so their list positions no longer match
-                    // their own SubIndex values.
+                    // Only the last item can be removed, so remaining list positions keep
+                    // matching their own SubIndex values.
                     m_subElements.RemoveAt(key);
 
                     // Decouple
