@@ -144,12 +144,12 @@ namespace CANOpenManager
                 return true;
             }
 
-            // The H suffix is tested before any binary check. TrimEnd('H') removes only the
-            // upper-case H, so "1Fh" passes this check but keeps its lower-case suffix.
+            // The H suffix is tested before any binary check. The suffix is removed in either
+            // case from the trimmed value, so "1Fh" gives "1F".
             if (parseValue.EndsWith("H"))
             {
                 // SDO Communication Report with Suffix - Hex
-                valueBase = value.TrimEnd('H');
+                valueBase = value.Trim().TrimEnd('H', 'h');
                 numberBase = 16;
                 return true;
             }
@@ -167,7 +167,7 @@ namespace CANOpenManager
             if (parseValue.EndsWith("B"))
             {
                 // SDO Communication Report Suffix - Binary
-                valueBase = value.TrimEnd('B');
+                valueBase = value.Trim().TrimEnd('B', 'b');
                 numberBase = 2;
                 return true;
             }
