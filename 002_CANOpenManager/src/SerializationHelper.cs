@@ -271,9 +271,9 @@ namespace CANOpenManager
 
         internal static int Get24Value(byte[] buffer, byte offset)
         {
-            // For a 3-byte value the cast to int does not sign-extend, so {0xFF, 0xFF, 0xFF} reads
-            // as 16777215, not -1.
-            return (int)ConvertByteArrayToValue(buffer, offset, 3);
+            // For a 3-byte value the cast to int does not sign-extend, so the shifts move bit 23 into
+            // the sign bit and back; {0xFF, 0xFF, 0xFF} reads as -1.
+            return ((int)ConvertByteArrayToValue(buffer, offset, 3) << 8) >> 8;
         }
 
         internal static uint GetUintValue(byte[] buffer, byte offset)
