@@ -29,6 +29,11 @@ namespace CANOpenManager
 
         public override UInt64 BitPack(object data, int offset)
         {
+            if (data is TimeSpan)
+            {
+                TimeSpan ts = (TimeSpan)data;
+                data = ((UInt64)(ushort)(uint)ts.TotalDays << 32) | (UInt32)(ts.TotalMilliseconds % MILLISECONDS_PER_DAY);
+            }
             return (Convert.ToUInt64(data) & 0xffffffffffff) << offset;
         }
 
