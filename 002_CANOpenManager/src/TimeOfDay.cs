@@ -38,6 +38,11 @@ namespace CANOpenManager
         {
             // Keeps the low 48 bits; offset plus 48 must stay within 64 bits or the high bits are
             // lost.
+            if (data is DateTime)
+            {
+                TimeSpan ts = ((DateTime)data).Subtract(m_epoch);
+                data = ((UInt64)(UInt16)(uint)ts.TotalDays << 32) | (UInt32)(ts.TotalMilliseconds % MILLISECONDS_PER_DAY);
+            }
             return (Convert.ToUInt64(data) & 0xffffffffffff) << offset;
         }
 
