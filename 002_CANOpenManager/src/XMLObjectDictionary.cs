@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.IO;
 using System.Xml;
+using System.Globalization;
 using CommonToolLibrary;
 
 namespace CANOpenManager
@@ -149,13 +150,24 @@ namespace CANOpenManager
                     fileInfo.FileRevision = byte.Parse(root.Attributes["FileRevision"].Value);
                     fileInfo.EdsVersion = root.Attributes["EDSVersion"].Value;
                     fileInfo.Description = root.Attributes["Description"].Value;
-                    // Parsed with the current culture. Save writes both times with the pattern
-                    // MM/dd/yyyy HH:mm:ss: month, day, year, then 24-hour time.
-                    fileInfo.CreationTime = DateTime.Parse(root.Attributes["CreationTime"].Value);
+                    // Parsed with the invariant culture, falling back to the current culture.
+                    // Save writes both times with the pattern MM/dd/yyyy HH:mm:ss: month, day,
+                    // year, then 24-hour time.
+                    fileInfo.CreationTime = ParseFileTime(root.Attributes["CreationTime"].Value);
                     fileInfo.CreatedBy = root.Attributes["CreatedBy"].Value;
-                    fileInfo.LastModified = DateTime.Parse(root.Attributes["ModificationTime"].Value);
+                    fileInfo.LastModified = ParseFileTime(root.Attributes["ModificationTime"].Value);
                     fileInfo.ModifiedBy = root.Attributes["ModifiedBy"].Value;
                 }
+            }
+
+            private static DateTime ParseFileTime(string value)
+            {
+                DateTime result;
+                if (DateTime.TryParseExact(value, "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
+                {
+                    return result;
+                }
+                return DateTime.Parse(value);
             }
 
             /// <summary>
@@ -324,11 +336,10 @@ namespace CANOpenManager
                 root.SetAttribute("FileRevision", fileInfo.FileRevision.ToString());
                 root.SetAttribute("EDSVersion", fileInfo.EdsVersion);
                 root.SetAttribute("Description", fileInfo.Description);
-                // In a custom format the slash is replaced by the current culture's date
-                // separator.
-                root.SetAttribute("CreationTime", fileInfo.CreationTime.ToString("MM/dd/yyyy HH:mm:ss"));
+                // Written with the invariant culture, so the slash stays a slash.
+                root.SetAttribute("CreationTime", fileInfo.CreationTime.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
                 root.SetAttribute("CreatedBy", fileInfo.CreatedBy);
-                root.SetAttribute("ModificationTime", DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"));
+                root.SetAttribute("ModificationTime", DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
                 root.SetAttribute("ModifiedBy", Environment.UserName);
             }
 
