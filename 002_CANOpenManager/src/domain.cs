@@ -52,8 +52,8 @@ namespace CANOpenManager
         {
             value = null;
 
-            // This stream is returned unrewound, so its Position is at the end of the written
-            // data.
+            // This stream is rewound before it is returned, so its Position is at the start of the
+            // written data.
             Stream returnValue = new MemoryStream();
 
             // Unlike the other converters, bad input throws here instead of returning false.
@@ -81,6 +81,7 @@ namespace CANOpenManager
                 throw new FormatException("Hex string has non-hex character");
             }
 
+            returnValue.Position = 0;
             value = returnValue;
             return true;
         }
@@ -90,6 +91,7 @@ namespace CANOpenManager
             MemoryStream returnValue = new MemoryStream();
             // Everything from startingIndex to the end of the array becomes the stream content.
             returnValue.Write(bytes, startingIndex, bytes.Length - startingIndex);
+            returnValue.Position = 0;
             result = returnValue;
 
             return CANOpenStatus.CANOPEN_OK;
