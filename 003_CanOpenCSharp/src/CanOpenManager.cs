@@ -411,6 +411,9 @@ namespace CanOpenCSharp
             // must be stored first.
             m_connectionOptions = options;
 
+            // A teardown still pending from an earlier Disconnect must not run after this connect.
+            m_disconnectTimer.Change(Timeout.Infinite, Timeout.Infinite);
+
             // The adapter type has to be selected before any module opens the hardware.
             CANopenLibraryConfiguration.SetAdapter(options.Device);
 
@@ -1081,8 +1084,8 @@ namespace CanOpenCSharp
             // CANOPEN_ERROR_HW_NOT_CONNECTED is returned.
             if ((m_connectionState & ConnectionState.SyncProducer) != 0)
             {
-                // The SYNC COB-ID is 0x80 plus ClientID. For example, ClientID 5 gives 0x85.
-                m_syncProducer.setSyncCOBID(0x080u + m_connectionOptions.ClientID);
+                // The SYNC COB-ID is the fixed identifier 0x80.
+                m_syncProducer.setSyncCOBID(0x080u);
                 // The period is set before transmission starts, so the first periodic message
                 // already uses the new period.
                 m_syncProducer.setTransmissionPeriodTime(milliseconds);
@@ -1107,8 +1110,8 @@ namespace CanOpenCSharp
             if ((m_connectionState & ConnectionState.NMTSlave) != 0)
             {
                 //set the local state
-                m_nmtSlave.writeMessage(0x700u + m_connectionOptions.ClientID,new byte[] { (byte)state }, 1, 0);
-                // After the frame with identifier 0x700 plus ClientID (0x705 for ClientID 5) is
+                m_nmtSlave.writeMessage(0x700u + m_connectionOptions.ServerID,new byte[] { (byte)state }, 1, 0);
+                // After the frame with identifier 0x700 plus ServerID (0x705 for ServerID 5) is
                 // sent, the same state byte is applied to the local slave. The result of neither
                 // call is checked.
                 m_nmtSlave.nodeSetState((byte)state);
