@@ -26,6 +26,13 @@ namespace Tests
         static TreeNode[] Found(TreeView tree, string start) => tree.Nodes.Cast<TreeNode>().Where(n => n.Text.StartsWith(start)).ToArray();
 
         [Fact]
+        public void NegativeOddSizedIntegersAreSignExtended()
+        {
+            Assert.Equal(-2, SerializationHelper.Deserialize(new byte[] { 0xFE, 0xFF, 0xFF }, DataType.INTEGER24));
+            Assert.Equal(-2L, SerializationHelper.Deserialize(new byte[] { 0xFE, 0xFF, 0xFF, 0xFF, 0xFF }, DataType.INTEGER40));
+        }
+
+        [Fact]
         public void ViewerShowsTheDictionarySearchesRefreshesAndCloses()
         {
             var file = Override("viewer", manufacturer: Entry("0x2000", "Pump speed") + Entry("0x2001", "Pump pressure"));

@@ -167,25 +167,25 @@ namespace CanOpenCSharp
                     {
                         byte[] integer24Bytes = new byte[4];
                         Array.Copy(data, startingIndex, integer24Bytes, 0, 3);
-                        return BitConverter.ToInt32(integer24Bytes, 0);
+                        return BitConverter.ToInt32(integer24Bytes, 0) << 8 >> 8;
                     }
                 case DataType.INTEGER40:
                     {
                         byte[] integer40Bytes = new byte[8];
                         Array.Copy(data, startingIndex, integer40Bytes, 0, 5);
-                        return BitConverter.ToInt64(integer40Bytes, 0);
+                        return BitConverter.ToInt64(integer40Bytes, 0) << 24 >> 24;
                     }
                 case DataType.INTEGER48:
                     {
                         byte[] integer48Bytes = new byte[8];
                         Array.Copy(data, startingIndex, integer48Bytes, 0, 6);
-                        return BitConverter.ToInt64(integer48Bytes, 0);
+                        return BitConverter.ToInt64(integer48Bytes, 0) << 16 >> 16;
                     }
                 case DataType.INTEGER56:
                     {
                         byte[] integer56Bytes = new byte[8];
                         Array.Copy(data, startingIndex, integer56Bytes, 0, 7);
-                        return BitConverter.ToInt64(integer56Bytes, 0);
+                        return BitConverter.ToInt64(integer56Bytes, 0) << 8 >> 8;
                     }
                 case DataType.UNSIGNED24:
                     {
