@@ -95,7 +95,7 @@ namespace CommonToolLibrary.CommandLineParser
         public static T GetCommandLineArguments<T>(string[] args, TextWriter output, params object[] value) where T : IArgumentDefinition, new()
         {
             EventLogger.Add(
-                () => string.Format("Entering CommandLineManager:GetCommandLineArguments({0})", args)
+                () => string.Format("Entering CommandLineManager:GetCommandLineArguments({0})", string.Join(" ", args))
                 , MsgType.Debug
             );
             // Activator is used instead of new T() so constructor arguments can be passed; a value
@@ -124,7 +124,7 @@ namespace CommonToolLibrary.CommandLineParser
                 output.WriteLine(error.Message);
             }
             EventLogger.Add(
-                () => string.Format("Exiting CommandLineManager:GetCommandLineArguments({0})", args)
+                () => string.Format("Exiting CommandLineManager:GetCommandLineArguments({0})", string.Join(" ", args))
                 , MsgType.Debug
             );
             return output2;
