@@ -119,8 +119,8 @@ namespace CommonToolLibrary.CommandLineParser
                 , MsgType.Debug
             );
             // Anything else, including numbers and strings, goes through Convert.ChangeType with
-            // the current culture; a Nullable target type is not unwrapped here.
-            return Convert.ChangeType(value, type);
+            // the current culture; a Nullable target type is converted to its underlying type.
+            return Convert.ChangeType(value, Nullable.GetUnderlyingType(type) ?? type);
         } // end of method ConvertFromString
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace CommonToolLibrary.CommandLineParser
                             {
                                 // Convert.ChangeType throws OverflowException when a range value
                                 // is outside the element type, e.g. 300 for byte.
-                                oList.Add(Convert.ChangeType(value1, elType));
+                                oList.Add(Convert.ChangeType(value1, Nullable.GetUnderlyingType(elType) ?? elType));
                             }
                         }
                         else
@@ -298,16 +298,16 @@ namespace CommonToolLibrary.CommandLineParser
                             // yield one value.
                             for (decimal value1 = rng[0]; value1 < rng[1] + 1; value1++)
                             {
-                                oList.Add(Convert.ChangeType(value1, elType));
+                                oList.Add(Convert.ChangeType(value1, Nullable.GetUnderlyingType(elType) ?? elType));
                             }
                         }
                     }
                     else
                     {
                         // Non-range items and all items of non-numeric element types go through
-                        // Convert.ChangeType, so enum and bool elements are not handled the way
+                        // ConvertFromString, so enum and bool elements are handled the way
                         // single values are.
-                        oList.Add(Convert.ChangeType(part, elType));
+                        oList.Add(ConvertFromString(part, elType));
                     }
                 }
                 // Items are collected in a typed List first because the final count is only known
@@ -370,20 +370,20 @@ namespace CommonToolLibrary.CommandLineParser
                     {
                         for (decimal value1 = rng[0]; value1 > rng[1] - 1; value1--)
                         {
-                            oList.Add(Convert.ChangeType(value1, elType));
+                            oList.Add(Convert.ChangeType(value1, Nullable.GetUnderlyingType(elType) ?? elType));
                         }
                     }
                     else
                     {
                         for (decimal value1 = rng[0]; value1 < rng[1] + 1; value1++)
                         {
-                            oList.Add(Convert.ChangeType(value1, elType));
+                            oList.Add(Convert.ChangeType(value1, Nullable.GetUnderlyingType(elType) ?? elType));
                         }
                     }
                 }
                 else
                 {
-                    oList.Add(Convert.ChangeType(part, elType));
+                    oList.Add(ConvertFromString(part, elType));
                 }
             }
             EventLogger.Add(
