@@ -71,7 +71,7 @@ namespace CommonToolLibrary.CompilerFileFormats
                 // A single length byte limits each record to 255 data bytes.
                 byte length = 0;
                 //    Open the BIN Data File for reading in binary mode
-                using (BinaryReader file = new BinaryReader(File.Open(fileName, FileMode.Open)))
+                using (BinaryReader file = new BinaryReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 {
                     //    While the BIN Data File has not reached the end
                     while (file.BaseStream.Position != file.BaseStream.Length)
@@ -159,7 +159,14 @@ namespace CommonToolLibrary.CompilerFileFormats
                 Loggers.EventLogger.Add(string.Format("Exception caught: {0}", e), Loggers.MsgType.Error);
 
                 //    Delete the file because it is corrupted
-                File.Delete(fileName);
+                try
+                {
+                    File.Delete(fileName);
+                }
+                catch (Exception deleteException)
+                {
+                    Loggers.EventLogger.Add(string.Format("Exception caught: {0}", deleteException), Loggers.MsgType.Error);
+                }
 
                 //    Clear the Records for the file because they are corrupted
                 m_fileRecords.Clear();
