@@ -199,7 +199,7 @@ namespace CommonToolLibrary.EndiannessAwareObjects
             for (int i = 1; i < 4 && m_encoding.GetByteCount(m_encoding.GetChars(bytes)) != bytes.Length; i++)
             {
                 byte[] next = this.ReadForEndianness(m_characterEncodedSize, endianness);
-                bytes = (endianness == Endianness.Big) == BitConverter.IsLittleEndian ? next.Concat(bytes).ToArray() : bytes.Concat(next).ToArray();
+                bytes = bytes.Concat(next).ToArray();
             }
             return m_encoding.GetChars(bytes)[0];
         }

@@ -190,7 +190,7 @@ namespace CommonToolLibrary.EndiannessAwareObjects
         /// <param name="endianness">The endianness to use while writing.</param>
         public void WriteChar(char value, Endianness endianness)
         {
-            this.WriteForEndianness(m_encoding.GetBytes(new []{ value }), endianness);
+            this.WriteTextForEndianness(m_encoding.GetBytes(new []{ value }), endianness);
         }
 
         /// <summary>
@@ -200,12 +200,7 @@ namespace CommonToolLibrary.EndiannessAwareObjects
         /// <param name="endianness">The endianness to use while writing.</param>
         public void WriteChars(char[] value, Endianness endianness)
         {
-            var data = new char[1];
-            foreach (var c in value)
-            {
-                data[0] = c;
-                this.WriteForEndianness(m_encoding.GetBytes(data), endianness);
-            }
+            this.WriteTextForEndianness(m_encoding.GetBytes(value), endianness);
         }
 
         /// <summary>
@@ -306,6 +301,21 @@ namespace CommonToolLibrary.EndiannessAwareObjects
         public void WriteString(string value, Endianness endianness)
         {
             throw new NotSupportedException("String types are not support by this reader.");
+        }
+
+        void WriteTextForEndianness(byte[] bytesToWrite, Endianness endianness)
+        {
+            var unit = m_encoding.GetByteCount(new[] { '\0' });
+            if (unit > 1 &&
+                ((endianness == Endianness.Big && BitConverter.IsLittleEndian) ||
+                (endianness == Endianness.Little && !BitConverter.IsLittleEndian)))
+            {
+                for (var i = 0; i + unit <= bytesToWrite.Length; i += unit)
+                {
+                    Array.Reverse(bytesToWrite, i, unit);
+                }
+            }
+            base.Write(bytesToWrite);
         }
 
         void WriteForEndianness(byte[] bytesToWrite, Endianness endianness)
