@@ -176,7 +176,7 @@ namespace CommonToolLibrary.GlobalExceptionHandler
             {
                 if (File.Exists(file))
                 {
-                    using (FileStream logFileStream = new FileStream(file, FileMode.Open))
+                    using (FileStream logFileStream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         SimplePackage.AddFile(zipFileName, new Uri(@"/" + Path.GetFileName(file), UriKind.RelativeOrAbsolute), logFileStream);
                     }
