@@ -287,12 +287,15 @@ namespace CommonToolLibrary.Loggers
         /// </summary>
         private static void GetOrCreateAssemblyOptions(string callingAssembly)
         {
-            // This runs without the lock in the Add overloads and under it in the properties.
-            if (m_logFileMap.ContainsKey(callingAssembly) == false)
+            // This takes the lock itself, so it is safe from the Add overloads and from the properties.
+            lock (m_lockObj)
             {
-                // The log file sits beside the caller with ".log" appended to its full name, e.g.
-                // "C:\App\Tool.exe.log".
-                m_logFileMap.Add(callingAssembly, new AssemblySpecificLoggingOptions(callingAssembly + LOG_EXTENSION));
+                if (m_logFileMap.ContainsKey(callingAssembly) == false)
+                {
+                    // The log file sits beside the caller with ".log" appended to its full name, e.g.
+                    // "C:\App\Tool.exe.log".
+                    m_logFileMap.Add(callingAssembly, new AssemblySpecificLoggingOptions(callingAssembly + LOG_EXTENSION));
+                }
             }
         }
 
