@@ -135,7 +135,7 @@ namespace CommonToolLibrary.NetworkFileCommunication
                 intBytesReceived = s.Receive(bytesReceived);
                 string checkEmailResponse = Encoding.UTF8.GetString(bytesReceived, 0, intBytesReceived);
                 // If the service reported success return success
-                if (!checkEmailResponse.Contains("Error"))
+                if (intBytesReceived > 0 && !checkEmailResponse.Contains("Error"))
                 {
                     Console.WriteLine(checkEmailResponse);
 
