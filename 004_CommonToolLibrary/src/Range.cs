@@ -114,10 +114,11 @@ namespace CommonToolLibrary
 
         public bool Intersects(Range<T> range)
         {
-            // Only tests whether the other range's ends fall inside this one, so a range that
-            // completely encloses this one is not reported as intersecting.
+            // Tests whether the other range's ends fall inside this one, or this range's
+            // minimum falls inside the other one.
             return (IsValid() && range.IsValid()) &&
-                    (Contains(range.Minimum) || Contains(range.Maximum));
+                    (Contains(range.Minimum) || Contains(range.Maximum) ||
+                     range.Contains(m_minimum));
         }
 
         public bool IsInside(Range<T> range)
