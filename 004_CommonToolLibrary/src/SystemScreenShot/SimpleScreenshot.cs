@@ -93,6 +93,8 @@ namespace CommonToolLibrary.SystemScreenShot
 
                 // A window without a main handle leaves rect empty, giving a zero size, which
                 // Bitmap rejects.
+                if (rect.Right - rect.Left <= 0 || rect.Bottom - rect.Top <= 0)
+                    return null;
                 img = new Bitmap(rect.Right - rect.Left, rect.Bottom - rect.Top, PixelFormat.Format32bppArgb);
                 using (Graphics gfx = Graphics.FromImage(img))
                 {
