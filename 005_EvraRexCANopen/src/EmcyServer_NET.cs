@@ -83,9 +83,10 @@ namespace EvraRex.CANopen {
           {
               manufacturerSpecificErrorField_[i] = manufacturerSpecificErrorField[i];
           }
-          // There is no null check here, so an emergency message that arrives before registration
-          // throws.
-          return (canOpenStatus)emcy_server_delegate(emcy_server_delegate_object, nodeId, emcyErrorCode, errorRegister, manufacturerSpecificErrorField_);
+          // An emergency message that arrives before registration is acknowledged and dropped.
+          EmcyServerDelegate handler = emcy_server_delegate;
+          if (handler == null) { return (canOpenStatus)CanOpenStatus.CANOPEN_OK; }
+          return (canOpenStatus)handler(emcy_server_delegate_object, nodeId, emcyErrorCode, errorRegister, manufacturerSpecificErrorField_);
       }
 
       //---* Delegates *

@@ -64,8 +64,11 @@ namespace EvraRex.CANopen {
 
       private canOpenStatus syncServerCallbackCPP(void* context)
       {
-          // There is no null check here, so a sync message that arrives before registration
-          // throws.
+          if (sync_server_delegate == null)
+          {
+              // A sync message that arrives before registration is dropped and 0 is returned.
+              return 0;
+          }
           return (canOpenStatus)sync_server_delegate(sync_server_delegate_object);
       }
 
