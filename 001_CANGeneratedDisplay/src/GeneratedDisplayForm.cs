@@ -294,7 +294,7 @@ namespace CANGeneratedDisplay
                     case NMTNodeStateChangeReason.Timeout:
                         // Repeated Timeout events arrive while the device stays silent. This flag
                         // makes sure only one waiting dialog is pushed. It is cleared again by
-                        // InitialHeartbeat or ChangedFromTimeout.
+                        // Initialization or TimeoutRecovery.
                         if (!m_awaitingTimeoutRecovery)
                         {
                             m_awaitingTimeoutRecovery       = true;
@@ -408,7 +408,7 @@ namespace CANGeneratedDisplay
                 ShowDialog("Passed arguments are not valid or within set ranges.", "Invalid Command Line Arguments");
                 // Exit code 1 is set before Close so the closing handler can see that the
                 // arguments were invalid.
-                Environment.ExitCode = 0x01;
+                Environment.ExitCode = (int)ExitCodes.ApplicationArgumentsError;
                 Close();
             }
         }
@@ -427,7 +427,7 @@ namespace CANGeneratedDisplay
                                           connectionOptions.Channel, connectionOptions.Bitrate, connectionOptions.ClientID), "Connection Error");
                 // Exit code 2 marks a connection failure. The closing handler then skips the node
                 // reset.
-                Environment.ExitCode = 0x02;
+                Environment.ExitCode = (int)ExitCodes.ConnectionError;
                 Close();
             }
             else if (m_sdoClient.CanHardwareConnect(connectionOptions) != CANOpenStatus.CANOPEN_OK)
@@ -437,7 +437,7 @@ namespace CANGeneratedDisplay
                                               connectionOptions.Channel, connectionOptions.Bitrate, connectionOptions.ClientID), MsgType.Error, ExitCodes.ConnectionError);
                 ShowDialog(string.Format("Unable to connect to device using: \n\tChannel: {0}\n\tBitrate: {1}\n\tRemote ID: 0x{2:X2}",
                                               connectionOptions.Channel, connectionOptions.Bitrate, connectionOptions.ClientID), "Connection Error");
-                Environment.ExitCode = 0x02;
+                Environment.ExitCode = (int)ExitCodes.ConnectionError;
                 Close();
             }
             else
@@ -474,7 +474,7 @@ namespace CANGeneratedDisplay
             // allowed. With the default 300 that is 300 × 5 = 1500, passed in the same unit as the
             // initial 10 × 1000 window. The ushort × uint product cannot overflow: 65535 × 5 =
             // 327675.
-            m_nmtMaster.HeartbeatMonitorStart(m_sdoClient.ConnectionOptions.ClientID, (uint)(m_heartbeatRate * NMT_MISSED_MSG_ALLOWED));
+            m_nmtMaster.HeartbeatMonitorStart(m_sdoClient.ConnectionOptions.ClientID, m_heartbeatRate * NMT_MISSED_MSG_ALLOWED);
         }
 
         /// <summary>
@@ -519,7 +519,7 @@ namespace CANGeneratedDisplay
             {
                 EventLogger.Add(string.Format("Unable to read: \n\tIndex 0x5000 \n\tSub Index 0x0 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), MsgType.Error, ExitCodes.SDOIndexReadError);
                 ShowDialog(string.Format("Unable to read: \n\tIndex 0x5000 \n\tSub Index 0x0 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), "SDO Read failure");
-                Environment.ExitCode        = 3;
+                Environment.ExitCode        = (int)ExitCodes.SDOIndexReadError;
                 Close();
             }
             else
@@ -531,14 +531,14 @@ namespace CANGeneratedDisplay
                 {
                     EventLogger.Add(string.Format("Connection verification failed: \n\tIndex 0x5000 \n\tSub Index 0x0 \n\tNode ID 0x{0:X2} \n\tValue type not visible string data type.", m_connectionOptions.ClientID), MsgType.Error, ExitCodes.ParameterTypeConflict);
                     ShowDialog(string.Format("Connection verification failed: \n\tIndex 0x5000 \n\tSub Index 0x0 \n\tNode ID 0x{0:X2} \n\tValue type not visible string data type.", m_connectionOptions.ClientID), "SDO Read failure");
-                    Environment.ExitCode    = 7;
+                    Environment.ExitCode    = (int)ExitCodes.ParameterTypeConflict;
                     Close();
                 }
                 else if (((string)configKey).ToUpperInvariant().Trim() != CONFIRM_KEY)
                 {
                     EventLogger.Add(string.Format("Veltetra specific verification string not found: \n\tIndex 0x5000 \n\tSub Index 0x0 \n\tNode ID 0x{0:X2}.", m_connectionOptions.ClientID), MsgType.Error, ExitCodes.ParameterValueTypeConflict);
                     ShowDialog(string.Format("Veltetra specific verification string not found: \n\tIndex 0x5000 \n\tSub Index 0x0 \n\tNode ID 0x{0:X2}.", m_connectionOptions.ClientID), "SDO Read failure");
-                    Environment.ExitCode    = 8;
+                    Environment.ExitCode    = (int)ExitCodes.ParameterValueTypeConflict;
                     Close();
                 }
                 else
@@ -552,7 +552,7 @@ namespace CANGeneratedDisplay
                     {
                         EventLogger.Add(string.Format("Unable to read: \n\tIndex 0x5001 \n\tSub Index 0x1 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), MsgType.Error, ExitCodes.SDOIndexReadError);
                         ShowDialog(string.Format("Unable to read: \n\tIndex 0x5001 \n\tSub Index 0x1 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), "SDO Read failure");
-                        Environment.ExitCode    = 3;
+                        Environment.ExitCode    = (int)ExitCodes.SDOIndexReadError;
                         Close();
                     }
                     else
@@ -565,7 +565,7 @@ namespace CANGeneratedDisplay
                         {
                             EventLogger.Add(string.Format("Unable to read: \n\tIndex 0x5001 \n\tSub Index 0x2 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), MsgType.Error, ExitCodes.SDOIndexReadError);
                             ShowDialog(string.Format("Unable to read: \n\tIndex 0x5001 \n\tSub Index 0x2 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), "SDO Read failure");
-                            Environment.ExitCode    = 3;
+                            Environment.ExitCode    = (int)ExitCodes.SDOIndexReadError;
                             Close();
                         }
                         else
@@ -585,15 +585,15 @@ namespace CANGeneratedDisplay
                             {
                                 // V1.X
                                 case 0x01:
-                                    CANGeneratedDisplayPanel_v10 threadVersion10    = new CANGeneratedDisplayPanel_v10(m_sdoClient);
-                                    threadVersion10.ActionRequested                += TemplateControl_ActionRequested;
+                                    CANGeneratedDisplayPanel_v10 panelV10           = new CANGeneratedDisplayPanel_v10(m_sdoClient);
+                                    panelV10.ActionRequested                       += TemplateControl_ActionRequested;
                                     // Any result other than Success ends the program, using the
                                     // builder's own code as the exit code.
-                                    ExitCodes v10Create                             = threadVersion10.CreateListingOfControls(numberWidgets, progress);
+                                    ExitCodes v10Create                             = panelV10.CreateListingOfControls(numberWidgets, progress);
                                     switch(v10Create)
                                     {
                                         case ExitCodes.Success:
-                                            m_controlContainer                      = threadVersion10;
+                                            m_controlContainer                      = panelV10;
                                             CleanDialogs();
                                             break;
                                         default:
@@ -613,23 +613,23 @@ namespace CANGeneratedDisplay
                                         CleanDialogs();
                                         EventLogger.Add(string.Format("Unable to read: \n\tIndex 0x5001 \n\tSub Index 0x4 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), MsgType.Error, ExitCodes.SDOIndexReadError);
                                         ShowDialog(string.Format("Unable to read: \n\tIndex 0x5001 \n\tSub Index 0x4 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), "SDO Read failure");
-                                        Environment.ExitCode    = 3;
+                                        Environment.ExitCode    = (int)ExitCodes.SDOIndexReadError;
                                         Close();
                                         return;
                                     }
                                     else
                                     {
-                                        CANGeneratedDisplayPanel_v20 threadVersion21    = new CANGeneratedDisplayPanel_v20(m_sdoClient, usabilityFeatures);
-                                        threadVersion21.ActionRequested                += TemplateControl_ActionRequested;
-                                        ExitCodes v21Create                             = threadVersion21.CreateListingOfControls(numberWidgets, progress);
-                                        switch (v21Create)
+                                        CANGeneratedDisplayPanel_v20 panelV20           = new CANGeneratedDisplayPanel_v20(m_sdoClient, usabilityFeatures);
+                                        panelV20.ActionRequested                       += TemplateControl_ActionRequested;
+                                        ExitCodes v20Create                             = panelV20.CreateListingOfControls(numberWidgets, progress);
+                                        switch (v20Create)
                                         {
                                             case ExitCodes.Success:
-                                                m_controlContainer                      = threadVersion21;
+                                                m_controlContainer                      = panelV20;
                                                 CleanDialogs();
                                                 break;
                                             default:
-                                                Environment.ExitCode                    = (int)v21Create;
+                                                Environment.ExitCode                    = (int)v20Create;
                                                 Close();
                                                 return;
                                         }
@@ -645,29 +645,29 @@ namespace CANGeneratedDisplay
                                         CleanDialogs();
                                         EventLogger.Add(string.Format("Unable to read: \n\tIndex 0x5001 \n\tSub Index 0x4 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), MsgType.Error, ExitCodes.SDOIndexReadError);
                                         ShowDialog(string.Format("Unable to read: \n\tIndex 0x5001 \n\tSub Index 0x4 \n\tNode ID 0x{0:X2} \n\tExit Code: ({1})", m_connectionOptions.ClientID, result), "SDO Read failure");
-                                        Environment.ExitCode    = 3;
+                                        Environment.ExitCode    = (int)ExitCodes.SDOIndexReadError;
                                         Close();
                                         return;
                                     }
                                     else
                                     {
-                                        uint v3TimeOut                                  = NMT_MISSED_MSG_ALLOWED;
-                                        uint timeOut                                    = 0;
-                                        // The timeout at sub-index 5 is optional. If the read
-                                        // fails, NMT_MISSED_MSG_ALLOWED (5) is used instead.
-                                        result                                          = m_sdoClient.ObjectRead(0x5001, 0x05, out timeOut, out errorCode);
+                                        uint v3PollRate                                 = POLLBOX_DEFAULT_HZ;
+                                        uint pollRate                                   = 0;
+                                        // The poll rate at sub-index 5 is optional. If the read
+                                        // fails, POLLBOX_DEFAULT_HZ (5) is used instead.
+                                        result                                          = m_sdoClient.ObjectRead(0x5001, 0x05, out pollRate, out errorCode);
                                         if (result == CANOpenStatus.CANOPEN_OK)
                                         {
-                                            v3TimeOut                                   = timeOut;
+                                            v3PollRate                                  = pollRate;
                                         }
 
-                                        CANGeneratedDisplayPanel_v30 threadVersion30    = new CANGeneratedDisplayPanel_v30(m_sdoClient, v3Usability, v3TimeOut);
-                                        threadVersion30.ActionRequested                += TemplateControl_ActionRequested;
-                                        ExitCodes v30Create                             = threadVersion30.CreateListingOfControls(numberWidgets, progress);
+                                        CANGeneratedDisplayPanel_v30 panelV30           = new CANGeneratedDisplayPanel_v30(m_sdoClient, v3Usability, v3PollRate);
+                                        panelV30.ActionRequested                       += TemplateControl_ActionRequested;
+                                        ExitCodes v30Create                             = panelV30.CreateListingOfControls(numberWidgets, progress);
                                         switch (v30Create)
                                         {
                                             case ExitCodes.Success:
-                                                m_controlContainer                      = threadVersion30;
+                                                m_controlContainer                      = panelV30;
                                                 CleanDialogs();
                                                 break;
                                             default:
@@ -682,7 +682,7 @@ namespace CANGeneratedDisplay
                                     CleanDialogs();
                                     EventLogger.Add(string.Format("Specification version of {0} is unsupported.", versionNumber), MsgType.Error, ExitCodes.VersionConflict);
                                     ShowDialog(string.Format("Specification version of {0} is unsupported.", versionNumber), "Unrecognized specification version");
-                                    Environment.ExitCode = 6;
+                                    Environment.ExitCode = (int)ExitCodes.VersionConflict;
                                     Close();
                                     return;
                             }
