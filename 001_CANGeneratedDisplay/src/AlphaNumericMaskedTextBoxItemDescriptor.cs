@@ -6,7 +6,7 @@ using CommonToolLibrary;
 namespace CANGeneratedDisplay
 {
     /// <summary>
-    /// Represents an alpha-numeric character (0-9, A-Z, a-z, Space) when used with a 'MaskedTextControl'
+    /// Represents an alpha-numeric character (0-9, A-Z, a-z, Space) when used with a 'MaskedTextBoxEx'
     /// </summary>
     public class AlphaNumericMaskedTextBoxItemDescriptor : MaskedTextBoxExItemDescriptor
     {
@@ -152,8 +152,8 @@ namespace CANGeneratedDisplay
         {
             // Converts the absolute mask position to an index in this item. With MaskPosition 4,
             // position 6 maps to 2.
-            int enumOrdinal = position - MaskPosition;
-            m_valueArray[enumOrdinal] = ' ';
+            int itemIndex = position - MaskPosition;
+            m_valueArray[itemIndex] = ' ';
 
             Value = new string(m_valueArray);
             return ' ';
@@ -169,7 +169,7 @@ namespace CANGeneratedDisplay
         /// <returns>Indicates whether if the value was successfully assigned or not to the combo box</returns>
         public override bool InsertValue(char character, int position, out MaskedTextResultHint hint)
         {
-            int enumOrdinal = position - MaskPosition;
+            int itemIndex = position - MaskPosition;
             string start = StartRange as string;
             string end = EndRange as string;
 
@@ -183,15 +183,15 @@ namespace CANGeneratedDisplay
 
                 // The bounds come from the same index of StartRange and EndRange, compared by
                 // KeyCodes index.
-                if (charVal < KeyCodes.IndexOf(start[enumOrdinal]) ||
-                    charVal > KeyCodes.IndexOf(end[enumOrdinal]))
+                if (charVal < KeyCodes.IndexOf(start[itemIndex]) ||
+                    charVal > KeyCodes.IndexOf(end[itemIndex]))
                 {
                     hint = MaskedTextResultHint.InvalidInput;
                     return false;
                 }
 
 
-                m_valueArray[enumOrdinal] = character;
+                m_valueArray[itemIndex] = character;
                 Value = new string(m_valueArray); ;
 
                 hint = MaskedTextResultHint.Success;

@@ -6,7 +6,7 @@ using CommonToolLibrary;
 namespace CANGeneratedDisplay
 {
     /// <summary>
-    /// Represents an allowable alphabetical character (A-Z, a-z, Space) when used with a 'MaskedTextControl'
+    /// Represents an allowable alphabetical character (A-Z, a-z, Space) when used with a 'MaskedTextBoxEx'
     /// </summary>
     public class AlphabetMaskedTextBoxItemDescriptor : MaskedTextBoxExItemDescriptor
     {
@@ -150,8 +150,8 @@ namespace CANGeneratedDisplay
         {
             // position is absolute within the whole mask. Subtracting MaskPosition gives the index
             // inside this item, for example 6 - 4 = 2, which must be below MaskLength.
-            int enumOrdinal = position - MaskPosition;
-            m_valueArray[enumOrdinal] = ' ';
+            int itemIndex = position - MaskPosition;
+            m_valueArray[itemIndex] = ' ';
 
             Value = new string(m_valueArray);
             return ' ';
@@ -167,14 +167,14 @@ namespace CANGeneratedDisplay
         /// <returns>Indicates whether if the value was successfully assigned or not to the combo box</returns>
         public override bool InsertValue(char character, int position, out MaskedTextResultHint hint)
         {
-            int enumOrdinal = position - MaskPosition;
+            int itemIndex = position - MaskPosition;
             string start = StartRange as string;
             string end = EndRange as string;
 
             // Whitespace is accepted at any position without a range check.
             if (Char.IsWhiteSpace(character))
             {
-                m_valueArray[enumOrdinal] = character;
+                m_valueArray[itemIndex] = character;
                 Value = new string(m_valueArray);
 
                 hint = MaskedTextResultHint.Success;
@@ -184,14 +184,14 @@ namespace CANGeneratedDisplay
             {
                 int charVal = KeyCodes.IndexOf(character);
 
-                if (charVal < KeyCodes.IndexOf(start[enumOrdinal]) ||
-                    charVal > KeyCodes.IndexOf(end[enumOrdinal]))
+                if (charVal < KeyCodes.IndexOf(start[itemIndex]) ||
+                    charVal > KeyCodes.IndexOf(end[itemIndex]))
                 {
                     hint = MaskedTextResultHint.InvalidInput;
                     return false;
                 }
 
-                m_valueArray[enumOrdinal] = character;
+                m_valueArray[itemIndex] = character;
                 Value = new string(m_valueArray);
 
                 hint = MaskedTextResultHint.Success;

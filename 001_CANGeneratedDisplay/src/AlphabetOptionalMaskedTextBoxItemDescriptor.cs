@@ -6,7 +6,7 @@ using CommonToolLibrary;
 namespace CANGeneratedDisplay
 {
     /// <summary>
-    /// Represents an alphabetical character (A-Z, a-z, Space) that is not required when used with a 'MaskedTextControl'
+    /// Represents an alphabetical character (A-Z, a-z, Space) that is not required when used with a 'MaskedTextBoxEx'
     /// </summary>
     public class AlphabetOptionalMaskedTextBoxItemDescriptor : MaskedTextBoxExItemDescriptor
     {
@@ -132,8 +132,8 @@ namespace CANGeneratedDisplay
         {
             // Converts the absolute mask position to an index in this item. With MaskPosition 4,
             // position 6 maps to 2.
-            int enumOrdinal = position - MaskPosition;
-            m_valueArray[enumOrdinal] = ' ';
+            int itemIndex = position - MaskPosition;
+            m_valueArray[itemIndex] = ' ';
 
             Value = new string(m_valueArray);
             return ' ';
@@ -149,14 +149,14 @@ namespace CANGeneratedDisplay
         /// <returns>Indicates whether if the value was successfully assigned or not to the combo box</returns>
         public override bool InsertValue(char character, int position, out MaskedTextResultHint hint)
         {
-            int enumOrdinal = position - MaskPosition;
+            int itemIndex = position - MaskPosition;
             string start = StartRange as string;
             string end = EndRange as string;
 
             // Whitespace skips the range check, which is how a position is left empty.
             if (Char.IsWhiteSpace(character))
             {
-                m_valueArray[enumOrdinal] = character;
+                m_valueArray[itemIndex] = character;
                 Value = new string(m_valueArray);
 
                 hint = MaskedTextResultHint.Success;
@@ -167,14 +167,14 @@ namespace CANGeneratedDisplay
                 // Letters are checked against this position's bounds by their index in KeyCodes.
                 int charVal = KeyCodes.IndexOf(character);
 
-                if (charVal < KeyCodes.IndexOf(start[enumOrdinal]) ||
-                    charVal > KeyCodes.IndexOf(end[enumOrdinal]))
+                if (charVal < KeyCodes.IndexOf(start[itemIndex]) ||
+                    charVal > KeyCodes.IndexOf(end[itemIndex]))
                 {
                     hint = MaskedTextResultHint.InvalidInput;
                     return false;
                 }
 
-                m_valueArray[enumOrdinal] = character;
+                m_valueArray[itemIndex] = character;
                 Value = new string(m_valueArray);
 
                 hint = MaskedTextResultHint.Success;

@@ -70,18 +70,18 @@ namespace CANGeneratedDisplay
             var result = SerializationHelper.Serialize(1, m_dynamicControlParameters.ValueDataType, out data);
             if (result != CANOpenStatus.CANOPEN_OK || data == null)
             {
-                var serializeInfo = string.Format("Unable to prepare execute command data \n\tIndex 0x{0:X4} \n\tSub Index 0x{1:X2} \n\tResult :{2}.", m_dynamicControlParameters.SDOIndex, 0x0D, result);
+                var serializeInfo = string.Format("Unable to prepare execute command data \n\tIndex 0x{0:X4} \n\tSub Index 0x{1:X2} \n\tResult :{2}.", m_dynamicControlParameters.SDOIndex, IDynamicParameters.VALUE_SUB_INDEX, result);
                 EventLogger.Add(serializeInfo, MsgType.Error);
                 GeneratedDisplayForm.ShowDialog(serializeInfo, "Data submittal failed");
                 return;
             }
 
             CANErrorCodes abortCode = new CANErrorCodes();
-            var opStatus = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, (byte)0x0D, data, out abortCode);
+            var opStatus = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, IDynamicParameters.VALUE_SUB_INDEX, data, out abortCode);
             // On failure the error is logged and shown, and no reread or recreate is requested.
             if (opStatus != CANOpenStatus.CANOPEN_OK)
             {
-                var info = string.Format("Unable to submit requested data due to communications error \n\tIndex 0x{0:X4} \n\tSub Index 0x{1:X2} \n\tResult :{2}.", m_dynamicControlParameters.SDOIndex, 0x0D, opStatus);
+                var info = string.Format("Unable to submit requested data due to communications error \n\tIndex 0x{0:X4} \n\tSub Index 0x{1:X2} \n\tResult :{2}.", m_dynamicControlParameters.SDOIndex, IDynamicParameters.VALUE_SUB_INDEX, opStatus);
                 EventLogger.Add(info, MsgType.Error, opStatus);
                 GeneratedDisplayForm.ShowDialog(info, "Data submittal failed");
             }

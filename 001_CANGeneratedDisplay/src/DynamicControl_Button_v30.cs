@@ -114,23 +114,22 @@ namespace CANGeneratedDisplay
 
             // Filled by the write call with the remote node's link-layer code; it is only reported
             // when the write fails.
-            CANOpenManager.CANErrorCodes carryOnResult = CANOpenManager.CANErrorCodes.NO_ERROR;  // This is used for link-layer responses only
+            CANOpenManager.CANErrorCodes abortCode = CANOpenManager.CANErrorCodes.NO_ERROR;  // This is used for link-layer responses only
 
             byte[] bytes;
-            int one = 1;
             // The trigger value 1 is serialized using the parameter's own data type, so the byte
             // count matches what the object expects.
-            CANOpenManager.SerializationHelper.Serialize(one, m_dynamicControlParameters.ValueDataType, out bytes);
+            CANOpenManager.SerializationHelper.Serialize(1, m_dynamicControlParameters.ValueDataType, out bytes);
 
             // Sub-index 13 holds the value for this object; the same sub-index is used in the
             // error text and when polling.
-            CANOpenManager.CANOpenStatus writeResult = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, 13, bytes, out carryOnResult);
+            CANOpenManager.CANOpenStatus writeResult = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, IDynamicParameters.VALUE_SUB_INDEX, bytes, out abortCode);
             if (writeResult != CANOpenManager.CANOpenStatus.CANOPEN_OK)
             {
                 // Index and sub-index appear in hex, padded to four and two digits, e.g. index
                 // 4096 shows as 0x1000 and sub-index 13 as 0x0D.
                 string message = string.Format("Unable to submit requested data due to communications error \n\tIndex 0x{0:X4} \n\tSub Index 0x{1:X2} \n\tOperation Result :{2}\n\tRemote Node Result :{3}.",
-                    m_dynamicControlParameters.SDOIndex, 13, writeResult, carryOnResult);
+                    m_dynamicControlParameters.SDOIndex, IDynamicParameters.VALUE_SUB_INDEX, writeResult, abortCode);
                 EventLogger.Add(message, MsgType.Error, writeResult, nameof(ControlButton_Click), @"C:\Work\devuser\BitBucket\cangenerateddisplays\CANGeneratedDisplayForm\GUI\Interfaces\v3.0\Controls\DynamicControl_Button_v30.cs");
                 GeneratedDisplayForm.ShowDialog(message, "Data submittal failed");
                 // A failed write stops here, so neither a rebuild nor a re-read is requested.
@@ -179,12 +178,12 @@ namespace CANGeneratedDisplay
             // upper limit on attempts.
             while (value != 3)
             {
-                CANOpenManager.CANOpenStatus carryOnResult = CANOpenManager.CANOpenStatus.CANOPEN_ERROR;
-                CANOpenManager.CANErrorCodes carryOnLinkLayerResult = CANOpenManager.CANErrorCodes.NO_ERROR;
+                CANOpenManager.CANOpenStatus readResult = CANOpenManager.CANOpenStatus.CANOPEN_ERROR;
+                CANOpenManager.CANErrorCodes abortCode = CANOpenManager.CANErrorCodes.NO_ERROR;
 
                 byte[] bytes = new byte[8];
 
-                while (carryOnResult != CANOpenManager.CANOpenStatus.CANOPEN_OK)
+                while (readResult != CANOpenManager.CANOpenStatus.CANOPEN_OK)
                 {
                     // Each read attempt is preceded by a one-second delay, so the first read
                     // happens a full second after the call.
@@ -192,8 +191,8 @@ namespace CANGeneratedDisplay
 
                     // Failed reads retry indefinitely on the same sub-index 13 until a read
                     // succeeds.
-                    carryOnResult = m_dynamicControlParameters.Client.ObjectRead(
-                        m_dynamicControlParameters.SDOIndex, 13, out bytes, out carryOnLinkLayerResult);
+                    readResult = m_dynamicControlParameters.Client.ObjectRead(
+                        m_dynamicControlParameters.SDOIndex, IDynamicParameters.VALUE_SUB_INDEX, out bytes, out abortCode);
                 }
 
                 object readValue;

@@ -50,7 +50,7 @@ namespace CANGeneratedDisplay
             // The bool is encoded in the parameter's declared data type, for example BOOLEAN or
             // VISIBLE_STRING.
             SerializationHelper.Serialize(ControlCheckBox.Checked, m_dynamicControlParameters.ValueDataType, out txdata);
-            var opStatus = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, (byte)0x0D, txdata, out opErrorCode);
+            var opStatus = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, IDynamicParameters.VALUE_SUB_INDEX, txdata, out opErrorCode);
             if (opStatus != CANOpenStatus.CANOPEN_OK)
             {
                 // Client must be a CANConnection here, or the cast throws while the error message
@@ -58,7 +58,7 @@ namespace CANGeneratedDisplay
                 var msg = string.Format("Unable to commit values\n\tControl Type: Checkbox\n\tRemote Node: {0:X2}\n\tIndex: 0x{1:X2}\n\tSubIndex: 0x{2:X2}\n\tExitCode: ({3})",
                                                     ((CANConnection)m_dynamicControlParameters.Client).ConnectionOptions.ClientID,
                                                     m_dynamicControlParameters.SDOIndex,
-                                                    0x0D,
+                                                    IDynamicParameters.VALUE_SUB_INDEX,
                                                     opStatus);
                 EventLogger.Add(msg, MsgType.Error, opStatus);
                 return ExitCodes.SDOParameterWriteError;
@@ -104,7 +104,7 @@ namespace CANGeneratedDisplay
             object data;
             // A failed read marks the box orange but still returns Success, leaving Value and the
             // check state as they were.
-            if (!m_dynamicControlParameters.ReadAttribute(0x0D, m_dynamicControlParameters.ValueDataType, out data))
+            if (!m_dynamicControlParameters.ReadAttribute(IDynamicParameters.VALUE_SUB_INDEX, m_dynamicControlParameters.ValueDataType, out data))
             {
                 ControlCheckBox.BackColor = System.Drawing.Color.Orange;
                 return ExitCodes.Success;

@@ -47,7 +47,7 @@ namespace CANGeneratedDisplay
                 // The value written is the 0-based position in the DropItems list, not the item
                 // text.
                 SerializationHelper.Serialize(ControlComboBox.SelectedIndex, m_dynamicControlParameters.ValueDataType, out txdata);
-                var opStatus = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, (byte)0x0D, txdata, out opErrorCode);
+                var opStatus = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, IDynamicParameters.VALUE_SUB_INDEX, txdata, out opErrorCode);
                 if (opStatus != CANOpenStatus.CANOPEN_OK)
                 {
                     var msg = string.Format("Unable to commit values\n\tControl Type: DropDown\n\tRemote Node: {0:X2}\n\tIndex: 0x{1:X2}\n\tSubIndex: 0x{2:X2}\n\tExitCode: ({3})",
@@ -85,7 +85,7 @@ namespace CANGeneratedDisplay
             object data;
             // A failed read marks the box orange, returns Success, and leaves the selection
             // unchanged.
-            if(!m_dynamicControlParameters.ReadAttribute<object>(0x0D, m_dynamicControlParameters.ValueDataType, out data))
+            if(!m_dynamicControlParameters.ReadAttribute<object>(IDynamicParameters.VALUE_SUB_INDEX, m_dynamicControlParameters.ValueDataType, out data))
             {
                 ControlComboBox.BackColor = System.Drawing.Color.Orange;
                 return ExitCodes.Success;

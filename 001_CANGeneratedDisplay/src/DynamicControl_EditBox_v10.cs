@@ -304,18 +304,18 @@ namespace CANGeneratedDisplay
                 if (string.IsNullOrWhiteSpace(m_dynamicControlParameters.MaskText))
                 {
                     // Use generic text box
-                    var textBoxEx = new TextBox();
-                    m_editBoxControl = textBoxEx;
+                    var textBox = new TextBox();
+                    m_editBoxControl = textBox;
 
-                    ControlTableLayoutPanel.Controls.Add(textBoxEx, 1, 0);
+                    ControlTableLayoutPanel.Controls.Add(textBox, 1, 0);
 
-                    textBoxEx.Anchor = AnchorStyles.Left | AnchorStyles.Right;
-                    textBoxEx.Margin = new Padding(0);
-                    textBoxEx.Text = m_dynamicControlParameters.Value.ToString();
+                    textBox.Anchor = AnchorStyles.Left | AnchorStyles.Right;
+                    textBox.Margin = new Padding(0);
+                    textBox.Text = m_dynamicControlParameters.Value.ToString();
                     // A Precision of 0 means no length set, so the limit becomes 255 characters.
-                    textBoxEx.MaxLength = (int)(m_dynamicControlParameters.Precision == 0 ? byte.MaxValue : m_dynamicControlParameters.Precision);
+                    textBox.MaxLength = (int)(m_dynamicControlParameters.Precision == 0 ? byte.MaxValue : m_dynamicControlParameters.Precision);
 
-                    m_value = textBoxEx.Text;
+                    m_value = textBox.Text;
                 }
                 else
                 {

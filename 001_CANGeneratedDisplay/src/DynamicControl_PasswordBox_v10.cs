@@ -79,18 +79,18 @@ namespace CANGeneratedDisplay
             // Success is still returned.
             if (ControlTextBox.Enabled)
             {
-                var m_dataType = m_dynamicControlParameters.ValueDataType;
+                var dataType = m_dynamicControlParameters.ValueDataType;
 
-                if (m_dataType == DataType.VISIBLE_STRING)
+                if (dataType == DataType.VISIBLE_STRING)
                 {
                     byte[] bytes;
                     SerializationHelper.Serialize(ControlTextBox.Text, DataType.VISIBLE_STRING, out bytes);
                     // This write and the read in RereadControlParameters both use subindex 0x0D,
                     // so keep them matched.
-                    var statusCode = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, 0x0D, bytes, out abortReason);
+                    var statusCode = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, IDynamicParameters.VALUE_SUB_INDEX, bytes, out abortReason);
                     if (statusCode != CANOpenStatus.CANOPEN_OK)
                     {
-                        EventLogger.Add(string.Format("Unable to commit values\n\tControl Type: PasswordBox(String)\n\tRemote Node: {0:X2}\n\tIndex: 0x{1:X2}\n\tSubIndex: 0x{2:X2}\n\tExitCode: ({3})", ((CANConnection)m_dynamicControlParameters.Client).ConnectionOptions.ClientID, m_dynamicControlParameters.SDOIndex, 0x0D, statusCode), MsgType.Error, statusCode);
+                        EventLogger.Add(string.Format("Unable to commit values\n\tControl Type: PasswordBox(String)\n\tRemote Node: {0:X2}\n\tIndex: 0x{1:X2}\n\tSubIndex: 0x{2:X2}\n\tExitCode: ({3})", ((CANConnection)m_dynamicControlParameters.Client).ConnectionOptions.ClientID, m_dynamicControlParameters.SDOIndex, IDynamicParameters.VALUE_SUB_INDEX, statusCode), MsgType.Error, statusCode);
                         return ExitCodes.SDOParameterWriteError;
                     }
                 }
@@ -109,7 +109,7 @@ namespace CANGeneratedDisplay
 
                     byte[] bytes;
                     SerializationHelper.Serialize(valueObj, m_dynamicControlParameters.ValueDataType, out bytes);
-                    var statusCode = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, 0x0D, bytes, out abortReason);
+                    var statusCode = m_dynamicControlParameters.Client.ObjectWrite(m_dynamicControlParameters.SDOIndex, IDynamicParameters.VALUE_SUB_INDEX, bytes, out abortReason);
                     if (statusCode != CANOpenStatus.CANOPEN_OK)
                     {
                         EventLogger.Add(string.Format("Unable to commit values\n\tControl Type: PasswordBox(Numeric)\n\tRemote Node: {0:X2}\n\tIndex: 0x{1:X2}\n\tSubIndex: 0x{2:X2}\n\tExitCode: ({3})",
@@ -158,7 +158,7 @@ namespace CANGeneratedDisplay
             string readText;
             // On a failed read the text and stored value stay as they were and the box turns
             // orange. Success is returned either way.
-            if (!m_dynamicControlParameters.ReadAttribute(0x0D, m_dynamicControlParameters.ValueDataType, out readText))
+            if (!m_dynamicControlParameters.ReadAttribute(IDynamicParameters.VALUE_SUB_INDEX, m_dynamicControlParameters.ValueDataType, out readText))
             {
                 ControlTextBox.BackColor = Color.Orange;
             }
@@ -250,7 +250,7 @@ namespace CANGeneratedDisplay
             ControlTextBox.Validating += ControlTextBox_Validating;
             LostFocus += ControlTextBox_LostFocus;
 
-            // Only ReadWriteOutput access enables editing, and CommitChanges writes only while the
+            // Only READ_WRITE access enables editing, and CommitChanges writes only while the
             // box is enabled.
             ControlTextBox.Enabled = m_dynamicControlParameters.Access.HasFlag(Access.READ_WRITE);
         }
@@ -270,11 +270,11 @@ namespace CANGeneratedDisplay
             result = string.Empty;
 
             // Visible strings skip every check and are always valid, even when blank.
-            var m_dataType = m_dynamicControlParameters.ValueDataType;
+            var dataType = m_dynamicControlParameters.ValueDataType;
 
 
             // 2) Validate if the value is within the allowable bounds of the provided data type
-            if (m_dataType != DataType.VISIBLE_STRING)
+            if (dataType != DataType.VISIBLE_STRING)
             {
                 if (string.IsNullOrWhiteSpace(control.Text))
                 {

@@ -108,7 +108,7 @@ namespace CANGeneratedDisplay
         public ExitCodes RereadControlParameters()
         {
             // We read the specific value from the SDO
-            if (!m_dynamicControlParameters.ReadAttribute<object>(13, m_dynamicControlParameters.ValueDataType, out object tempValue))
+            if (!m_dynamicControlParameters.ReadAttribute<object>(IDynamicParameters.VALUE_SUB_INDEX, m_dynamicControlParameters.ValueDataType, out object tempValue))
             {
                 // A failed read marks the box orange but still returns Success and leaves the
                 // previous text showing.
@@ -176,10 +176,10 @@ namespace CANGeneratedDisplay
                         decimalValue = (decimal)Convert.ChangeType(m_dynamicControlParameters.Value, typeof(decimal));
 
                         // Get the scalar ready
-                        decimal scalarMultipler = (decimal)Math.Pow(10, (double)m_dynamicControlParameters.Scalar);
+                        decimal scalarMultiplier = (decimal)Math.Pow(10, (double)m_dynamicControlParameters.Scalar);
 
                         // Put this into the textbox, using the specified precision and units.
-                        ControlTextBox.Text = (decimalValue * scalarMultipler).ToString(string.Format("F{0}", m_dynamicControlParameters.Precision));
+                        ControlTextBox.Text = (decimalValue * scalarMultiplier).ToString(string.Format("F{0}", m_dynamicControlParameters.Precision));
                         // Scaling multiplies by 10 to the power Scalar; e.g. raw 1234 with Scalar
                         // -2 and Precision 1 displays 12.3.
                         ControlTextBox.BackColor = Color.Empty;
@@ -283,10 +283,10 @@ namespace CANGeneratedDisplay
                         // The dron down is NULL, then we need to calculate and display the scalar value.
 
                         // Get the scalar ready
-                        decimal scalarMultipler = (decimal)Math.Pow(10, (double)m_dynamicControlParameters.Scalar);
+                        decimal scalarMultiplier = (decimal)Math.Pow(10, (double)m_dynamicControlParameters.Scalar);
 
                         // Put this into the textbox, using the specified precision and units.
-                        ControlTextBox.Text = (decimalValue * scalarMultipler).ToString(string.Format("F{0}", m_dynamicControlParameters.Precision));
+                        ControlTextBox.Text = (decimalValue * scalarMultiplier).ToString(string.Format("F{0}", m_dynamicControlParameters.Precision));
                     }
                     else
                     {

@@ -104,7 +104,7 @@ namespace CANGeneratedDisplay
 		private void SetupControl()
         {
             ControlButton.Text = m_dynamicControlParameters.Caption;
-            // Without ReadWriteOutput access the button is disabled, so the reset cannot be
+            // Without READ_WRITE access the button is disabled, so the reset cannot be
             // requested.
             ControlButton.Enabled = m_dynamicControlParameters.Access.HasFlag(Access.READ_WRITE);
             ControlToolTip.SetToolTip(ControlButton, m_dynamicControlParameters.Description);

@@ -131,7 +131,7 @@ namespace CANGeneratedDisplay
 		private void SetupControl()
         {
             ResetDefaultButton.Text = m_dynamicControlParameters.Caption;
-            // Without ReadWriteOutput access the button is disabled and submitting is impossible.
+            // Without READ_WRITE access the button is disabled and submitting is impossible.
             ResetDefaultButton.Enabled = m_dynamicControlParameters.Access.HasFlag(Access.READ_WRITE);
             ControlToolTip.SetToolTip(ResetDefaultButton, m_dynamicControlParameters.Description);
         }

@@ -87,7 +87,7 @@ namespace CANGeneratedDisplay
         private static Form m_standardWindow;
 
         /// <summary>
-        /// Used to calculate the new panel widths based on the panel size when the main form is resized.
+        /// The panel built for the device's layout version; actions and polling are forwarded to it.
         /// </summary>
         private IDynamicPanel m_controlContainer;
 
