@@ -50,10 +50,10 @@ namespace CANOpenManager
             {
                 UInt64 val = Convert.ToUInt64(str, radix);
                 UInt32 mscofday = (UInt32)(val & 0xfffffff);
-                UInt16 daysfrom1984 = (UInt16)((val >> 32) & 0xffff);
+                UInt16 days = (UInt16)((val >> 32) & 0xffff);
                 // The day count is widened to double so that days times milliseconds cannot
                 // overflow; for example 2 days and 500 ms give 172800500 ms.
-                value = TimeSpan.FromMilliseconds(mscofday + (double)daysfrom1984 * MILLISECONDS_PER_DAY);
+                value = TimeSpan.FromMilliseconds(mscofday + (double)days * MILLISECONDS_PER_DAY);
                 return true;
             }
             catch
@@ -73,7 +73,7 @@ namespace CANOpenManager
 
             // Milliseconds are capped at one day so the day count stays the sole carrier of whole
             // days.
-            UInt32 val1 = (UInt32)(Math.Min(MILLISECONDS_PER_DAY, BitConverter.ToUInt32(bytes, startingIndex)));
+            UInt32 val1 = Math.Min(MILLISECONDS_PER_DAY, BitConverter.ToUInt32(bytes, startingIndex));
             UInt16 val2 = BitConverter.ToUInt16(bytes, startingIndex + 4);
             result = TimeSpan.FromMilliseconds((val1 + ((double)val2 * MILLISECONDS_PER_DAY)));
             return CANOpenStatus.CANOPEN_OK;
@@ -84,11 +84,11 @@ namespace CANOpenManager
             result = new byte[6];
             TimeSpan ts = (TimeSpan)data;
             // Days are truncated toward zero and later cut to 16 bits when they are written.
-            UInt32 daysfrom1984 = (uint)ts.TotalDays;
+            UInt32 days = (uint)ts.TotalDays;
             // The remainder after whole days goes into the four millisecond bytes; for example 1.5
             // days gives day 1 and 43200000 ms.
             Array.ConstrainedCopy(BitConverter.GetBytes((UInt32)(ts.TotalMilliseconds % (MILLISECONDS_PER_DAY))), 0, result, 0, 4);
-            Array.ConstrainedCopy(BitConverter.GetBytes((ushort)daysfrom1984), 0, result, 4, 2);
+            Array.ConstrainedCopy(BitConverter.GetBytes((ushort)days), 0, result, 4, 2);
             return CANOpenStatus.CANOPEN_OK;
         }
 

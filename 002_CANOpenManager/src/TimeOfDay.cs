@@ -85,7 +85,7 @@ namespace CANOpenManager
 
             // Milliseconds are capped at one full day, so a corrupt value cannot roll over into
             // the next day.
-            UInt32 val1 = (UInt32)(Math.Min(MILLISECONDS_PER_DAY, BitConverter.ToUInt32(bytes, startingIndex)));
+            UInt32 val1 = Math.Min(MILLISECONDS_PER_DAY, BitConverter.ToUInt32(bytes, startingIndex));
             UInt16 val2 = BitConverter.ToUInt16(bytes, startingIndex + 4);
             result = m_epoch.Add(TimeSpan.FromMilliseconds(val1 + (double)val2 * MILLISECONDS_PER_DAY));
             return CANOpenStatus.CANOPEN_OK;

@@ -54,7 +54,7 @@ namespace CANOpenManager
         public override CANOpenStatus Deserialize(byte[] bytes, int startingIndex, out object result)
         {
             // Needs eight bytes from startingIndex; no length check is made here.
-            result = (Convert.ToUInt64(BitConverter.ToUInt64(bytes, startingIndex)));
+            result = BitConverter.ToUInt64(bytes, startingIndex);
             return CANOpenStatus.CANOPEN_OK;
         }
 

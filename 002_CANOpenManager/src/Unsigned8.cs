@@ -42,7 +42,7 @@ namespace CANOpenManager
 
             try
             {
-                value = (byte)Convert.ToByte(str, radix);
+                value = Convert.ToByte(str, radix);
                 return true;
             }
             catch
@@ -54,7 +54,7 @@ namespace CANOpenManager
         public override CANOpenStatus Deserialize(byte[] bytes, int startingIndex, out object result)
         {
             // Reads only the byte at startingIndex; an index past the end throws.
-            result = (Byte)bytes[startingIndex];
+            result = bytes[startingIndex];
             return CANOpenStatus.CANOPEN_OK;
         }
 

@@ -77,7 +77,7 @@ namespace CANOpenManager
             }
 
             /// <summary>
-            /// Only a Standard node is written. Every entry whose category is not EMPTY goes there
+            /// Only a Standard node is written. Every entry whose category is not HIDDEN goes there
             /// whatever its index, and no Manufacturer_Specific node is produced. Write errors
             /// throw; otherwise true is returned.
             /// </summary>
@@ -383,8 +383,8 @@ namespace CANOpenManager
 
             /// <summary>
             /// Entries are written in the order objectDictionary.Values yields them. Entries of
-            /// category EMPTY are left out along with all their sub-elements, as are null
-            /// sub-elements and sub-elements of category EMPTY. The index is written as 0x plus
+            /// category HIDDEN are left out along with all their sub-elements, as are null
+            /// sub-elements and sub-elements of category HIDDEN. The index is written as 0x plus
             /// four hex digits, so 4120 becomes 0x1018, which Load parses back with base 16.
             /// </summary>
             private void SaveSDOElements(ObjectDictionary objectDictionary, XmlDocument doc, XmlNode root)
@@ -417,7 +417,7 @@ namespace CANOpenManager
                             {
                                 // Create sub node.
                                 sdo_sub_element = doc.CreateElement("SubElement");
-                                // Set sub element attribute if not empty category.
+                                // Set sub element attribute if not HIDDEN category.
                                 sdo_sub_element.SetAttribute("index", "0x" + sub_item.SubIndex.ToString("X2"));
                                 sdo_sub_element.SetAttribute("description", sub_item.Name);
                                 sdo_sub_element.SetAttribute("category", sub_item.Category.ToString());

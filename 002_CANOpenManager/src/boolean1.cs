@@ -85,8 +85,7 @@ namespace CANOpenManager
         public override CANOpenStatus Deserialize(byte[] bytes, int startingIndex, out object result)
         {
             // Only the lowest bit of the byte is read, so 0x02 deserializes as false.
-            bool value = (bytes[startingIndex] & 0x01) == 0x01;
-            result = value;
+            result = (bytes[startingIndex] & 0x01) == 0x01;
             return CANOpenStatus.CANOPEN_OK;
         }
 

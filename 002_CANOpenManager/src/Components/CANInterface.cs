@@ -535,12 +535,12 @@ namespace CANOpenManager.Components
                     while ((readConstraint-- > 0) && (CanRead(out id, out msg, out dlc, out flags) == CANOpenStatus.CANOPEN_OK))
                     { 
                         // One timestamp is taken per frame and shared by all its handlers.
-                        ulong utcTime = SerializationHelper.GetTimestamp();
+                        ulong timestamp = SerializationHelper.GetTimestamp();
                         foreach (CANMessageOrderedInvocation item in m_backingInvocationList)
                         {
                             // Every handler receives the same msg array instance. A handler that
                             // keeps or changes the data must copy it.
-                            item.EventHandler(id, msg, dlc, (CANMessageType)flags, utcTime);
+                            item.EventHandler(id, msg, dlc, (CANMessageType)flags, timestamp);
                         }
                     }
                 }
@@ -563,12 +563,12 @@ namespace CANOpenManager.Components
                 {
                     while ((readConstraint-- > 0) && (CanRead(out id, out msg, out dlc, out flags) == CANOpenStatus.CANOPEN_OK))
                     {
-                        ulong utcTime = SerializationHelper.GetTimestamp();
+                        ulong timestamp = SerializationHelper.GetTimestamp();
                         foreach (CANMessageOrderedInvocation item in m_backingInvocationList)
                         {
                             if(item.Priority > CANComponentPriority.None)
                             {
-                                item.EventHandler(id, msg, dlc, (CANMessageType)flags, utcTime);
+                                item.EventHandler(id, msg, dlc, (CANMessageType)flags, timestamp);
                             }
                         }
                     }

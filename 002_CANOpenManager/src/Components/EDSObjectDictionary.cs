@@ -264,7 +264,7 @@ namespace CANOpenManager.Components
             element.StartUpdate();
 
             // Single index only contains a single SubIndex object
-            SDOSubElement subElement = new SDOSubElement(name, subIndex, category, (ObjectCode)7, dataType, access, pdoMapping,
+            SDOSubElement subElement = new SDOSubElement(name, subIndex, category, ObjectCode.VAR, dataType, access, pdoMapping,
                 String.IsNullOrEmpty(defaultValue) ? SerializationHelper.GetDefaultValue(dataType) : SerializationHelper.Parse(defaultValue, dataType),
                 String.IsNullOrEmpty(minimumValue) ? SerializationHelper.GetMinimumValue(dataType) : SerializationHelper.Parse(minimumValue, dataType),
                 String.IsNullOrEmpty(maximumValue) ? SerializationHelper.GetMaximumValue(dataType) : SerializationHelper.Parse(maximumValue, dataType));
@@ -351,21 +351,21 @@ namespace CANOpenManager.Components
 
         private void SaveFileInfo(ObjectDictionary objectDictionary, Configuration root)
         {
-            ODFileInfo fiileInfo = objectDictionary.FileInfo;
+            ODFileInfo fileInfo = objectDictionary.FileInfo;
             Section fileInfoSection = new Section("FileInfo");
-            fileInfoSection.Add(new Setting("FileName", fiileInfo.FileName));
-            fileInfoSection.Add(new Setting("FileVersion", fiileInfo.FileVersion));
-            fileInfoSection.Add(new Setting("FileRevision", fiileInfo.FileRevision));
-            fileInfoSection.Add(new Setting("EdsVersion", fiileInfo.EdsVersion));
-            fileInfoSection.Add(new Setting("Description", fiileInfo.Description));
-            fileInfoSection.Add(new Setting("CreatedBy", fiileInfo.CreatedBy));
+            fileInfoSection.Add(new Setting("FileName", fileInfo.FileName));
+            fileInfoSection.Add(new Setting("FileVersion", fileInfo.FileVersion));
+            fileInfoSection.Add(new Setting("FileRevision", fileInfo.FileRevision));
+            fileInfoSection.Add(new Setting("EdsVersion", fileInfo.EdsVersion));
+            fileInfoSection.Add(new Setting("Description", fileInfo.Description));
+            fileInfoSection.Add(new Setting("CreatedBy", fileInfo.CreatedBy));
             // The date and time are split into separate settings in MM/dd/yyyy and HH:mm:ss form,
             // matching the keys LoadFileInfo joins back together.
-            fileInfoSection.Add(new Setting("CreationDate", fiileInfo.CreationTime.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture)));
-            fileInfoSection.Add(new Setting("CreationTime", fiileInfo.CreationTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture)));
-            fileInfoSection.Add(new Setting("ModifiedBy", fiileInfo.ModifiedBy));
-            fileInfoSection.Add(new Setting("ModificationDate", fiileInfo.LastModified.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture)));
-            fileInfoSection.Add(new Setting("ModificationTime", fiileInfo.LastModified.ToString("HH:mm:ss", CultureInfo.InvariantCulture)));
+            fileInfoSection.Add(new Setting("CreationDate", fileInfo.CreationTime.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture)));
+            fileInfoSection.Add(new Setting("CreationTime", fileInfo.CreationTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture)));
+            fileInfoSection.Add(new Setting("ModifiedBy", fileInfo.ModifiedBy));
+            fileInfoSection.Add(new Setting("ModificationDate", fileInfo.LastModified.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture)));
+            fileInfoSection.Add(new Setting("ModificationTime", fileInfo.LastModified.ToString("HH:mm:ss", CultureInfo.InvariantCulture)));
             root.Add(fileInfoSection);
         }
 

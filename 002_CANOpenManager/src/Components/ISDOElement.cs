@@ -243,7 +243,7 @@ namespace CANOpenManager.Components
         [Description("Specifies if the object entry is optional or mandatory or conditional in case the object is present")]
         public Category Category
         {
-            // Entries of category EMPTY are left out when saved to XML.
+            // Entries of category HIDDEN are left out when saved to XML.
             get
             {
                 return m_category;

@@ -64,7 +64,7 @@ namespace CANOpenManager.Components {
         }
 
         protected override CANOpenStatus CanFrameConsumer(Int32 id, Byte[] data, UInt32 dlc, CANMessageType flags, UInt64 timestamp) {
-            if(((Int32)(id & 0x700) == 0x700) && ((flags & CANMessageType.RTR) != CANMessageType.RTR)) {
+            if(((id & 0x700) == 0x700) && ((flags & CANMessageType.RTR) != CANMessageType.RTR)) {
                 Byte nodeId = (Byte)(id & 0x7F);
                 Byte nodeState = (Byte)(data[0] & 0x7F);
 
@@ -122,7 +122,7 @@ namespace CANOpenManager.Components {
         public CANOpenStatus SetNodeState(NMTCommandedState commandedState) {
             NMTNodeState expectedState = NMTNodeState.Undefined;
 
-            switch((NMTCommandedState)commandedState) {
+            switch(commandedState) {
             case NMTCommandedState.Stopped:
                 expectedState = NMTNodeState.Stopped;
                 this.InternalNodeState = NMTNodeState.Stopped;
@@ -157,7 +157,7 @@ namespace CANOpenManager.Components {
                 return CANOpenStatus.CANOPEN_ARG_ERROR;
             }
 
-            switch((NMTCommandedState)commandedState) {
+            switch(commandedState) {
             case NMTCommandedState.Stopped:
                 m_nodeList[remoteNodeID].ExpectedState = NMTNodeState.Stopped;
                 break;
@@ -251,20 +251,20 @@ namespace CANOpenManager.Components {
 
         private void CheckNodeStatus() {
             while(!m_exitEvent.WaitOne(0, true)) {
-                UInt64 unixTimestamp = SerializationHelper.GetTimestamp();
+                UInt64 timestamp = SerializationHelper.GetTimestamp();
 
                 foreach(var pair in m_watchedNodeList) {
-                    if(pair.Value.HeartbeatMonitor && (unixTimestamp > (pair.Value.HeartbeatTimeStamp + pair.Value.HeartbeatTimeout))) {
+                    if(pair.Value.HeartbeatMonitor && (timestamp > (pair.Value.HeartbeatTimeStamp + pair.Value.HeartbeatTimeout))) {
                         pair.Value.HeartbeatTimeStamp = SerializationHelper.GetTimestamp();
                         pair.Value.NodeState = NMTNodeState.Undefined;
                         pair.Value.HeartbeatAwaitingRecovery = true;
 
-                        StateReceived?.Invoke(this, new NMTOperationStateChangedMessageEventArgs(pair.Key, pair.Value.NodeState, pair.Value.ExpectedState, NMTNodeStateChangeReason.Timeout, unixTimestamp));
+                        StateReceived?.Invoke(this, new NMTOperationStateChangedMessageEventArgs(pair.Key, pair.Value.NodeState, pair.Value.ExpectedState, NMTNodeStateChangeReason.Timeout, timestamp));
 
-                        unixTimestamp = SerializationHelper.GetTimestamp();
+                        timestamp = SerializationHelper.GetTimestamp();
                     }
 
-                    if(pair.Value.NodeGuarded && (unixTimestamp > (pair.Value.NodeGuardTimeStamp + pair.Value.NodeGuardCycleTime))) {
+                    if(pair.Value.NodeGuarded && (timestamp > (pair.Value.NodeGuardTimeStamp + pair.Value.NodeGuardCycleTime))) {
                         if(pair.Value.NodeGuardMissedMessage < pair.Value.NodeGuardLifeTime) {
                             pair.Value.NodeGuardMissedMessage++;
                             pair.Value.NodeGuardTimeStamp = SerializationHelper.GetTimestamp();
@@ -273,9 +273,9 @@ namespace CANOpenManager.Components {
                             pair.Value.NodeState = NMTNodeState.Undefined;
                             pair.Value.NodeGuardTimeStamp = SerializationHelper.GetTimestamp();
 
-                            StateReceived?.Invoke(this, new NMTOperationStateChangedMessageEventArgs(pair.Key, pair.Value.NodeState, pair.Value.ExpectedState, NMTNodeStateChangeReason.Timeout, unixTimestamp));
+                            StateReceived?.Invoke(this, new NMTOperationStateChangedMessageEventArgs(pair.Key, pair.Value.NodeState, pair.Value.ExpectedState, NMTNodeStateChangeReason.Timeout, timestamp));
 
-                            unixTimestamp = SerializationHelper.GetTimestamp();
+                            timestamp = SerializationHelper.GetTimestamp();
                         }
 
                         // Request the node's state: a remote frame on its error control COB-ID

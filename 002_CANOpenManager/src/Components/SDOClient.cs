@@ -1047,8 +1047,7 @@ namespace CANOpenManager.Components {
         private void SetClientCommandSpecifierInitialUploadBlockResponse() {
             // 0xA3 is block upload with subcommand 3, which tells the server to start sending
             // segments.
-            U8 mxls = 0xA0 | 0x03;
-            m_txData[0] = mxls;
+            m_txData[0] = 0xA0 | 0x03;
         }
 
         private void SetClientCommandSpecifierUploadSegmentRequest() {
@@ -1170,11 +1169,11 @@ namespace CANOpenManager.Components {
 
 
         private CANOpenStatus HandleInitialUploadResponse() {
-            byte serverResponse = 0;
+            byte noOfDataBytes = 0;
             bool dataSizeIncluded = false;
             bool expedited = false;
 
-            CANOpenStatus ret = GetServerCommandSpecifierInitialUploadResponse(out serverResponse, out expedited, out dataSizeIncluded);
+            CANOpenStatus ret = GetServerCommandSpecifierInitialUploadResponse(out noOfDataBytes, out expedited, out dataSizeIncluded);
 
             if (ret != CANOpenStatus.CANOPEN_OK) {
                 SetClientServerAbortTransfer(m_appIndex, m_appSubIndex, CANErrorCodes.COMMAND_SPECIFIER_UNKNOWN);
@@ -1198,7 +1197,7 @@ namespace CANOpenManager.Components {
 
             U32 settedData = 0;
             U8 settedBytes = 0;
-            ret = GetData(out settedData, out settedBytes, serverResponse);
+            ret = GetData(out settedData, out settedBytes, noOfDataBytes);
             if (ret != CANOpenStatus.CANOPEN_OK) {
                 SetClientServerAbortTransfer(m_appIndex, m_appSubIndex, CANErrorCodes.GENERAL_ERROR);
                 WriteToCanBus();
@@ -1329,10 +1328,10 @@ namespace CANOpenManager.Components {
         private CANOpenStatus HandleUploadBlockResponse() {
             CANOpenStatus ret = CANOpenStatus.CANOPEN_ERROR;
 
-            bool lastByte = false;
+            bool lastSegment = false;
             byte blockSegmentCounter = 0;
 
-            GetBlockSegmentHeader(out lastByte, out blockSegmentCounter);
+            GetBlockSegmentHeader(out lastSegment, out blockSegmentCounter);
 
             // A counter that does not match the next expected segment ends the block early. If
             // some segments arrived, the last good one (count - 1) is acknowledged so the server
@@ -1361,11 +1360,11 @@ namespace CANOpenManager.Components {
             // A block is complete when the server flags the last segment or the counter reaches
             // the agreed block size. The acknowledgement then resets counting to 1 for the next
             // block, unless this was the last one.
-            if (lastByte || blockSegmentCounter >= m_blockSize) {
+            if (lastSegment || blockSegmentCounter >= m_blockSize) {
                 ret = SetClientCommandSpecifierBlockUploadResponse(2, blockSegmentCounter, m_blockSize);
                 if (ret == CANOpenStatus.CANOPEN_OK) {
                     //setup for receiving the next block segment
-                    if (lastByte) {
+                    if (lastSegment) {
                         SetState(SDOClientWaitStates.WAIT_UPLOAD_END_BLOCK_RESPONSE);
                     } else {
                         m_blockSegmentCount = 1;
@@ -1462,11 +1461,11 @@ namespace CANOpenManager.Components {
         private void SetClientCommandSpecifierInitialBlockDownloadRequest(bool crcSupport, bool sizeIncluded) {
             // 0xC0 is client command 6, block download. Bit 2 asks for a CRC and bit 1 says a size
             // follows, so both give 0xC6.
-            byte mxls = 0xC0;
-            mxls |= (byte)(Convert.ToByte(crcSupport) << 2);
-            mxls |= (byte)(Convert.ToByte(sizeIncluded) << 1);
-            mxls |= 0x00;
-            m_txData[0] = mxls;
+            byte command = 0xC0;
+            command |= (byte)(Convert.ToByte(crcSupport) << 2);
+            command |= (byte)(Convert.ToByte(sizeIncluded) << 1);
+            command |= 0x00;
+            m_txData[0] = command;
         }
 
         private CANOpenStatus SetClientCommandSpecifierEndBlockDownloadRequest(byte n, ushort crc) {
@@ -1773,14 +1772,14 @@ namespace CANOpenManager.Components {
 
                 if (GetRestAppBuffer() != 0) {
                     //we move back pointer if we have not tranish all data
-                    m_appBuffer.Position -= (U32)(backTransmitSegments * 7);
+                    m_appBuffer.Position -= backTransmitSegments * 7;
                 } else {
                     //if we transferd all data already, then we should just move back to the last part that was lost
                     //, but in case that we drop the last segment, we deduce on pointer
                     if (m_appBuffer.Length % 7 != 0) {
-                        m_appBuffer.Position -= (U32)(backTransmitSegments * 7);
+                        m_appBuffer.Position -= backTransmitSegments * 7;
                     } else {
-                        m_appBuffer.Position -= (U32)((backTransmitSegments - 1) * 7);
+                        m_appBuffer.Position -= (backTransmitSegments - 1) * 7;
                     }
                 }
 

@@ -149,8 +149,7 @@ namespace CANOpenManager.Components
             status = HandleDownloadSegmentRequest();
             break;
           case SDOServerSdoState.WAIT_UPLOAD_SEGMENT_REQUEST:
-            // The handler's name is misspelled and is used here exactly as declared.
-            status = HandeUploadSegmentRequest();
+            status = HandleUploadSegmentRequest();
             break;
           case SDOServerSdoState.WAIT_DOWNLOAD_BLOCK:
             status = HandleDownloadBlockSegmentRequest();
@@ -285,7 +284,7 @@ namespace CANOpenManager.Components
         blockSize = SerializationHelper.GetByteValue(m_rxData, 4);
         // pst is the protocol switch threshold. If the object is no larger than this, the server
         // falls back to a normal upload instead of a block upload.
-        pst = (byte)SerializationHelper.GetByteValue(m_rxData, 5);
+        pst = SerializationHelper.GetByteValue(m_rxData, 5);
 
         return CANOpenStatus.CANOPEN_OK;
       }
@@ -295,9 +294,8 @@ namespace CANOpenManager.Components
 
     private CANOpenStatus GetClientCommandSpecifierEndBlockDownloadRequest(out byte numberOfDataBytes, out ushort crc)
     {
-      int temp = 0;
-      // This chained assignment sets both out parameters to zero before the checks.
-      numberOfDataBytes = (byte)(crc = (byte)temp);
+      numberOfDataBytes = 0;
+      crc = 0;
       byte data = m_rxData[0];
       byte cmd = (byte)((data >> 5) & 0x07);
       byte cs = (byte) (data & 0x01);
@@ -316,8 +314,7 @@ namespace CANOpenManager.Components
 
     private CANOpenStatus GetServerCommandSpecifierBlockUploadResponse(out byte subCommand, out byte ackSequence, out byte blockSize)
     {
-      int temp = 0;
-      blockSize = (byte)(subCommand = ackSequence = (byte)temp);
+      blockSize = subCommand = ackSequence = 0;
 
       byte data = m_rxData[0];
 
@@ -452,7 +449,7 @@ namespace CANOpenManager.Components
       return ClearTxCanDataField(1, 7);
     }
 
-    private CANOpenStatus SetClientCommandSpecifierEndBlockkUploadRequest(byte n, ushort crc)
+    private CANOpenStatus SetClientCommandSpecifierEndBlockUploadRequest(byte n, ushort crc)
     {
       // n must fit the three-bit field at bits 2..4.
       if (n >= 0 && n <= 7)
@@ -1006,7 +1003,7 @@ namespace CANOpenManager.Components
                 crc = SDO.CalculateCRC(0, m_appBuffer);
               }
 
-              this.SetClientCommandSpecifierEndBlockkUploadRequest(n, crc);
+              this.SetClientCommandSpecifierEndBlockUploadRequest(n, crc);
               this.WriteToCanBus();
               SetState(SDOServerSdoState.WAIT_END_BLOCK_UPLOAD_RESPONSE, false);
 
@@ -1101,7 +1098,7 @@ namespace CANOpenManager.Components
       return this.HandleUploadResponseMessage(ref buffer_data);
     }
 
-    private CANOpenStatus HandeUploadSegmentRequest()
+    private CANOpenStatus HandleUploadSegmentRequest()
     {
       CANOpenStatus status = CANOpenStatus.CANOPEN_ERROR;
       bool toggle;
@@ -1299,7 +1296,7 @@ namespace CANOpenManager.Components
 
     private CANOpenStatus HandleUploadResponseMessage(ref byte[] dataBuffer)
     {
-      bool expidit;
+      bool expedited;
       byte validBytes = 0;
       m_toggle        = false;
       uint data;
@@ -1308,20 +1305,20 @@ namespace CANOpenManager.Components
       // sends its length instead, and the client then reads it in 7-byte segments.
       if (dataBuffer.Length > 0 && dataBuffer.Length <= 4)
       {
-        expidit = true;
+        expedited = true;
         validBytes = (byte)dataBuffer.Length;
         data = (uint) SerializationHelper.ConvertByteArrayToUValue(dataBuffer, 0, validBytes);
         SetState(SDOServerSdoState.WAIT_ANY_CMD, false);
       }
       else
       {
-        expidit = false;
+        expedited = false;
         validBytes = 4;
         data = (uint)dataBuffer.Length;
         SetState(SDOServerSdoState.WAIT_UPLOAD_SEGMENT_REQUEST, false);
       }
 
-      SetServerCommandSpecifierInitialUploadResponse(validBytes, expidit, true);
+      SetServerCommandSpecifierInitialUploadResponse(validBytes, expedited, true);
       SetMultiplexor(m_appIndex, m_appSubIndex);
       SetData(data, validBytes);
 

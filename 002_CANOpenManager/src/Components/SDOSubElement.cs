@@ -13,7 +13,7 @@ namespace CANOpenManager.Components {
 
         private readonly object m_lock = new object();
         private Object m_data;
-        public SDOSubElement(String name, Byte subIndex, Category category, ObjectCode objectType, DataType dataType, Access access, PDOMappingOption pdoMapping, Object defaultValue, Object lowLimit, Object hightLimit) {
+        public SDOSubElement(String name, Byte subIndex, Category category, ObjectCode objectType, DataType dataType, Access access, PDOMappingOption pdoMapping, Object defaultValue, Object lowLimit, Object highLimit) {
             this.Name = (name ?? String.Empty);
             this.SubIndex = subIndex;
             this.Category = category;
@@ -24,7 +24,7 @@ namespace CANOpenManager.Components {
             this.Data = defaultValue ?? SerializationHelper.GetDefaultValue(dataType);
             this.DefaultValue = defaultValue ?? SerializationHelper.GetDefaultValue(dataType);
             this.LowLimit = lowLimit ?? SerializationHelper.GetMinimumValue(dataType);
-            this.HighLimit = hightLimit ?? SerializationHelper.GetMaximumValue(dataType);
+            this.HighLimit = highLimit ?? SerializationHelper.GetMaximumValue(dataType);
         }
 
         /// <summary>Resources used internally</summary>

@@ -20,11 +20,11 @@ namespace CANOpenManager.Components {
 
         protected override CANOpenStatus CanFrameConsumer(Int32 id, Byte[] data, UInt32 dlc, CANMessageType flags, UInt64 timestamp) {
             if(id == 0x100) {
-                Object timestamplist;
+                Object timeOfDay;
 
-                CANOpenStatus status = SerializationHelper.Deserialize(data, DataType.TIME_OF_DAY, out timestamplist);
+                CANOpenStatus status = SerializationHelper.Deserialize(data, DataType.TIME_OF_DAY, out timeOfDay);
                 if(status == CANOpenStatus.CANOPEN_OK) {
-                    this.MessageReceived?.Invoke(this, new TimeMessageEventArgs((DateTime)timestamplist, timestamp));
+                    this.MessageReceived?.Invoke(this, new TimeMessageEventArgs((DateTime)timeOfDay, timestamp));
                     return CANOpenStatus.CANOPEN_OK;
                 }
                 return status;
