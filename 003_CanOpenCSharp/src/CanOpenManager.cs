@@ -360,7 +360,7 @@ namespace CanOpenCSharp
         /// </summary>
         /// <param name="state">New NMT operational state of the node</param>
         /// <returns>Returns the result of the transfer as a CANopen error code</returns> 
-        private CanOpenStatus canSlaveNodeStateStateCallBack(object obj, Byte state)
+        private CanOpenStatus canSlaveNodeStateCallBack(object obj, Byte state)
         {
             if ((m_connectionState & ConnectionState.NMTSlave) == 0)
                 return CanOpenStatus.CO_ERR_HW_NOT_CONNECTED;
@@ -419,9 +419,9 @@ namespace CanOpenCSharp
 
             // Each module connects on its own. A failure is reported through MessageReceived but
             // does not stop the modules after it.
-            MoniterConnectionState(true);
-            MNTMasterConnectionState(true);
-            MNTSlaveConnectionState(true);
+            MonitorConnectionState(true);
+            NMTMasterConnectionState(true);
+            NMTSlaveConnectionState(true);
             SDOClientConnectionState(true);
             SDOServerConnectionState(true);
             PDOTransmitConnectionState(true);
@@ -453,9 +453,9 @@ namespace CanOpenCSharp
         {
             // Each module clears its own bit and disconnects on its own. A failure in one does not
             // stop the others.
-            MoniterConnectionState(false);
-            MNTMasterConnectionState(false);
-            MNTSlaveConnectionState(false);
+            MonitorConnectionState(false);
+            NMTMasterConnectionState(false);
+            NMTSlaveConnectionState(false);
             SDOClientConnectionState(false);
             SDOServerConnectionState(false);
             PDOTransmitConnectionState(false);
@@ -472,7 +472,7 @@ namespace CanOpenCSharp
         /// Connects CANopen monitor SDK module to the configured CAN hardware interface type
         /// </summary>
         /// <param name="connectionState">Indicates if connecting or disconnecting the SDK</param>
-        private void MoniterConnectionState(Boolean connectionState)
+        private void MonitorConnectionState(Boolean connectionState)
         {
             if (connectionState == true)
             {
@@ -529,7 +529,7 @@ namespace CanOpenCSharp
         /// Connects CANopen NMT master SDK module to the configured CAN hardware interface type
         /// </summary>
         /// <param name="connectionState">Indicates if connecting or disconnecting the SDK</param>
-        private void MNTMasterConnectionState(Boolean connectionState)
+        private void NMTMasterConnectionState(Boolean connectionState)
         {
             if (connectionState == true)
             {
@@ -581,7 +581,7 @@ namespace CanOpenCSharp
         /// Connects CANopen NMT slave SDK module to the configured CAN hardware interface type
         /// </summary>
         /// <param name="connectionState">Indicates if connecting or disconnecting the SDK</param>
-        private void MNTSlaveConnectionState(Boolean connectionState)
+        private void NMTSlaveConnectionState(Boolean connectionState)
         {
             if (connectionState == true)
             {
@@ -595,7 +595,7 @@ namespace CanOpenCSharp
                     // ClientID instead.
                     m_nmtSlave.nodeSetId(m_connectionOptions.ServerID);
 
-                    m_nmtLocalNodeOperationalStateDelegate = canSlaveNodeStateStateCallBack;
+                    m_nmtLocalNodeOperationalStateDelegate = canSlaveNodeStateCallBack;
 
                     m_nmtSlave.registerLocalNodeStateChangeCallback(m_nmtLocalNodeOperationalStateDelegate, this);
 
@@ -1073,7 +1073,7 @@ namespace CanOpenCSharp
         }
 
         /// <summary>
-        /// Starts/Stops periodic SYNC messages from being sent from the NMT slave
+        /// Starts/Stops periodic SYNC messages from being sent by the SYNC producer
         /// </summary>
         /// <param name="state">Indicates if SYNC production should be started</param>
         /// <param name="milliseconds">Time between periodic SYNC messages</param>
@@ -1581,7 +1581,7 @@ namespace CanOpenCSharp
         {
             // The identifier is ClientID plus the function code shifted left by 7. For example,
             // function code 3 with ClientID 5 gives 0x185.
-            UInt32 id = (UInt32)(m_connectionOptions.ClientID + ((uint)messageType << 7));
+            UInt32 id = m_connectionOptions.ClientID + ((uint)messageType << 7);
 
             return RequestPDOInternal(id, dataLength);
         }
@@ -1595,7 +1595,7 @@ namespace CanOpenCSharp
         /// <returns>Returns the result of the transfer as a CANopen error code</returns> 
         public OperationStatus RequestPDO(Byte nodeID, FunctionCode messageType, Byte dataLength)
         {
-            UInt32 id = (UInt32)(nodeID + ((uint)messageType << 7));
+            UInt32 id = nodeID + ((uint)messageType << 7);
 
             return RequestPDOInternal(id, dataLength);
         }
@@ -1874,7 +1874,7 @@ namespace CanOpenCSharp
         {
             // This overload builds its identifier from PdoID, not ClientID. For example, function
             // code 4 with PdoID 2 gives 0x202.
-            UInt32 id = (UInt32)(m_connectionOptions.PdoID + ((uint)messageType << 7));
+            UInt32 id = m_connectionOptions.PdoID + ((uint)messageType << 7);
 
             return WritePDODataInternal(id, data);
         }
@@ -1888,7 +1888,7 @@ namespace CanOpenCSharp
         /// <returns>Returns the result of the transfer as a CANopen error code</returns> 
         public OperationStatus WritePDOData(Byte nodeID, FunctionCode messageType, Byte[] data)
         {
-            UInt32 id = (UInt32)(nodeID + ((uint)messageType << 7));
+            UInt32 id = nodeID + ((uint)messageType << 7);
 
             return WritePDODataInternal(id, data);
         }

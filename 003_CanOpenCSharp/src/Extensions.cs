@@ -162,10 +162,10 @@ namespace CanOpenCSharp
             foreach (var b in bytes)
             {
                 // Append the left and right of the hex string
-                sb.Append(m_hexAlphabet[(int)(b >> 4)]);
+                sb.Append(m_hexAlphabet[b >> 4]);
                 // Example: {0x0A, 0xFF} with a ' ' delimiter gives "0A FF", because the trailing
                 // delimiter is trimmed on return.
-                sb.Append(m_hexAlphabet[(int)(b & 0xF)]);
+                sb.Append(m_hexAlphabet[b & 0xF]);
 
                 // If a delimiter is used
                 if (delimiter != '\0')
@@ -264,7 +264,7 @@ namespace CanOpenCSharp
                 var attributes = (DescriptionAttribute[])fi.GetCustomAttributes(typeof(DescriptionAttribute), false);
                 if (attributes != null && attributes.Length > 0)
                 {
-                    values.Add(new KeyValuePair<T, string>(type, ((DescriptionAttribute)attributes[0]).Description));
+                    values.Add(new KeyValuePair<T, string>(type, attributes[0].Description));
                 }
                 else
                 {

@@ -17,7 +17,7 @@ namespace EvraRex.CANopen
       /// </summary>
       public ClientSDO_NET()
       {
-        object_read_result_delgate_object = null;
+        object_read_result_delegate_object = null;
         object_read_result_delegate = null;
         object_write_result_delegate_object = null;
         object_write_result_delegate = null;
@@ -100,13 +100,13 @@ namespace EvraRex.CANopen
       [return: MarshalAs(UnmanagedType.U1)]
       public bool isObjectReadResultCallbackEnabled()
       {
-        return (bool) ClientSDO_isObjectReadResultCallbackEnabled(cpp_ClientSDO);
+        return ClientSDO_isObjectReadResultCallbackEnabled(cpp_ClientSDO);
       }
 
       [return: MarshalAs(UnmanagedType.U1)]
       public bool isObjectWriteResultCallbackEnabled()
       {
-        return (bool) ClientSDO_isObjectWriteResultCallbackEnabled(cpp_ClientSDO);
+        return ClientSDO_isObjectWriteResultCallbackEnabled(cpp_ClientSDO);
       }
       //--- } * CanOpen timeout setters *
 
@@ -154,7 +154,7 @@ namespace EvraRex.CANopen
           {
             // The status is cast to the public enum, which relies on both enums sharing their
             // values.
-            object_read_result_delegate(object_read_result_delgate_object, (CanOpenStatus)status, node_id, object_index, sub_index, applications_buffer, valid, co_error_code);
+            object_read_result_delegate(object_read_result_delegate_object, (CanOpenStatus)status, node_id, object_index, sub_index, applications_buffer, valid, co_error_code);
           }
       }
       
@@ -194,7 +194,7 @@ namespace EvraRex.CANopen
 
       ClientReadResultDelegate cliReadResultDelegate;
       private CliReadResultDelegate object_read_result_delegate = null;
-      private Object object_read_result_delgate_object = null;
+      private Object object_read_result_delegate_object = null;
       //--- }
       
       

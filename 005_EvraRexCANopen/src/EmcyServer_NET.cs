@@ -64,9 +64,9 @@ namespace EvraRex.CANopen {
       /// This only stores the delegate and its context; a later call replaces the earlier
       /// registration.
       /// </summary>
-      public CanOpenStatus registerEmcyServerMessageCallBack(Object obj, EmcyServerDelegate can_receive_delegate)
+      public CanOpenStatus registerEmcyServerMessageCallBack(Object obj, EmcyServerDelegate emcyServerDelegate)
       {
-          emcy_server_delegate = can_receive_delegate;
+          emcy_server_delegate = emcyServerDelegate;
           emcy_server_delegate_object = obj;
           return CanOpenStatus.CANOPEN_OK;
       }

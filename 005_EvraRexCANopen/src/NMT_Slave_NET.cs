@@ -20,7 +20,7 @@ namespace EvraRex.CANopen
         unsafe private NMTSlave* cpp_NMTSlave;
         NMTLocalNodeOperationalStateDelegate nmtLocalNodeOperationalStateDelegate_CS;
         Object nmtLocalNodeOperationalStateDelegateObject;
-        NMT_Slave_NET.NMTLocalNodeOperationalStateDelegate_CPP nmtLocalNodeOperationalStateDelegatCPP;
+        NMT_Slave_NET.NMTLocalNodeOperationalStateDelegate_CPP nmtLocalNodeOperationalStateDelegateCPP;
 
         ///
         /// Constructor

@@ -41,9 +41,9 @@ namespace EvraRex.CANopen
         return (CanOpenStatus)canConnection_canDispatcherPerformance((CanConnection*) cpp_ReceivePDO, sleepNoMessageFromCanInterface, sleepProcessedCanInterface);
       }
 
-      public CanOpenStatus registerReceivePdoMessageCallBack(Object obj, ReceivePdoDelegate can_receive_delegate)
+      public CanOpenStatus registerReceivePdoMessageCallBack(Object obj, ReceivePdoDelegate receivePdoDelegate)
       {
-          receive_pdo_delegate = can_receive_delegate;
+          receive_pdo_delegate = receivePdoDelegate;
           receive_pdo_delegate_object = obj;
           return CanOpenStatus.CANOPEN_OK;
       }

@@ -94,7 +94,7 @@ namespace EvraRex.CANopen
         // This only stores the delegate and its context; a later call replaces the earlier
         // registration.
         readObjectDelegate = readDelegate;
-        readObjectDelgateObject = obj;
+        readObjectDelegateObject = obj;
         return CanOpenStatus.CANOPEN_OK;
       }
 
@@ -148,7 +148,7 @@ namespace EvraRex.CANopen
       private ServerGetAttrDelegate srvGetAttrDelegate;
 
       private SrvReadDelegate readObjectDelegate = null;
-      private Object readObjectDelgateObject = null;
+      private Object readObjectDelegateObject = null;
       private SrvWriteDelegate writeObjectDelegate = null;
       private Object writeObjectDelegateObject = null;
       private SrvGetAttrDelegate attribObjectDelegate = null;

@@ -46,9 +46,9 @@ namespace EvraRex.CANopen {
       /// This only stores the delegate and its context; a later call replaces the earlier
       /// registration.
       /// </summary>
-      public CanOpenStatus registerSyncMessageCallBack(Object obj, SyncServerDelegate can_receive_delegate)
+      public CanOpenStatus registerSyncMessageCallBack(Object obj, SyncServerDelegate syncServerDelegate)
       {
-          sync_server_delegate = can_receive_delegate;
+          sync_server_delegate = syncServerDelegate;
           sync_server_delegate_object = obj;
           return CanOpenStatus.CANOPEN_OK;
       }
