@@ -233,7 +233,7 @@ namespace CommonToolLibrary
             //get assembly
             //this provides access to the metadata that is provided in the AssemblyInfo.cs
             object[] attributes = null;
-            string tempproppy = null;
+            string attributeValue = null;
 
             // The field is assigned before it is filled. If a later step throws, it stays non-null
             // with only the keys added so far, and reading a missing key throws
@@ -250,10 +250,10 @@ namespace CommonToolLibrary
 
             if (attributes.Length > 0)
             {
-                tempproppy = ((AssemblyTrademarkAttribute)attributes[0]).Trademark;
+                attributeValue = ((AssemblyTrademarkAttribute)attributes[0]).Trademark;
                 // A missing, empty or whitespace-only attribute becomes "unspecified", so these
                 // seven keys never hold null or blank text.
-                m_assemblyPropertiesLookup.Add("Trademark", string.IsNullOrWhiteSpace(tempproppy) ? "unspecified" : tempproppy);
+                m_assemblyPropertiesLookup.Add("Trademark", string.IsNullOrWhiteSpace(attributeValue) ? "unspecified" : attributeValue);
             }
             else
             {
@@ -264,8 +264,8 @@ namespace CommonToolLibrary
 
             if (attributes.Length > 0)
             {
-                tempproppy = ((AssemblyProductAttribute)attributes[0]).Product;
-                m_assemblyPropertiesLookup.Add("Product", string.IsNullOrWhiteSpace(tempproppy) ? "unspecified" : tempproppy);
+                attributeValue = ((AssemblyProductAttribute)attributes[0]).Product;
+                m_assemblyPropertiesLookup.Add("Product", string.IsNullOrWhiteSpace(attributeValue) ? "unspecified" : attributeValue);
             }
             else
             {
@@ -276,8 +276,8 @@ namespace CommonToolLibrary
 
             if (attributes.Length > 0)
             {
-                tempproppy = ((AssemblyCopyrightAttribute)attributes[0]).Copyright;
-                m_assemblyPropertiesLookup.Add("Copyright", string.IsNullOrWhiteSpace(tempproppy) ? "unspecified" : tempproppy);
+                attributeValue = ((AssemblyCopyrightAttribute)attributes[0]).Copyright;
+                m_assemblyPropertiesLookup.Add("Copyright", string.IsNullOrWhiteSpace(attributeValue) ? "unspecified" : attributeValue);
             }
             else
             {
@@ -288,8 +288,8 @@ namespace CommonToolLibrary
 
             if (attributes.Length > 0)
             {
-                tempproppy = ((AssemblyCompanyAttribute)attributes[0]).Company;
-                m_assemblyPropertiesLookup.Add("Company", string.IsNullOrWhiteSpace(tempproppy) ? "unspecified" : tempproppy);
+                attributeValue = ((AssemblyCompanyAttribute)attributes[0]).Company;
+                m_assemblyPropertiesLookup.Add("Company", string.IsNullOrWhiteSpace(attributeValue) ? "unspecified" : attributeValue);
             }
             else
             {
@@ -300,8 +300,8 @@ namespace CommonToolLibrary
 
             if (attributes.Length > 0)
             {
-                tempproppy = ((AssemblyTitleAttribute)attributes[0]).Title;
-                m_assemblyPropertiesLookup.Add("Title", string.IsNullOrWhiteSpace(tempproppy) ? "unspecified" : tempproppy);
+                attributeValue = ((AssemblyTitleAttribute)attributes[0]).Title;
+                m_assemblyPropertiesLookup.Add("Title", string.IsNullOrWhiteSpace(attributeValue) ? "unspecified" : attributeValue);
             }
             else
             {
@@ -313,8 +313,8 @@ namespace CommonToolLibrary
 
             if (attributes.Length > 0)
             {
-                tempproppy = ((AssemblyDescriptionAttribute)attributes[0]).Description;
-                m_assemblyPropertiesLookup.Add("Description", string.IsNullOrWhiteSpace(tempproppy) ? "unspecified" : tempproppy);
+                attributeValue = ((AssemblyDescriptionAttribute)attributes[0]).Description;
+                m_assemblyPropertiesLookup.Add("Description", string.IsNullOrWhiteSpace(attributeValue) ? "unspecified" : attributeValue);
             }
             else
             {
@@ -326,8 +326,8 @@ namespace CommonToolLibrary
 
             if (attributes.Length > 0)
             {
-                tempproppy = ((GuidAttribute)attributes[0]).Value;
-                m_assemblyPropertiesLookup.Add("GUID", string.IsNullOrWhiteSpace(tempproppy) ? "unspecified" : tempproppy);
+                attributeValue = ((GuidAttribute)attributes[0]).Value;
+                m_assemblyPropertiesLookup.Add("GUID", string.IsNullOrWhiteSpace(attributeValue) ? "unspecified" : attributeValue);
             }
             else
             {

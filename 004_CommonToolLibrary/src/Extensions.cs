@@ -56,7 +56,7 @@ namespace CommonToolLibrary
         /// and positive exponent. A sign is not allowed before the hex, binary or octal forms, and
         /// no spaces are allowed anywhere.
         /// </summary>
-        private static readonly Regex m_IsNumbericRegex = new Regex(
+        private static readonly Regex m_isNumericRegex = new Regex(
             @"^(0x[0-9a-fA-F]+|0b[01]+|0[0-7]+|((?!0)|[-+]|(?=0+\.|0$))(\d*\.)?\d+(e\d+)?)$",
             RegexOptions.Compiled);
 
@@ -1115,7 +1115,7 @@ namespace CommonToolLibrary
         public static bool IsNumeric(this string value)
         {
             // A null value throws ArgumentNullException from Regex.IsMatch.
-            return m_IsNumbericRegex.IsMatch(value);
+            return m_isNumericRegex.IsMatch(value);
         }
 
         /// <summary>

@@ -100,8 +100,8 @@ namespace CommonToolLibrary.CommandLineParser
             );
             // Activator is used instead of new T() so constructor arguments can be passed; a value
             // list matching no constructor throws before parsing starts.
-            T output2 = (T) Activator.CreateInstance(typeof(T), value);
-            Parser parser = new Parser(new ArgumentMapManager(output2));
+            T definition = (T) Activator.CreateInstance(typeof(T), value);
+            Parser parser = new Parser(new ArgumentMapManager(definition));
             try
             {
                 parser.ParseArguments(args);
@@ -127,7 +127,7 @@ namespace CommonToolLibrary.CommandLineParser
                 () => string.Format("Exiting CommandLineManager:GetCommandLineArguments({0})", string.Join(" ", args))
                 , MsgType.Debug
             );
-            return output2;
+            return definition;
         }
 
         public static string GetDefinitionArgumentDescriptions<T>() where T : IArgumentDefinition, new()

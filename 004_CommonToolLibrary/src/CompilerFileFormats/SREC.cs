@@ -74,13 +74,13 @@ namespace CommonToolLibrary.CompilerFileFormats
                 m_fileRecords = new Collection<SRECRecord>();
 
                 String strLine = String.Empty;
-                byte typeIdentifier = 0;
+                byte byteCount = 0;
                 byte checkSum = 0;
-                int addressHexLength = 0;
+                int addressLength = 0;
                 // The byte count field covers address, data and checksum, so one is subtracted for
                 // the checksum byte. Example: S1 count 0x13 (19) minus 2 address bytes minus 1
                 // gives 16 data bytes, read as 32 hex characters.
-                int extraPaddingTerminatorLength = 1;                                                       // SREC files are assumed to be single terminated associated w/ a Unix based file; adding 1 extra padding to compensate.
+                int checksumLength = 1;
 
                 foreach (string line in File.ReadAllLines(fileName))
                 {
@@ -94,9 +94,7 @@ namespace CommonToolLibrary.CompilerFileFormats
                     SRECRecord record = new SRECRecord();
                     record.Type = type;
 
-                    // Despite its name this holds the record's byte count, which every size
-                    // calculation below depends on.
-                    typeIdentifier = byte.Parse(strLine.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);    // Get the byte count of the record.
+                    byteCount = byte.Parse(strLine.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);    // Get the byte count of the record.
                     // The checksum is always taken from the last two characters, so anything
                     // trailing without a space breaks it.
                     checkSum = byte.Parse(strLine.Substring(strLine.Length - 2, 2), System.Globalization.NumberStyles.HexNumber);
@@ -110,27 +108,27 @@ namespace CommonToolLibrary.CompilerFileFormats
                             continue;
 
                         case 1:
-                            addressHexLength = 2;
+                            addressLength = 2;
                             record.Address = UInt32.Parse(strLine.Substring(4, 4), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
                             // For an S1 line, data starts at character 8: 'S', type, two count
                             // digits, then four address digits.
-                            int size1 = typeIdentifier - addressHexLength - extraPaddingTerminatorLength;                                       // Total size in bytes - address length - checksum
+                            int size1 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
                             record.Data = ConvertHexStringToByteArray(strLine.Substring(8, size1 * 2));                                        // Convert hex to bytes.
                             m_fileRecords.Add(record);
                             break;
 
                         case 2:
-                            addressHexLength = 3;
+                            addressLength = 3;
                             record.Address = UInt32.Parse(strLine.Substring(4, 6), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
-                            int size2 = typeIdentifier - addressHexLength - extraPaddingTerminatorLength;                                       // Total size in bytes - address length - checksum
+                            int size2 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
                             record.Data = ConvertHexStringToByteArray(strLine.Substring(10, size2 * 2));                                        // Convert hex to bytes.
                             m_fileRecords.Add(record);
                             break;
 
                         case 3:
-                            addressHexLength = 4;
+                            addressLength = 4;
                             record.Address = UInt32.Parse(strLine.Substring(4, 8), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
-                            int size3 = typeIdentifier - addressHexLength - extraPaddingTerminatorLength;                                       // Total size in bytes - address length - checksum
+                            int size3 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
                             record.Data = ConvertHexStringToByteArray(strLine.Substring(12, size3 * 2));                                        // Convert hex to bytes.
                             m_fileRecords.Add(record);
                             break;
@@ -155,9 +153,9 @@ namespace CommonToolLibrary.CompilerFileFormats
                         // Termination records end the load at once and return Success without a
                         // checksum check; lines after them are never read.
                         case 7:
-                            addressHexLength = 4;
+                            addressLength = 4;
                             record.Address = UInt32.Parse(strLine.Substring(4, 8), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
-                            int size7 = typeIdentifier - addressHexLength - extraPaddingTerminatorLength;                                       // Total size in bytes - address length - checksum
+                            int size7 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
                             record.Data = ConvertHexStringToByteArray(strLine.Substring(12, size7 * 2));                                        // Convert hex to bytes.
                             m_fileRecords.Add(record);
 
@@ -165,9 +163,9 @@ namespace CommonToolLibrary.CompilerFileFormats
                             return CommonErrorCodes.Success;
 
                         case 8:
-                            addressHexLength = 3;
+                            addressLength = 3;
                             record.Address = UInt32.Parse(strLine.Substring(4, 6), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
-                            int size8 = typeIdentifier - addressHexLength - extraPaddingTerminatorLength;                                       // Total size in bytes - address length - checksum
+                            int size8 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
                             record.Data = ConvertHexStringToByteArray(strLine.Substring(10, size8 * 2));                                        // Convert hex to bytes.
                             m_fileRecords.Add(record);
 
@@ -175,9 +173,9 @@ namespace CommonToolLibrary.CompilerFileFormats
                             return CommonErrorCodes.Success;
 
                         case 9:
-                            addressHexLength = 2;
+                            addressLength = 2;
                             record.Address = UInt32.Parse(strLine.Substring(4, 4), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
-                            int size9 = typeIdentifier - addressHexLength - extraPaddingTerminatorLength;                                       // Total size in bytes - address length - checksum
+                            int size9 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
                             record.Data = ConvertHexStringToByteArray(strLine.Substring(8, size9 * 2));                                         // Convert hex to bytes.
                             m_fileRecords.Add(record);
 

@@ -134,7 +134,7 @@ namespace CommonToolLibrary.EncryptionDecryption
       {
         if (m_gotAllData)
         {
-          int origRetBufferLength = m_restBuffer.Length;
+          int origRestBufferLength = m_restBuffer.Length;
           try
           {
             // first, process all the data that will go in full blocks (MULTIPLE of the block size)
@@ -165,7 +165,7 @@ namespace CommonToolLibrary.EncryptionDecryption
           {
             StringBuilder sb = new StringBuilder();
             Random rand = new Random();
-            for (int i = 0; i < origRetBufferLength; ++i)
+            for (int i = 0; i < origRestBufferLength; ++i)
             {
               sb.Append((char)rand.Next());
             }

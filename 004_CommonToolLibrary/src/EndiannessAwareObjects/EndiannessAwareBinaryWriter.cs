@@ -78,7 +78,7 @@ namespace CommonToolLibrary.EndiannessAwareObjects
         /// <summary>
         /// Writes a character to the current stream using the default endianness and advances the current position of the stream in accordance with the Encoding used and the specific characters being written to the stream.
         /// </summary>
-        /// <param name="value">The character to write to the Endiannessstream.</param>
+        /// <param name="value">The character to write to the stream.</param>
         public override void Write(char value)
         {
             this.WriteChar(value, m_endianness);
@@ -186,7 +186,7 @@ namespace CommonToolLibrary.EndiannessAwareObjects
         /// <summary>
         /// Writes a character to the current stream using a specified endianness and advances the current position of the stream in accordance with the Encoding used and the specific characters being written to the stream.
         /// </summary>
-        /// <param name="value">The character to write to the Endiannessstream.</param>
+        /// <param name="value">The character to write to the stream.</param>
         /// <param name="endianness">The endianness to use while writing.</param>
         public void WriteChar(char value, Endianness endianness)
         {

@@ -99,28 +99,28 @@ namespace CommonToolLibrary.GlobalExceptionHandler
         {
             var curTime = DateTime.UtcNow;
 
-            string developerEmail = string.Empty;
+            string errorLog = string.Empty;
 
-            var logFileName = string.Format("./ErrorLog_{0}.elp", curTime.ToString("yyyy-MM-dd-HH-mm-ss"));
+            var packageFileName = string.Format("./ErrorLog_{0}.elp", curTime.ToString("yyyy-MM-dd-HH-mm-ss"));
 
             if (m_outputType.HasFlag(IncludeOutputTypes.SnapShot))
             {
-                IncludeSnapShot(logFileName);
+                IncludeSnapShot(packageFileName);
             }
 
             if (m_outputType.HasFlag(IncludeOutputTypes.DeveloperTraceLogs))
             {
-                developerEmail = IncludeDeveloperLogs(logFileName, e, curTime);
+                errorLog = IncludeDeveloperLogs(packageFileName, e, curTime);
             }
 
             if (m_outputType.HasFlag(IncludeOutputTypes.CustomerFeedback))
             {
-                IncludeUserInformation(logFileName, curTime, developerEmail);
+                IncludeUserInformation(packageFileName, curTime, errorLog);
             }
 
             if (m_outputType != IncludeOutputTypes.None)
             {
-                SendGatheredData(logFileName);
+                SendGatheredData(packageFileName);
             }
 
 			Process.GetCurrentProcess().Kill();
@@ -129,19 +129,19 @@ namespace CommonToolLibrary.GlobalExceptionHandler
         private static void IncludeSnapShot(string zipFileName)
         {
             // SnapShot
-            using (Bitmap checkPoint = SimpleScreenshot.TakeScreenshot())
+            using (Bitmap screenshot = SimpleScreenshot.TakeScreenshot())
             {
                 //Save image
                 using (MemoryStream screenShot = new MemoryStream())
                 {
-                    checkPoint.Save(screenShot, ImageFormat.Jpeg);
+                    screenshot.Save(screenShot, ImageFormat.Jpeg);
                     screenShot.Seek(0, SeekOrigin.Begin);
                     SimplePackage.AddFile(zipFileName, new Uri("/ErrorImage.jpg", UriKind.Relative), screenShot);
                 }
             }
         }
 
-        private static string IncludeDeveloperLogs(string zipFileName, Exception e, DateTime errorOccuredDate)
+        private static string IncludeDeveloperLogs(string zipFileName, Exception e, DateTime errorOccurredDate)
         {
             //Developer
             List<string> info = new List<string>();
@@ -149,9 +149,9 @@ namespace CommonToolLibrary.GlobalExceptionHandler
 
             if (ExceptionDetected != null)
             {
-                foreach (var process in ExceptionDetected.GetInvocationList())
+                foreach (var handler in ExceptionDetected.GetInvocationList())
                 {
-                    var exEvent = process as GlobalExceptionDetected;
+                    var exEvent = handler as GlobalExceptionDetected;
 
 					if(exEvent == null)
 						continue;
@@ -168,7 +168,7 @@ namespace CommonToolLibrary.GlobalExceptionHandler
             using (MemoryStream errorMemStream = new MemoryStream(Encoding.Unicode.GetBytes(errorLog)))
             {
                 SimplePackage.AddFile(zipFileName,
-                    new Uri(@"/Application_" + errorOccuredDate.ToString("yyyy-MM-dd-HH-mm-ss") + @".log", UriKind.Relative),
+                    new Uri(@"/Application_" + errorOccurredDate.ToString("yyyy-MM-dd-HH-mm-ss") + @".log", UriKind.Relative),
                     errorMemStream);
             }
 
@@ -186,10 +186,10 @@ namespace CommonToolLibrary.GlobalExceptionHandler
             return errorLog;
         }
 
-        private static void IncludeUserInformation(string zipFileName, DateTime errorOccuredDate, string errorLog)
+        private static void IncludeUserInformation(string zipFileName, DateTime errorOccurredDate, string errorLog)
         {
             StringBuilder userInfo = new StringBuilder();
-            userInfo.Append("Time-stamp (UTC): ").AppendLine(errorOccuredDate.ToString());
+            userInfo.Append("Time-stamp (UTC): ").AppendLine(errorOccurredDate.ToString());
             userInfo.AppendLine("User provided info: ");
 
             switch (m_display)
@@ -224,13 +224,13 @@ namespace CommonToolLibrary.GlobalExceptionHandler
 
         private static void SendGatheredData(string zipFileName)
         {
-            foreach (var credientialis in m_recipients)
+            foreach (var recipient in m_recipients)
             {
-                credientialis.Execute(new[] { zipFileName });
+                recipient.Execute(new[] { zipFileName });
             }
         }
 
-        private static string CreateErrorLog(Exception e, List<string> additionalInfomation)
+        private static string CreateErrorLog(Exception e, List<string> additionalInformation)
         {
             int indent = 4;
 
@@ -258,16 +258,16 @@ namespace CommonToolLibrary.GlobalExceptionHandler
 
             errorString = errorString.Replace("$LoadedAssemblies", loadedAssemblies);
 
-            var globalAppObject = Process.GetCurrentProcess();
+            var currentProcess = Process.GetCurrentProcess();
 
             errorString = errorString
-                .Replace("$TotalMemUsage", globalAppObject.WorkingSet64.ToFileSize().Indent(indent))
-                .Replace("$PeakMemUsage", globalAppObject.PeakWorkingSet64.ToFileSize().Indent(indent))
-                .Replace("$PeakVirtualMemUsage", globalAppObject.PeakVirtualMemorySize64.ToFileSize().Indent(indent))
-                .Replace("$ThreadPriority", globalAppObject.PriorityClass.ToString().Indent(indent))
-                .Replace("$ProcessorTime", globalAppObject.TotalProcessorTime.ToString().Indent(indent))
+                .Replace("$TotalMemUsage", currentProcess.WorkingSet64.ToFileSize().Indent(indent))
+                .Replace("$PeakMemUsage", currentProcess.PeakWorkingSet64.ToFileSize().Indent(indent))
+                .Replace("$PeakVirtualMemUsage", currentProcess.PeakVirtualMemorySize64.ToFileSize().Indent(indent))
+                .Replace("$ThreadPriority", currentProcess.PriorityClass.ToString().Indent(indent))
+                .Replace("$ProcessorTime", currentProcess.TotalProcessorTime.ToString().Indent(indent))
                 .Replace("$AdditionalInfo",
-                    string.Join(Environment.NewLine, additionalInfomation)
+                    string.Join(Environment.NewLine, additionalInformation)
                 );
 
             return errorString;

@@ -344,7 +344,7 @@ namespace CommonToolLibrary.HighResolutionTimer
             {
                 // Bounds the request to the supported range, e.g. 1 ms with a minimum of 1 and
                 // maximum of 1,000,000 stays 1.
-                period = Math.Min(Math.Max(period, (uint)m_timeCapabilities.PeriodMin), (uint)m_timeCapabilities.PeriodMax);
+                period = Math.Min(Math.Max(period, m_timeCapabilities.PeriodMin), m_timeCapabilities.PeriodMax);
 
                 uint result = NativeMethods.TimeBeginPeriod(period);
                 if (result != 0)

@@ -357,7 +357,7 @@ namespace CommonToolLibrary.Loggers
             {
                 // MsgType is ordered by severity, the event log's types are not (error 1,
                 // warning 2, information 4), so the level is translated.
-                NativeMethods.ReportEvent(options.EventLogPointer, EventType(logType), 0, errorID, IntPtr.Zero, 1, (uint)0,
+                NativeMethods.ReportEvent(options.EventLogPointer, EventType(logType), 0, errorID, IntPtr.Zero, 1, 0,
                     new[] { text }, null);
             }
         }

@@ -76,7 +76,7 @@ namespace CommonToolLibrary.NetworkFileCommunication
         public SimpleMailOptions(System.Net.NetworkCredential credentials, bool enableSSL) : this(credentials, enableSSL, null)
         { }
 
-        /// <param name="credentials">Credentials the client uses to authenticate its sender identity when using the Client(String,Int32) constructor or when transactions are passed to the PickupDirectoryFromIis method.</param>
+        /// <param name="credentials">Credentials the client uses to authenticate its sender identity when using the SmtpClient(String, Int32) constructor or when transactions are passed to the PickupDirectoryFromIis method.</param>
         public SimpleMailOptions(System.Net.NetworkCredential credentials, bool enableSSL, string[] attachements)
         {
             // The attachment array is stored as given, so later changes by the caller show up
@@ -90,7 +90,7 @@ namespace CommonToolLibrary.NetworkFileCommunication
         #region Public Properties
 
         /// <summary>
-        /// Credentials the client uses to authenticate its sender identity when using the Client(String,Int32) constructor or when transactions are 
+        /// Credentials the client uses to authenticate its sender identity when using the SmtpClient(String, Int32) constructor or when transactions are 
         /// passed to the PickupDirectoryFromIis method. When using DefaultNetworkCredentials on a desktop application, this corresponds to the current 
         /// user's credentials; otherwise, it corresponds to the credentials of the account the application is running under.
         /// </summary>

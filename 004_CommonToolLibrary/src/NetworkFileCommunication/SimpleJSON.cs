@@ -27,17 +27,17 @@ namespace CommonToolLibrary.NetworkFileCommunication
                 if (File.Exists(filepath))
                 {
                     // Create array of bytes to store attachment
-                    FileStream mFile = new FileStream(filepath, FileMode.Open, FileAccess.Read);
+                    FileStream fileStream = new FileStream(filepath, FileMode.Open, FileAccess.Read);
                     // The comparison is strict, so a file exactly as large as
                     // SimpleJSONMaxAttachmentSize is rejected. The setting is read and parsed for
                     // every file, and a missing or non-numeric value throws here.
-                    if (mFile.Length < Int32.Parse(ConfigurationManager.AppSettings.Get("SimpleJSONMaxAttachmentSize")))
+                    if (fileStream.Length < Int32.Parse(ConfigurationManager.AppSettings.Get("SimpleJSONMaxAttachmentSize")))
                     {
-                        byte[] b = new byte[mFile.Length];
+                        byte[] b = new byte[fileStream.Length];
                         // A single Read call fills the buffer. Convert.ToInt32 is safe here
                         // because the length has already been checked against an Int32 limit.
-                        mFile.Read(b, 0, Convert.ToInt32(mFile.Length));
-                        mFile.Dispose();
+                        fileStream.Read(b, 0, Convert.ToInt32(fileStream.Length));
+                        fileStream.Dispose();
                         // Keeps the text after the last backslash as the attachment name, e.g.
                         // "C:\dir\report.pdf" gives "report.pdf".
                         attachmentName.Add(Regex.Match(filepath, @"[^\\]*$(.*$)").ToString());
@@ -49,7 +49,7 @@ namespace CommonToolLibrary.NetworkFileCommunication
                     }
                     else
                     {
-                        mFile.Dispose();
+                        fileStream.Dispose();
                         EventLogger.Add(String.Format("'Attachemt {0}' cannot be over {1} bytes when sending", filepath, Int32.Parse(ConfigurationManager.AppSettings.Get("SimpleJSONMaxAttachmentSize"))), MsgType.Warning);
                         EventLogger.Add(() => String.Format("Exiting SimpleJSON:FilesToAttachment({0}, {1}, {2}, {3})", path, attachment, attachmentName, attachmentLength), MsgType.Debug);
                         return CommonErrorCodes.FileInvalidFormat;

@@ -172,9 +172,7 @@ namespace CommonToolLibrary.NetworkFileCommunication
                         // Default credentials are turned off so that only the credentials in
                         // options are offered to the server.
                         smtp.UseDefaultCredentials = false;
-                        // The cast requires options.Credentials to implement ICredentialsByHost;
-                        // another credential type throws here and falls to the general handler.
-                        smtp.Credentials = (ICredentialsByHost)options.Credentials;        // credentials to attempt to authenticate mail message.
+                        smtp.Credentials = options.Credentials;        // credentials to attempt to authenticate mail message.
 
                         smtp.EnableSsl = options.EnableSSL;
 

@@ -76,11 +76,11 @@ namespace CommonToolLibrary.NetworkFileCommunication
                     {
                         if (package.PartExists(fileToGet))
                         {
-                            PackagePart jsonFile = package.GetPart(fileToGet);
+                            PackagePart part = package.GetPart(fileToGet);
                             // The part is copied into memory because its stream is no longer
                             // usable once the package is disposed.
                             file = new MemoryStream();
-                            jsonFile.GetStream().CopyTo(file);
+                            part.GetStream().CopyTo(file);
                             // The copy leaves the position at the end, so it is rewound for the
                             // caller to read from the start.
                             file.Position = 0;

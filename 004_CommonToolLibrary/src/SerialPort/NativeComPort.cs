@@ -201,7 +201,7 @@ namespace CommonToolLibrary.SerialPort
             // On any configuration error the port is disposed, which closes the handle and sets
             // the disposed flag. After that, Dispose on this instance does nothing, so Close is
             // the only way to release a later reopened handle.
-            if ((ushort)err != 0)
+            if (err != SystemErrorCodes.SUCCESS)
             {
                 Dispose();
             }
@@ -293,14 +293,14 @@ namespace CommonToolLibrary.SerialPort
         /// <returns>A byte.</returns>
         public byte ReadByte()
         {
-            byte[] bytDataPointer = new byte[1];
+            byte[] readBuffer = new byte[1];
 
             // If no byte arrives before the read timeout, ReadFile can still succeed with 0 bytes
             // read, and the zeroed buffer yields 0. A failed read also yields 0, so 0 never proves
             // a zero byte was received.
-            if (NativeMethods.ReadFile(m_handle, bytDataPointer, 1, out int bytesRead, IntPtr.Zero))
+            if (NativeMethods.ReadFile(m_handle, readBuffer, 1, out int bytesRead, IntPtr.Zero))
             {
-                return bytDataPointer[0];
+                return readBuffer[0];
             }
             return 0;
         }
@@ -315,12 +315,12 @@ namespace CommonToolLibrary.SerialPort
         public int Read(byte[] data, int offset, int count)
         {
             // The temporary buffer is sized to count, so count must not be negative.
-            byte[] bytDataPointer = new byte[count];
+            byte[] readBuffer = new byte[count];
 
-            if (NativeMethods.ReadFile(m_handle, bytDataPointer, count, out int bytesRead, IntPtr.Zero))
+            if (NativeMethods.ReadFile(m_handle, readBuffer, count, out int bytesRead, IntPtr.Zero))
             {
                 // Only the bytes read are copied; the rest of data keeps what it held.
-                Array.ConstrainedCopy(bytDataPointer, 0, data, offset, bytesRead);
+                Array.ConstrainedCopy(readBuffer, 0, data, offset, bytesRead);
                 return bytesRead;
             }
             return -1;
