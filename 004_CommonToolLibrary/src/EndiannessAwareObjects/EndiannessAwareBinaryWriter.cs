@@ -305,17 +305,15 @@ namespace CommonToolLibrary.EndiannessAwareObjects
 
         void WriteTextForEndianness(byte[] bytesToWrite, Endianness endianness)
         {
+            // Byte order applies to each code unit (one byte in UTF-8, two in UTF-16), not to the
+            // whole encoded sequence.
             var unit = m_encoding.GetByteCount(new[] { '\0' });
-            if (unit > 1 &&
-                ((endianness == Endianness.Big && BitConverter.IsLittleEndian) ||
-                (endianness == Endianness.Little && !BitConverter.IsLittleEndian)))
+            for (var i = 0; i < bytesToWrite.Length; i += unit)
             {
-                for (var i = 0; i + unit <= bytesToWrite.Length; i += unit)
-                {
-                    Array.Reverse(bytesToWrite, i, unit);
-                }
+                var codeUnit = new byte[Math.Min(unit, bytesToWrite.Length - i)];
+                Array.Copy(bytesToWrite, i, codeUnit, 0, codeUnit.Length);
+                this.WriteForEndianness(codeUnit, endianness);
             }
-            base.Write(bytesToWrite);
         }
 
         void WriteForEndianness(byte[] bytesToWrite, Endianness endianness)
