@@ -189,8 +189,11 @@ DefaultValue=-5
                 Assert.Equal(-7, offset);
 
                 Refused(client.ObjectWrite(0x1000, 0, 1u, out err), err, CANErrorCodes.ATTEMPT_TO_WRITE_A_READ_ONLY_OBJ);
+                Refused(client.ObjectWriteBlock(0x1000, 0, new byte[] { 1, 0, 0, 0 }, out err), err, CANErrorCodes.ATTEMPT_TO_WRITE_A_READ_ONLY_OBJ);
+                Assert.Equal(0x00020192u, od.RetrieveEntry(0x1000, 0).Data);
                 Refused(client.ObjectWrite(0x1008, 0, 1u, out err), err, CANErrorCodes.ATTEMPT_TO_WRITE_A_READ_ONLY_OBJ);
                 Refused(client.ObjectRead(0x2001, 0, out uint gain, out err), err, CANErrorCodes.ATTEMPT_TO_READ_A_WRITE_ONLY_OBJ);
+                Refused(client.ObjectReadBlock(0x2001, 0, 4, 0, out byte[] gainBytes, out err), err, CANErrorCodes.ATTEMPT_TO_READ_A_WRITE_ONLY_OBJ);
                 Refused(client.ObjectWrite(0x2000, 0, (ushort)1001, out err), err, CANErrorCodes.VALUE_OF_PARAMETER_WRITTEN_TOO_HIGH);
                 Refused(client.ObjectWrite(0x2000, 0, (ushort)9, out err), err, CANErrorCodes.VALUE_OF_PARAMETER_WRITTEN_TOO_LOW);
                 Assert.Equal((ushort)100, od.RetrieveEntry(0x2000, 0).Data);

@@ -13,7 +13,7 @@ namespace Tests
         private static byte[] Bytes(int count) => Enumerable.Range(1, count).Select(i => (byte)i).ToArray();
 
         /// <summary>An SDO server answering from its request events, and a client, on one channel.</summary>
-        private static void WithServerAndClient(Dictionary<(ushort, byte), byte[]> store, Action<SDOClient> test, bool crc = false)
+        private static void WithServerAndClient(Dictionary<(ushort, byte), byte[]> store, Action<SDOClient> test, bool crc = false, Action onRead = null)
         {
             var opts = new ConnectionOptions(0, BitRate.Rate_250KB, 5, 5, CANAdapter.PCAN, new ObjectDictionary());
             using (var server = new SDOServer(crc))
@@ -22,6 +22,7 @@ namespace Tests
                 server.AttributeRequested += (s, e) => { e.Flags = Access.READ_WRITE; e.ErrorCode = CANErrorCodes.NO_ERROR; };
                 server.ReadRequested += (s, e) =>
                 {
+                    onRead?.Invoke();
                     if (store.TryGetValue((e.Index, e.SubIndex), out var d)) { e.Data = d; e.ErrorCode = CANErrorCodes.NO_ERROR; }
                     else e.ErrorCode = CANErrorCodes.OBJECT_DOES_NOT_EXIST;
                 };
@@ -147,6 +148,61 @@ namespace Tests
                 Assert.True(aborts.TryTake(out byte[] abort, 2000));
                 Assert.Equal((uint)CANErrorCodes.CRC_ERROR, BitConverter.ToUInt32(abort, 4));
             }
+        }
+        [Theory]
+        [InlineData(21)] // the last segment is full
+        [InlineData(17)] // the last segment holds 3 bytes
+        public void ABlockUploadResendsTheSegmentsTheClientDidNotAcknowledge(int length)
+        {
+            // A client that acknowledges only the first of the three segments of the block.
+            var opts = new ConnectionOptions(0, BitRate.Rate_250KB, 10, 10, CANAdapter.PCAN, new ObjectDictionary());
+            var frames = new System.Collections.Concurrent.BlockingCollection<byte[]>();
+            using (var server = new SDOServer())
+            using (var client = new CANMonitor())
+            {
+                server.AttributeRequested += (s, e) => { e.Flags = Access.READ_WRITE; e.ErrorCode = CANErrorCodes.NO_ERROR; };
+                server.ReadRequested += (s, e) => { e.Data = Bytes(length); e.ErrorCode = CANErrorCodes.NO_ERROR; };
+                client.CANMessageReceived += (s, e) => { if (e.FunctionCode == FunctionCode.SDO_Tx && e.NodeID == 10) frames.Add(e.Data); };
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, server.CanHardwareConnect(opts));
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.CanHardwareConnect(opts));
+                byte[] Next() { Assert.True(frames.TryTake(out byte[] f, 2000)); return f; }
+                void Send(params byte[] d) => client.CanWrite(0x60A, d.Concat(new byte[8 - d.Length]).ToArray(), CANMessageType.Standard);
+
+                Send(0xA0, 0x00, 0x20, 0x00, 127, 0);
+                Assert.Equal(0xC0, Next()[0] & 0xE0);
+                Send(0xA3);
+                var data = new List<byte>();
+                for (int i = 0; i < 3; i++) data.AddRange(Next().Skip(1));
+                data.RemoveRange(7, data.Count - 7);
+                Send(0xA2, 1, 127);
+                byte[] frame;
+                do { frame = Next(); data.AddRange(frame.Skip(1)); } while ((frame[0] & 0x80) == 0);
+                Send(0xA2, (byte)(frame[0] & 0x7F), 127);
+                int padding = (Next()[0] >> 2) & 7;
+                Send(0xA1);
+
+                Assert.Equal(Bytes(length), data.Take(data.Count - padding));
+            }
+        }
+        [Fact]
+        public void ASynchronousTransferIsNotDisturbedByAnAsynchronousOneQueuedDuringIt()
+        {
+            var store = new Dictionary<(ushort, byte), byte[]> { { (0x2005, 0), Bytes(20) }, { (0x2006, 0), Bytes(30) } };
+            SDOClient sdo = null;
+            bool queued = false;
+            // The server's handler queues the asynchronous read once the synchronous one is under way,
+            // and gives the queue's thread time to start it before answering.
+            WithServerAndClient(store, client =>
+            {
+                var done = new System.Threading.Tasks.TaskCompletionSource<SDOClientAsyncTransferCompletedEventArgs>();
+                client.AsyncTransferComplete += (s, e) => done.TrySetResult(e);
+                sdo = client;
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.ObjectRead(0x2005, 0, out byte[] data, out CANErrorCodes err));
+                Assert.Equal(Bytes(20), data);
+                Assert.True(done.Task.Wait(5000));
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, done.Task.Result.OperationStatus);
+                Assert.Equal(Bytes(30), done.Task.Result.Data);
+            }, onRead: () => { if (!queued) { queued = sdo.ObjectReadAsync(0x2006, 0, null); Thread.Sleep(50); } });
         }
         [Fact]
         public void TheServerAbortsATransferThatStalls()

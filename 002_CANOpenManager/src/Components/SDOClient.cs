@@ -375,7 +375,9 @@ namespace CANOpenManager.Components {
                 return CANOpenStatus.CANOPEN_ASYNC_TRANSFER;
             }
 
-            return InternalObjectRead(serverID, index, subIndex, out data, out errorCode);
+            lock (m_transferLock) {
+                return InternalObjectRead(serverID, index, subIndex, out data, out errorCode);
+            }
         }
 
         private CANOpenStatus InternalObjectRead(U8 serverID, U16 index, U8 subIndex, out Byte[] data, out CANErrorCodes errorCode) {
@@ -424,7 +426,9 @@ namespace CANOpenManager.Components {
                 return CANOpenStatus.CANOPEN_ASYNC_TRANSFER;
             }
 
-            return InternalObjectReadBlock(serverID, index, subIndex, blockSize, pst, out data, out errorCode);
+            lock (m_transferLock) {
+                return InternalObjectReadBlock(serverID, index, subIndex, blockSize, pst, out data, out errorCode);
+            }
         }
 
         private CANOpenStatus InternalObjectReadBlock(U8 serverID, U16 index, U8 subIndex, U8 blockSize, U8 pst, out Byte[] data, out CANErrorCodes errorCode) {
@@ -715,7 +719,9 @@ namespace CANOpenManager.Components {
                 return CANOpenStatus.CANOPEN_ASYNC_TRANSFER;
             }
 
-            return InternalObjectWrite(serverID, index, subIndex, data, out errorCode);
+            lock (m_transferLock) {
+                return InternalObjectWrite(serverID, index, subIndex, data, out errorCode);
+            }
         }
 
         private CANOpenStatus InternalObjectWrite(U8 serverID, U16 index, U8 subIndex, Byte[] data, out CANErrorCodes errorCode) {
@@ -786,7 +792,9 @@ namespace CANOpenManager.Components {
                 return CANOpenStatus.CANOPEN_ASYNC_TRANSFER;
             }
 
-            return InternalObjectWriteBlock(serverID, index, subIndex, data, out errorCode);
+            lock (m_transferLock) {
+                return InternalObjectWriteBlock(serverID, index, subIndex, data, out errorCode);
+            }
         }
 
         private CANOpenStatus InternalObjectWriteBlock(U8 serverID, U16 index, U8 subIndex, Byte[] data, out CANErrorCodes errorCode) {
@@ -827,6 +835,9 @@ namespace CANOpenManager.Components {
         private ConcurrentQueue<SDOAsyncTransferItem> m_asyncTransferQueue = new ConcurrentQueue<SDOAsyncTransferItem>();
         private ManualResetEvent m_asyncTransferExitEvent = new ManualResetEvent(false);
         private CountdownEvent m_asyncTransferCounterEvent = new CountdownEvent(0);
+        // Held for the whole of each transfer, synchronous or queued, so that only one at a time
+        // drives the shared state machine and buffer.
+        private readonly Object m_transferLock = new Object();
 
         public event EventHandler<SDOClientAsyncTransferCompletedEventArgs> AsyncTransferComplete;
 
@@ -840,30 +851,33 @@ namespace CANOpenManager.Components {
          */
         private void ProcessAsyncRequests() {
             // The exit event is polled every millisecond. Items are taken one at a time in queue
-            // order, so only one transfer ever drives the shared state machine from this thread.
+            // order, so only one transfer ever drives the shared state machine from this thread,
+            // and the lock keeps a synchronous transfer from running beside it.
             while (!m_asyncTransferExitEvent.WaitOne(1)) {
                 SDOAsyncTransferItem item;
                 if (m_asyncTransferQueue.TryDequeue(out item)) {
-                    switch (item.Operation) {
-                        case SDOClientAsyncTransferOperation.Read: {
-                                item.OperationStatus = InternalObjectRead(item.NodeID, item.Index, item.SubIndex, out item.Data, out item.ErrorCode);
-                                break;
-                            }
+                    lock (m_transferLock) {
+                        switch (item.Operation) {
+                            case SDOClientAsyncTransferOperation.Read: {
+                                    item.OperationStatus = InternalObjectRead(item.NodeID, item.Index, item.SubIndex, out item.Data, out item.ErrorCode);
+                                    break;
+                                }
 
-                        case SDOClientAsyncTransferOperation.ReadBlock: {
-                                item.OperationStatus = InternalObjectReadBlock(item.NodeID, item.Index, item.SubIndex, item.BlockSize, item.PST, out item.Data, out item.ErrorCode);
-                                break;
-                            }
+                            case SDOClientAsyncTransferOperation.ReadBlock: {
+                                    item.OperationStatus = InternalObjectReadBlock(item.NodeID, item.Index, item.SubIndex, item.BlockSize, item.PST, out item.Data, out item.ErrorCode);
+                                    break;
+                                }
 
-                        case SDOClientAsyncTransferOperation.Write: {
-                                item.OperationStatus = InternalObjectWrite(item.NodeID, item.Index, item.SubIndex, item.Data, out item.ErrorCode);
-                                break;
-                            }
+                            case SDOClientAsyncTransferOperation.Write: {
+                                    item.OperationStatus = InternalObjectWrite(item.NodeID, item.Index, item.SubIndex, item.Data, out item.ErrorCode);
+                                    break;
+                                }
 
-                        case SDOClientAsyncTransferOperation.WriteBlock: {
-                                item.OperationStatus = InternalObjectWriteBlock(item.NodeID, item.Index, item.SubIndex, item.Data, out item.ErrorCode);
-                                break;
-                            }
+                            case SDOClientAsyncTransferOperation.WriteBlock: {
+                                    item.OperationStatus = InternalObjectWriteBlock(item.NodeID, item.Index, item.SubIndex, item.Data, out item.ErrorCode);
+                                    break;
+                                }
+                        }
                     }
 
                     // The event is raised before Signal. A synchronous call made inside a handler

@@ -839,6 +839,30 @@ namespace CANOpenManager.Components
       if (subCommand == 0x00)
       {
         GetMultiplexor(out m_appIndex, out m_appSubIndex);
+
+        // As in a normal download, the write is checked against the access flags first.
+        Access flags;
+        CANErrorCodes errorCode;
+        status = HandleObjectAttribute(m_appIndex, m_appSubIndex, out flags, out errorCode);
+        if (status != CANOpenStatus.CANOPEN_OK)
+        {
+          SetClientServerAbortTransfer(m_appIndex, m_appSubIndex, errorCode);
+          WriteToCanBus();
+          SetState(SDOServerSdoState.WAIT_ANY_CMD, false);
+
+          return status;
+        }
+
+        if (!flags.HasFlag(Access.WRITE))
+        {
+          errorCode = flags.HasFlag(Access.READ) ? CANErrorCodes.ATTEMPT_TO_WRITE_A_READ_ONLY_OBJ : CANErrorCodes.UNSUPPORTED_ACCESS_TO_AN_OBJECT;
+          SetClientServerAbortTransfer(m_appIndex, m_appSubIndex, errorCode);
+          WriteToCanBus();
+          SetState(SDOServerSdoState.WAIT_ANY_CMD, false);
+
+          return CANOpenStatus.CANOPEN_OBJECT_MISSMATCH;
+        }
+
         uint data;
         byte validBytes;
         status = GetData(out data, out validBytes, 0);
@@ -887,8 +911,31 @@ namespace CANOpenManager.Components
       if (subCommand == 0x00)
       {
         GetMultiplexor(out m_appIndex, out m_appSubIndex);
-        byte[] data;
+
+        // As in a normal upload, the read is checked against the access flags first.
+        Access flags;
         CANErrorCodes errorCode;
+        status = HandleObjectAttribute(m_appIndex, m_appSubIndex, out flags, out errorCode);
+        if (status != CANOpenStatus.CANOPEN_OK)
+        {
+          SetClientServerAbortTransfer(m_appIndex, m_appSubIndex, errorCode);
+          WriteToCanBus();
+          SetState(SDOServerSdoState.WAIT_ANY_CMD, false);
+
+          return status;
+        }
+
+        if (!flags.HasFlag(Access.READ))
+        {
+          errorCode = flags.HasFlag(Access.WRITE) ? CANErrorCodes.ATTEMPT_TO_READ_A_WRITE_ONLY_OBJ : CANErrorCodes.UNSUPPORTED_ACCESS_TO_AN_OBJECT;
+          SetClientServerAbortTransfer(m_appIndex, m_appSubIndex, errorCode);
+          WriteToCanBus();
+          SetState(SDOServerSdoState.WAIT_ANY_CMD, false);
+
+          return CANOpenStatus.CANOPEN_OBJECT_MISSMATCH;
+        }
+
+        byte[] data;
         status = HandleObjectRead(m_appIndex, m_appSubIndex, out data, out errorCode);
         if (status != CANOpenStatus.CANOPEN_OK)
         {
@@ -955,7 +1002,7 @@ namespace CANOpenManager.Components
           // back to resend the unacknowledged ones. For example, with 5 sent (count 6) and ackseq
           // 3, n = 2, so the position goes back 14 bytes. If the buffer is exhausted and its
           // length is not a multiple of 7, the last segment was short, so one fewer full segment
-          // is subtracted.
+          // is subtracted and the bytes of the short one are added.
           if (ackseq < (m_blockSegmentCount - 1))
           {
             int pos = 0;
@@ -967,7 +1014,7 @@ namespace CANOpenManager.Components
             }
             else
             {
-              pos = (m_appBuffer.Length % 7) == 0 ? (n - 1) * 7 : n * 7;
+              pos = (m_appBuffer.Length % 7) == 0 ? n * 7 : (n - 1) * 7 + (int)(m_appBuffer.Length % 7);
             }
 
             m_appBuffer.Position -= pos;
