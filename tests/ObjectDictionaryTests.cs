@@ -168,6 +168,14 @@ DefaultValue=-5
         public void AnSdoServerAnswersFromALoadedDictionary()
         {
             var od = Load(ODFileType.EDS, Eds);
+            var lists = new ISDOElement[] { new SDOArrayElement("Error field", 0x1003, ObjectCode.ARRAY, DataType.UNSIGNED32, Category.OPTIONAL),
+                                            new SDORecordElement("Limits", 0x2003, ObjectCode.RECORD, DataType.UNSIGNED32, Category.OPTIONAL) };
+            foreach (ISDOElement list in lists)
+            {
+                for (byte sub = 1; sub <= 2; sub++)
+                    list.Add(new SDOSubElement("Entry", sub, Category.OPTIONAL, ObjectCode.VAR, DataType.UNSIGNED32, Access.READ_WRITE, PDOMappingOption.NONE));
+                Assert.True(od.Add(list));
+            }
             var opts = new ConnectionOptions(3, BitRate.Rate_250KB, 9, 9, CANAdapter.PCAN, od);
             using (var server = new SDOServer())
             using (var client = new SDOClient())
@@ -199,6 +207,15 @@ DefaultValue=-5
                 Assert.Equal((ushort)100, od.RetrieveEntry(0x2000, 0).Data);
                 Refused(client.ObjectRead(0x3000, 0, out byte[] missing, out err), err, CANErrorCodes.OBJECT_DOES_NOT_EXIST);
                 Refused(client.ObjectWrite(0x1018, 5, 1u, out err), err, CANErrorCodes.SUBINDEX_DOES_NOT_EXIST);
+
+                // Sub-index 0 of an array or a record takes only 0, which clears the entries.
+                foreach (ISDOElement list in lists)
+                {
+                    Refused(client.ObjectWrite(list.Index, 0, (byte)5, out err), err, CANErrorCodes.DATA_CANNOT_BE_STORED_BECAUSE_OF_LOCAL_CONTROL);
+                    Assert.Equal((byte)2, list[0].Data);
+                    Assert.Equal(CANOpenStatus.CANOPEN_OK, client.ObjectWrite(list.Index, 0, (byte)0, out err));
+                    Assert.Equal(1, list.Count);
+                }
             }
         }
 

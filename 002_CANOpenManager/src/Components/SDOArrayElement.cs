@@ -105,10 +105,12 @@ namespace CANOpenManager.Components
         public SDOArrayElement(string name, ushort index, ObjectCode objectCode, DataType dataType, Category category) : base(name, index, objectCode, dataType, category)
         {
             // Sub-index 0 always exists and holds the highest sub-index as UNSIGNED8. Remove and
-            // Clear never take it out, and its events are never hooked to this element.
+            // Clear never take it out, and its events are hooked so that a write to it is checked.
             m_subElements = new List<SDOSubElement>();
             // Add highest sub index supported.
             m_subElements.Add(new SDOSubElement("Highest index supported", 0, Category.MANDATORY, CANOpenManager.ObjectCode.VAR, DataType.UNSIGNED8, Access.READ_WRITE, PDOMappingOption.NONE));
+            m_subElements[0].PropertyChanged += NotifyObservers_PropertyChanged;
+            m_subElements[0].PropertyChanging += NotifyObservers_PropertyChanging;
         }
 
         /// <summary>

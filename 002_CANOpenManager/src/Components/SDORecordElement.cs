@@ -26,6 +26,8 @@ namespace CANOpenManager.Components
         {
             m_subElements = new SortedDictionary<byte, SDOSubElement>();
             m_subElements.Add(0, new SDOSubElement("Highest index supported", 0, Category.MANDATORY, ObjectCode.VAR, DataType.UNSIGNED8, Access.READ_WRITE, PDOMappingOption.NONE));
+            m_subElements[0].PropertyChanged += this.NotifyObservers_PropertyChanged;
+            m_subElements[0].PropertyChanging += this.NotifyObservers_PropertyChanging;
 
             // Only the high byte decides the PDO kind. For example, 0x1601 masks to 0x1600, which
             // is RPDO. Any other index keeps the default, so its mapping checks are skipped.
