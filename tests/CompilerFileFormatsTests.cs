@@ -82,6 +82,8 @@ namespace Tests
             Assert.Equal(new[] { "1:8000:AA-BB-CC", "0:1234:01-02" },
                 records.Select(r => string.Format("{0}:{1:X4}:{2}", r.Page, r.Address, BitConverter.ToString(r.Data))));
 
+            // A save that fails keeps the records for the next try.
+            Assert.Equal(CommonErrorCodes.InternalError, codex.Save(PathOf(Path.Combine("missing", "out.trk"))));
             string target = PathOf("out.trk");
             Assert.Equal(CommonErrorCodes.Success, codex.Save(target));
             Assert.Equal(bytes, File.ReadAllBytes(target));
@@ -96,6 +98,8 @@ namespace Tests
         [InlineData("badsum.hex", ":04200000DEADBEEFA5\n:00000001FF", CommonErrorCodes.FileInvalidFormat)]
         [InlineData("afterend.hex", ":00000001FF\n:04200000DEADBEEFA4", CommonErrorCodes.FileInvalidFormat)]
         [InlineData("badsum.s19", "S1071000DEADBEEFB1\nS9031000EC", CommonErrorCodes.FileInvalidFormat)]
+        [InlineData("blank.hex", ":04200000DEADBEEFA4\n\n:00000001FF", CommonErrorCodes.FileInvalidFormat)]
+        [InlineData("blank.s19", "S1071000DEADBEEFB0\n\nS9031000EC", CommonErrorCodes.FileInvalidFormat)]
         [InlineData("noend.s19", "S1071000DEADBEEFB0", CommonErrorCodes.FileInvalidFormat)]
         [InlineData("short.trk", "\u0003\u0001", CommonErrorCodes.InternalError)]
         public void CreateInterface_RejectsBadInput(string name, string content, CommonErrorCodes expected)

@@ -72,6 +72,7 @@ namespace Tests
         public void Tokenize_KeepsQuotedSpans()
         {
             Assert.Equal(new[] { "set", "a b", "", "c" }, "set \"a b\"  c".Tokenize());
+            Assert.Equal(new[] { "set", "a b" }, "set \"a b\"".Tokenize());
             Assert.Equal(new[] { "x", "y" }, "x,y,".Tokenize(','));
             Assert.Equal("\t\tline", "line".Indent(2));
         }

@@ -125,6 +125,11 @@ namespace Tests
             Assert.True(range.Intersects(new Range<int>(8, 20)));
             Assert.False(range.Intersects(new Range<int>(11, 20)));
             Assert.True(new Range<int>(2, 8).IsInside(range));
+
+            var open = new Range<int>(1, 5, Range<int>.Boundary.EXCLUSION);
+            Assert.True(open.Contains(new Range<int>(1, 5, Range<int>.Boundary.EXCLUSION)));
+            Assert.False(open.Contains(new Range<int>(1, 5)));
+            Assert.True(open.Intersects(new Range<int>(1, 7, Range<int>.Boundary.EXCLUSION)));
         }
     }
 
@@ -254,6 +259,19 @@ d.SetData(""User"", AppSettings.UserName); d.SetData(""Machine"", AppSettings.Ma
                 box.PaintAndClick(new Point(12, 4));
                 Assert.False(box.Checked);
                 Assert.False(child.Enabled);
+            }
+        }
+
+        [Fact]
+        public void Resizing_ReleasesTheOldBackground()
+        {
+            FieldInfo background = typeof(CheckedGroupBox).GetField("m_backgroundImage", BindingFlags.NonPublic | BindingFlags.Instance);
+            using (var box = new CheckedGroupBox { Size = new Size(200, 100) })
+            {
+                var old = (Image)background.GetValue(box);
+                box.Size = new Size(300, 150);
+                Assert.NotSame(old, background.GetValue(box));
+                Assert.Throws<ArgumentException>(() => old.Width);
             }
         }
     }

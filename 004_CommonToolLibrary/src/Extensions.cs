@@ -1214,9 +1214,9 @@ namespace CommonToolLibrary
                 }
             }
             // A value ending in a delimiter adds no trailing token. Otherwise the rest is added,
-            // and this final Trim removes whitespace but not quotes.
+            // with its whitespace and, as for the others, its edge quotes removed.
             if (start != value.Length - 1)
-                tokens.Add(value.Substring(start + 1).Trim());
+                tokens.Add(value.Substring(start + 1).Trim().Trim(' ', '"'));
 
             return tokens.ToArray();
         }

@@ -106,19 +106,20 @@ namespace CommonToolLibrary
 
         public bool Contains(Range<T> range)
         {
-            // Inclusion is tested with this range's boundary type; the other range's boundaries
-            // are ignored.
+            // Each end of the other range must lie inside this one, or fall on this range's own
+            // end when the other range leaves it out.
             return (IsValid() && range.IsValid()) &&
-                    (Contains(range.Minimum) && Contains(range.Maximum));
+                    (Contains(range.Minimum) || (m_minimum.CompareTo(range.Minimum) == 0 && !range.Contains(range.Minimum))) &&
+                    (Contains(range.Maximum) || (m_maximum.CompareTo(range.Maximum) == 0 && !range.Contains(range.Maximum)));
         }
 
         public bool Intersects(Range<T> range)
         {
             // Tests whether the other range's ends fall inside this one, or this range's
-            // minimum falls inside the other one.
+            // minimum falls inside the other one, or both start at the same point.
             return (IsValid() && range.IsValid()) &&
                     (Contains(range.Minimum) || Contains(range.Maximum) ||
-                     range.Contains(m_minimum));
+                     range.Contains(m_minimum) || m_minimum.CompareTo(range.Minimum) == 0);
         }
 
         public bool IsInside(Range<T> range)

@@ -129,8 +129,8 @@ namespace CommonToolLibrary.CompilerFileFormats
             Loggers.EventLogger.Add(() => string.Format("Entering BinaryData:Save({0})", fileName));
 
             // Each record's Data must be non-null and at most 255 bytes long for the written
-            // length byte to match it. On any failure the partly written file is deleted and all
-            // records are cleared.
+            // length byte to match it. On any failure the partly written file is deleted and the
+            // records are kept, so the save can be tried again.
             try
             {
                 //    Open the Binary (BIN) File for writing in binary mode.
@@ -167,9 +167,6 @@ namespace CommonToolLibrary.CompilerFileFormats
                 {
                     Loggers.EventLogger.Add(string.Format("Exception caught: {0}", deleteException), Loggers.MsgType.Error);
                 }
-
-                //    Clear the Records for the file because they are corrupted
-                m_fileRecords.Clear();
 
                 //    Return Internal Error
                 return CommonErrorCodes.InternalError;

@@ -54,118 +54,129 @@ namespace CommonToolLibrary.CompilerFileFormats
                 //
                 // Read the entire file
                 //
-                foreach (string line in File.ReadAllLines(fileName))
+                // A blank, short or non-hex line makes Substring or Parse throw, and the load
+                // fails with FileInvalidFormat like any other malformed line.
+                try
                 {
-                    //
-                    // There can be no more data after the FEOF record
-                    //
-                    if (hasEndOfFileRecord)
+                    foreach (string line in File.ReadAllLines(fileName))
                     {
-                        EventLogger.Add("File Format Error: HEX EOF reached while more data available.", MsgType.error);
-                        EventLogger.Add(() => string.Format("Exiting HEX:Load({0})", fileName), MsgType.detail);
-                        return CommonErrorCodes.FileInvalidFormat;
+                        //
+                        // There can be no more data after the FEOF record
+                        //
+                        if (hasEndOfFileRecord)
+                        {
+                            EventLogger.Add("File Format Error: HEX EOF reached while more data available.", MsgType.error);
+                            EventLogger.Add(() => string.Format("Exiting HEX:Load({0})", fileName), MsgType.detail);
+                            return CommonErrorCodes.FileInvalidFormat;
+                        }
+                        // Every line must start with a colon and carry the type at character offsets 7
+                        // and 8.
+                        HEXRecord parsedRecord = new HEXRecord();
+                        //
+                        // Get the record type
+                        //
+                        parsedRecord.Type = byte.Parse(line.Substring(7, 2), System.Globalization.NumberStyles.HexNumber);
+                        switch (parsedRecord.Type)
+                        {
+                            case 0:
+                                //
+                                // Record data elements
+                                //
+                                parsedRecord.Length = byte.Parse(line.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
+                                parsedRecord.Address = ushort.Parse(line.Substring(3, 4), System.Globalization.NumberStyles.HexNumber);
+                                // Length counts bytes, so the data field is twice as many hex
+                                // characters, starting right after the type field at offset 9.
+                                parsedRecord.Data = ConvertHexStringToByteArray(line.Substring(9, (parsedRecord.Length * 2)));
+                                break;
+
+                            case 1:
+                                //
+                                // Record data elements
+                                //
+                                parsedRecord.Length = byte.Parse(line.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
+                                parsedRecord.Address = ushort.Parse(line.Substring(3, 4), System.Globalization.NumberStyles.HexNumber);
+
+                                // The record is still checksum-checked and stored below before the
+                                // next line is rejected.
+                                hasEndOfFileRecord = true;
+                                parsedRecord.Data = new byte[0];
+                                break;
+
+                            case 2:
+                                //
+                                // Record data elements
+                                //
+                                parsedRecord.Length = byte.Parse(line.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
+                                parsedRecord.Address = ushort.Parse(line.Substring(3, 4), System.Globalization.NumberStyles.HexNumber);
+
+                                // The segment value is multiplied by 16, so 0x1200 gives a base of
+                                // 0x12000. Parsing as ushort assumes the record holds exactly two data
+                                // bytes.
+                                extendedSegmentAddress = (UInt32)(ushort.Parse(line.Substring(9, (parsedRecord.Length * 2)), System.Globalization.NumberStyles.HexNumber) * 16);
+                                parsedRecord.Data = ConvertHexStringToByteArray(line.Substring(9, (parsedRecord.Length * 2)));
+                                break;
+
+                            case 3:
+                                //
+                                // File record format not supported at present.
+                                //
+                                EventLogger.Add(string.Format("File Format Error: Record type 3 not supported. Record ignored. Line: {0}", line), MsgType.warning);
+                                // Skipped records are neither checksum-checked nor stored, so Save
+                                // will not write them back.
+                                continue;
+
+                            case 4:
+                                //
+                                // Record data elements
+                                //
+                                parsedRecord.Length = byte.Parse(line.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
+                                parsedRecord.Address = ushort.Parse(line.Substring(3, 4), System.Globalization.NumberStyles.HexNumber);
+
+                                // The linear value becomes the upper 16 bits, so 0x0800 gives a base
+                                // of 0x08000000.
+                                extendedLinearAddress = (UInt32)ushort.Parse(line.Substring(9, (parsedRecord.Length * 2)), System.Globalization.NumberStyles.HexNumber) << 16;
+                                parsedRecord.Data = ConvertHexStringToByteArray(line.Substring(9, (parsedRecord.Length * 2)));
+                                break;
+
+                            case 5:
+                                //
+                                // File record format not supported at present.
+                                //
+                                EventLogger.Add(string.Format("File Format Error: Record type 5 not supported. Record ignored. Line: {0}", line), MsgType.warning);
+                                continue;
+
+                            default:
+                                EventLogger.Add(string.Format("File Format Error: HEX record type not recognized. Line: {0}", line), MsgType.warning);
+                                continue;
+                        }
+                        //
+                        // Determine the Spot checksum
+                        //
+                        parsedRecord.Checksum = byte.Parse(line.Substring(9 + (parsedRecord.Length * 2), 2), System.Globalization.NumberStyles.HexNumber);
+                        //
+                        // Calculate the checksum
+                        //
+                        if (!parsedRecord.VerifyCheckSum())
+                        {
+                            EventLogger.Add(string.Format("File Format Error: HEX checksum error. Line: {0}", line), MsgType.critical);
+                            EventLogger.Add(() => string.Format("Exiting HEX:Load({0})", fileName), MsgType.detail);
+                            return CommonErrorCodes.FileInvalidFormat;
+                        }
+                        if (parsedRecord.Type == 0)
+                        {
+                            // Both bases are added, so a file that sets a segment and a linear base
+                            // together gets their sum. After this the stored address no longer matches
+                            // the checksum on the line.
+                            parsedRecord.Address += extendedLinearAddress + extendedSegmentAddress;
+                        }
+                        m_fileRecords.Add(parsedRecord);
                     }
-                    // Every line must start with a colon and carry the type at character offsets 7
-                    // and 8; a shorter line throws rather than returning an error code.
-                    HEXRecord parsedRecord = new HEXRecord();
-                    //
-                    // Get the record type
-                    //
-                    parsedRecord.Type = byte.Parse(line.Substring(7, 2), System.Globalization.NumberStyles.HexNumber);
-                    switch (parsedRecord.Type)
-                    {
-                        case 0:
-                            //
-                            // Record data elements
-                            //
-                            parsedRecord.Length = byte.Parse(line.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
-                            parsedRecord.Address = ushort.Parse(line.Substring(3, 4), System.Globalization.NumberStyles.HexNumber);
-                            // Length counts bytes, so the data field is twice as many hex
-                            // characters, starting right after the type field at offset 9.
-                            parsedRecord.Data = ConvertHexStringToByteArray(line.Substring(9, (parsedRecord.Length * 2)));
-                            break;
-
-                        case 1:
-                            //
-                            // Record data elements
-                            //
-                            parsedRecord.Length = byte.Parse(line.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
-                            parsedRecord.Address = ushort.Parse(line.Substring(3, 4), System.Globalization.NumberStyles.HexNumber);
-
-                            // The record is still checksum-checked and stored below before the
-                            // next line is rejected.
-                            hasEndOfFileRecord = true;
-                            parsedRecord.Data = new byte[0];
-                            break;
-
-                        case 2:
-                            //
-                            // Record data elements
-                            //
-                            parsedRecord.Length = byte.Parse(line.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
-                            parsedRecord.Address = ushort.Parse(line.Substring(3, 4), System.Globalization.NumberStyles.HexNumber);
-
-                            // The segment value is multiplied by 16, so 0x1200 gives a base of
-                            // 0x12000. Parsing as ushort assumes the record holds exactly two data
-                            // bytes.
-                            extendedSegmentAddress = (UInt32)(ushort.Parse(line.Substring(9, (parsedRecord.Length * 2)), System.Globalization.NumberStyles.HexNumber) * 16);
-                            parsedRecord.Data = ConvertHexStringToByteArray(line.Substring(9, (parsedRecord.Length * 2)));
-                            break;
-
-                        case 3:
-                            //
-                            // File record format not supported at present.
-                            //
-                            EventLogger.Add(string.Format("File Format Error: Record type 3 not supported. Record ignored. Line: {0}", line), MsgType.warning);
-                            // Skipped records are neither checksum-checked nor stored, so Save
-                            // will not write them back.
-                            continue;
-
-                        case 4:
-                            //
-                            // Record data elements
-                            //
-                            parsedRecord.Length = byte.Parse(line.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
-                            parsedRecord.Address = ushort.Parse(line.Substring(3, 4), System.Globalization.NumberStyles.HexNumber);
-
-                            // The linear value becomes the upper 16 bits, so 0x0800 gives a base
-                            // of 0x08000000.
-                            extendedLinearAddress = (UInt32)ushort.Parse(line.Substring(9, (parsedRecord.Length * 2)), System.Globalization.NumberStyles.HexNumber) << 16;
-                            parsedRecord.Data = ConvertHexStringToByteArray(line.Substring(9, (parsedRecord.Length * 2)));
-                            break;
-
-                        case 5:
-                            //
-                            // File record format not supported at present.
-                            //
-                            EventLogger.Add(string.Format("File Format Error: Record type 5 not supported. Record ignored. Line: {0}", line), MsgType.warning);
-                            continue;
-
-                        default:
-                            EventLogger.Add(string.Format("File Format Error: HEX record type not recognized. Line: {0}", line), MsgType.warning);
-                            continue;
-                    }
-                    //
-                    // Determine the Spot checksum
-                    //
-                    parsedRecord.Checksum = byte.Parse(line.Substring(9 + (parsedRecord.Length * 2), 2), System.Globalization.NumberStyles.HexNumber);
-                    //
-                    // Calculate the checksum
-                    //
-                    if (!parsedRecord.VerifyCheckSum())
-                    {
-                        EventLogger.Add(string.Format("File Format Error: HEX checksum error. Line: {0}", line), MsgType.critical);
-                        EventLogger.Add(() => string.Format("Exiting HEX:Load({0})", fileName), MsgType.detail);
-                        return CommonErrorCodes.FileInvalidFormat;
-                    }
-                    if (parsedRecord.Type == 0)
-                    {
-                        // Both bases are added, so a file that sets a segment and a linear base
-                        // together gets their sum. After this the stored address no longer matches
-                        // the checksum on the line.
-                        parsedRecord.Address += extendedLinearAddress + extendedSegmentAddress;
-                    }
-                    m_fileRecords.Add(parsedRecord);
+                }
+                catch (Exception e) when (e is FormatException || e is ArgumentOutOfRangeException || e is OverflowException)
+                {
+                    EventLogger.Add(string.Format("File Format Error: HEX line malformed. {0}", e.Message), MsgType.error);
+                    EventLogger.Add(() => string.Format("Exiting HEX:Load({0})", fileName), MsgType.detail);
+                    return CommonErrorCodes.FileInvalidFormat;
                 }
                 return CommonErrorCodes.Success;
             }

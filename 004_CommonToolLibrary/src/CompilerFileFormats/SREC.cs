@@ -61,9 +61,8 @@ namespace CommonToolLibrary.CompilerFileFormats
         /// <returns>The instance of the CommonErrorCodes that describes the result of the operation.</returns>
         public override CommonErrorCodes Load(string fileName)
         {
-            // Every path below returns CommonErrorCodes rather than throwing for a missing file or
-            // a bad checksum; parse errors on malformed lines still throw from byte.Parse or
-            // Substring.
+            // Every path below returns CommonErrorCodes rather than throwing for a missing file, a
+            // bad checksum or a malformed line.
             EventLogger.Add(() => $"Entering {nameof(SREC)}:{nameof(Load)}({fileName})");
 
             // A missing file returns FileNotFound.
@@ -82,117 +81,127 @@ namespace CommonToolLibrary.CompilerFileFormats
                 // gives 16 data bytes, read as 32 hex characters.
                 int checksumLength = 1;
 
-                foreach (string line in File.ReadAllLines(fileName))
+                // A blank, short or non-hex line makes an index, Substring or Parse throw, and the
+                // load fails with FileInvalidFormat like any other malformed line.
+                try
                 {
-                    // Only text before the first space is parsed; an empty line makes strLine[1]
-                    // throw.
-                    strLine = line.Split(' ')[0]; // Clean off any trailing information (invalid SREC files)
-
-                    // The single digit after 'S' is the record type, so only types 0 to 15 can be
-                    // read here.
-                    byte type = byte.Parse(strLine[1].ToString(), System.Globalization.NumberStyles.HexNumber);
-                    SRECRecord record = new SRECRecord();
-                    record.Type = type;
-
-                    byteCount = byte.Parse(strLine.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);    // Get the byte count of the record.
-                    // The checksum is always taken from the last two characters, so anything
-                    // trailing without a space breaks it.
-                    checkSum = byte.Parse(strLine.Substring(strLine.Length - 2, 2), System.Globalization.NumberStyles.HexNumber);
-
-                    // Branches ending in continue skip the checksum check entirely; only S1, S2
-                    // and S3 records reach it after the switch.
-                    switch (type)
+                    foreach (string line in File.ReadAllLines(fileName))
                     {
-                        case 0:
-                            EventLogger.Add("Record type of 0 found; Unsupported per Flashware use.", MsgType.Warning);
-                            continue;
+                        // Only text before the first space is parsed.
+                        strLine = line.Split(' ')[0]; // Clean off any trailing information (invalid SREC files)
 
-                        case 1:
-                            addressLength = 2;
-                            record.Address = UInt32.Parse(strLine.Substring(4, 4), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
-                            // For an S1 line, data starts at character 8: 'S', type, two count
-                            // digits, then four address digits.
-                            int size1 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
-                            record.Data = ConvertHexStringToByteArray(strLine.Substring(8, size1 * 2));                                        // Convert hex to bytes.
-                            m_fileRecords.Add(record);
-                            break;
+                        // The single digit after 'S' is the record type, so only types 0 to 15 can be
+                        // read here.
+                        byte type = byte.Parse(strLine[1].ToString(), System.Globalization.NumberStyles.HexNumber);
+                        SRECRecord record = new SRECRecord();
+                        record.Type = type;
 
-                        case 2:
-                            addressLength = 3;
-                            record.Address = UInt32.Parse(strLine.Substring(4, 6), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
-                            int size2 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
-                            record.Data = ConvertHexStringToByteArray(strLine.Substring(10, size2 * 2));                                        // Convert hex to bytes.
-                            m_fileRecords.Add(record);
-                            break;
+                        byteCount = byte.Parse(strLine.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);    // Get the byte count of the record.
+                        // The checksum is always taken from the last two characters, so anything
+                        // trailing without a space breaks it.
+                        checkSum = byte.Parse(strLine.Substring(strLine.Length - 2, 2), System.Globalization.NumberStyles.HexNumber);
 
-                        case 3:
-                            addressLength = 4;
-                            record.Address = UInt32.Parse(strLine.Substring(4, 8), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
-                            int size3 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
-                            record.Data = ConvertHexStringToByteArray(strLine.Substring(12, size3 * 2));                                        // Convert hex to bytes.
-                            m_fileRecords.Add(record);
-                            break;
+                        // Branches ending in continue skip the checksum check entirely; only S1, S2
+                        // and S3 records reach it after the switch.
+                        switch (type)
+                        {
+                            case 0:
+                                EventLogger.Add("Record type of 0 found; Unsupported per Flashware use.", MsgType.Warning);
+                                continue;
 
-                        case 4:
-                            EventLogger.Add("Record type of 4 found; invalid for SREC file format", MsgType.Warning);
-                            continue;
+                            case 1:
+                                addressLength = 2;
+                                record.Address = UInt32.Parse(strLine.Substring(4, 4), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
+                                // For an S1 line, data starts at character 8: 'S', type, two count
+                                // digits, then four address digits.
+                                int size1 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
+                                record.Data = ConvertHexStringToByteArray(strLine.Substring(8, size1 * 2));                                        // Convert hex to bytes.
+                                m_fileRecords.Add(record);
+                                break;
 
-                        case 5:
-                            // The count is compared with data records kept so far, which excludes
-                            // skipped S0 records; a mismatch only warns and loading goes on.
-                            if (Int32.Parse(strLine.Substring(4, 4), System.Globalization.NumberStyles.HexNumber) != m_fileRecords.Count)
-                                EventLogger.Add("S5 record found with mismatched count; file corruption possible", MsgType.Warning);
+                            case 2:
+                                addressLength = 3;
+                                record.Address = UInt32.Parse(strLine.Substring(4, 6), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
+                                int size2 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
+                                record.Data = ConvertHexStringToByteArray(strLine.Substring(10, size2 * 2));                                        // Convert hex to bytes.
+                                m_fileRecords.Add(record);
+                                break;
 
-                            continue;
+                            case 3:
+                                addressLength = 4;
+                                record.Address = UInt32.Parse(strLine.Substring(4, 8), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
+                                int size3 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
+                                record.Data = ConvertHexStringToByteArray(strLine.Substring(12, size3 * 2));                                        // Convert hex to bytes.
+                                m_fileRecords.Add(record);
+                                break;
 
-                        case 6:
-                            if (Int32.Parse(strLine.Substring(4, 6), System.Globalization.NumberStyles.HexNumber) != m_fileRecords.Count)
-                                EventLogger.Add("S6 record found with mismatched count; file corruption possible", MsgType.Warning);
-                            continue;
+                            case 4:
+                                EventLogger.Add("Record type of 4 found; invalid for SREC file format", MsgType.Warning);
+                                continue;
 
-                        // Termination records end the load at once and return Success without a
-                        // checksum check; lines after them are never read.
-                        case 7:
-                            addressLength = 4;
-                            record.Address = UInt32.Parse(strLine.Substring(4, 8), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
-                            int size7 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
-                            record.Data = ConvertHexStringToByteArray(strLine.Substring(12, size7 * 2));                                        // Convert hex to bytes.
-                            m_fileRecords.Add(record);
+                            case 5:
+                                // The count is compared with data records kept so far, which excludes
+                                // skipped S0 records; a mismatch only warns and loading goes on.
+                                if (Int32.Parse(strLine.Substring(4, 4), System.Globalization.NumberStyles.HexNumber) != m_fileRecords.Count)
+                                    EventLogger.Add("S5 record found with mismatched count; file corruption possible", MsgType.Warning);
 
+                                continue;
+
+                            case 6:
+                                if (Int32.Parse(strLine.Substring(4, 6), System.Globalization.NumberStyles.HexNumber) != m_fileRecords.Count)
+                                    EventLogger.Add("S6 record found with mismatched count; file corruption possible", MsgType.Warning);
+                                continue;
+
+                            // Termination records end the load at once and return Success without a
+                            // checksum check; lines after them are never read.
+                            case 7:
+                                addressLength = 4;
+                                record.Address = UInt32.Parse(strLine.Substring(4, 8), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
+                                int size7 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
+                                record.Data = ConvertHexStringToByteArray(strLine.Substring(12, size7 * 2));                                        // Convert hex to bytes.
+                                m_fileRecords.Add(record);
+
+                                EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Load)}({fileName})");
+                                return CommonErrorCodes.Success;
+
+                            case 8:
+                                addressLength = 3;
+                                record.Address = UInt32.Parse(strLine.Substring(4, 6), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
+                                int size8 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
+                                record.Data = ConvertHexStringToByteArray(strLine.Substring(10, size8 * 2));                                        // Convert hex to bytes.
+                                m_fileRecords.Add(record);
+
+                                EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Load)}({fileName})");
+                                return CommonErrorCodes.Success;
+
+                            case 9:
+                                addressLength = 2;
+                                record.Address = UInt32.Parse(strLine.Substring(4, 4), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
+                                int size9 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
+                                record.Data = ConvertHexStringToByteArray(strLine.Substring(8, size9 * 2));                                         // Convert hex to bytes.
+                                m_fileRecords.Add(record);
+
+                                EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Load)}({fileName})");
+                                return CommonErrorCodes.Success;
+
+                            default:
+                                EventLogger.Add($"Unknown record type found in {nameof(SREC)}/{nameof(Load)}(). ID = {type}", MsgType.Warning);
+                                continue;
+                        }
+
+                        if (!record.VerifyCheckSum(checkSum))
+                        {
+                            EventLogger.Add($"File Format Error: S Record checksum error. Line: {line}", MsgType.Error);
                             EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Load)}({fileName})");
-                            return CommonErrorCodes.Success;
-
-                        case 8:
-                            addressLength = 3;
-                            record.Address = UInt32.Parse(strLine.Substring(4, 6), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
-                            int size8 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
-                            record.Data = ConvertHexStringToByteArray(strLine.Substring(10, size8 * 2));                                        // Convert hex to bytes.
-                            m_fileRecords.Add(record);
-
-                            EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Load)}({fileName})");
-                            return CommonErrorCodes.Success;
-
-                        case 9:
-                            addressLength = 2;
-                            record.Address = UInt32.Parse(strLine.Substring(4, 4), System.Globalization.NumberStyles.HexNumber);          // Get block starting position
-                            int size9 = byteCount - addressLength - checksumLength;                                       // Total size in bytes - address length - checksum
-                            record.Data = ConvertHexStringToByteArray(strLine.Substring(8, size9 * 2));                                         // Convert hex to bytes.
-                            m_fileRecords.Add(record);
-
-                            EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Load)}({fileName})");
-                            return CommonErrorCodes.Success;
-
-                        default:
-                            EventLogger.Add($"Unknown record type found in {nameof(SREC)}/{nameof(Load)}(). ID = {type}", MsgType.Warning);
-                            continue;
+                            return CommonErrorCodes.FileInvalidFormat;
+                        }
                     }
-
-                    if (!record.VerifyCheckSum(checkSum))
-                    {
-                        EventLogger.Add($"File Format Error: S Record checksum error. Line: {line}", MsgType.Error);
-                        EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Load)}({fileName})");
-                        return CommonErrorCodes.FileInvalidFormat;
-                    }
+                }
+                catch (Exception e) when (e is FormatException || e is ArgumentOutOfRangeException || e is IndexOutOfRangeException || e is OverflowException)
+                {
+                    EventLogger.Add($"File Format Error: S Record line malformed. {e.Message}", MsgType.Error);
+                    EventLogger.Add(() => $"Exiting {nameof(SREC)}:{nameof(Load)}({fileName})");
+                    return CommonErrorCodes.FileInvalidFormat;
                 }
             }
             else

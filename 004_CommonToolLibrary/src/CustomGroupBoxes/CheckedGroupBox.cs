@@ -117,6 +117,7 @@ namespace CommonToolLibrary.CustomGroupBoxes
     protected override void OnResize(EventArgs e)
     {
       base.OnResize(e);
+      m_backgroundImage?.Dispose();
       m_backgroundImage = new Bitmap(Math.Max(1, Width), Math.Max(1, Height));
       m_requiresRedraw = true;
       Invalidate();

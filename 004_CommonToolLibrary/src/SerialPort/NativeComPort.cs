@@ -566,7 +566,6 @@ namespace CommonToolLibrary.SerialPort
         /// <summary>
         /// Receives the thread.
         /// </summary>
-        /// <exception cref="Win32Exception"></exception>
         private void ReceiveThread()
         {
             _ = new AutoResetEvent(false);
@@ -580,11 +579,11 @@ namespace CommonToolLibrary.SerialPort
                 // Cleared on every pass so bits from the previous event are not reported again.
                 Marshal.WriteInt32(mask, 0);
 
-                // Blocks until one of the masked events occurs. A failure ends the loop by
-                // throwing on this thread.
+                // Blocks until one of the masked events occurs. A failure (the port closed or
+                // gone) ends the loop; an exception here would end the whole process.
                 if (!NativeMethods.WaitCommEvent(m_handle, mask, IntPtr.Zero))
                 {
-                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                    break;
                 }
                 CommEventMask evtMask = (CommEventMask)((uint)Marshal.ReadInt32(mask));
                 // The event is static, so subscribers receive changes from every instance and must
@@ -592,6 +591,8 @@ namespace CommonToolLibrary.SerialPort
                 // caller's.
                 StateChangeDetected?.Invoke(this, new CommStateChangedEventArgs(evtMask));
             }
+
+            Marshal.FreeHGlobal(mask);
         }
 
         #endregion Helper methods
