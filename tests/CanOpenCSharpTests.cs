@@ -26,6 +26,14 @@ namespace Tests
         static TreeNode[] Found(TreeView tree, string start) => tree.Nodes.Cast<TreeNode>().Where(n => n.Text.StartsWith(start)).ToArray();
 
         [Fact]
+        public void AnOpenRangeContainsItsLikeButNotItsClosure()
+        {
+            var open = new Range<int>(0, 10, Boundary.EXCLUSION);
+            Assert.True(open.ContainsRange(new Range<int>(0, 10, Boundary.EXCLUSION)));
+            Assert.False(open.ContainsRange(new Range<int>(0, 10)));
+        }
+
+        [Fact]
         public void NegativeOddSizedIntegersAreSignExtended()
         {
             Assert.Equal(-2, SerializationHelper.Deserialize(new byte[] { 0xFE, 0xFF, 0xFF }, DataType.INTEGER24));

@@ -184,6 +184,40 @@ namespace Tests
                 Assert.Equal(Bytes(length), data.Take(data.Count - padding));
             }
         }
+        [Theory]
+        [InlineData(21)] // the last segment is full
+        [InlineData(17)] // the last segment holds 3 bytes
+        public void ABlockDownloadResendsTheSegmentsTheServerDidNotAcknowledge(int length)
+        {
+            // A server that acknowledges only the first of the three segments of the block.
+            var opts = new ConnectionOptions(0, BitRate.Rate_250KB, 11, 11, CANAdapter.PCAN, new ObjectDictionary());
+            var data = new List<byte>();
+            bool resent = false;
+            using (var server = new CANMonitor())
+            using (var client = new SDOClient())
+            {
+                void Send(params byte[] d) => server.CanWrite(0x58B, d.Concat(new byte[8 - d.Length]).ToArray(), CANMessageType.Standard);
+                server.CANMessageReceived += (s, e) =>
+                {
+                    if (e.FunctionCode != FunctionCode.SDO_Rx || e.NodeID != 11) return;
+                    byte[] f = e.Data;
+                    if ((f[0] & 0xE1) == 0xC0 && data.Count == 0 && !resent) Send(0xA0, f[1], f[2], f[3], 127);
+                    else if ((f[0] & 0xE3) == 0xC1) { data.RemoveRange(data.Count - ((f[0] >> 2) & 7), (f[0] >> 2) & 7); Send(0xA1); }
+                    else
+                    {
+                        data.AddRange(f.Skip(1));
+                        if ((f[0] & 0x80) == 0) return;
+                        if (!resent) { resent = true; data.RemoveRange(7, data.Count - 7); Send(0xA2, 1, 127); }
+                        else Send(0xA2, (byte)(f[0] & 0x7F), 127);
+                    }
+                };
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, server.CanHardwareConnect(opts));
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.CanHardwareConnect(opts));
+
+                Assert.Equal(CANOpenStatus.CANOPEN_OK, client.ObjectWriteBlock(0x2000, 0, Bytes(length), out CANErrorCodes err));
+                Assert.Equal(Bytes(length), data);
+            }
+        }
         [Fact]
         public void ASynchronousTransferIsNotDisturbedByAnAsynchronousOneQueuedDuringIt()
         {

@@ -117,11 +117,11 @@ namespace CanOpenCSharp
       /// <returns>True or false based upon the results of the comparison.</returns>
       public bool ContainsRange(Range<T> range)
       {
-         // Both end points of the other range are tested with this range's own boundary, so [0,
-         // 10] is reported as not inside (0, 10], even though each of their other values lies
-         // inside it.
+         // Each end point of the other range must lie inside this one, or fall on this range's own
+         // end when the other range leaves it out: (0, 10) is inside (0, 10], and [0, 10] is not.
          return (IsValid() && range.IsValid() && 
-            ContainsValue(range.Minimum) && ContainsValue(range.Maximum));
+            (ContainsValue(range.Minimum) || (m_minimum.CompareTo(range.Minimum) == 0 && !range.ContainsValue(range.Minimum))) &&
+            (ContainsValue(range.Maximum) || (m_maximum.CompareTo(range.Maximum) == 0 && !range.ContainsValue(range.Maximum))));
       }
 
       /// <summary>

@@ -1789,11 +1789,11 @@ namespace CANOpenManager.Components {
                     m_appBuffer.Position -= backTransmitSegments * 7;
                 } else {
                     //if we transferd all data already, then we should just move back to the last part that was lost
-                    //, but in case that we drop the last segment, we deduce on pointer
+                    //, but the last segment holds only the rest of the data when the length is no multiple of 7
                     if (m_appBuffer.Length % 7 != 0) {
-                        m_appBuffer.Position -= backTransmitSegments * 7;
+                        m_appBuffer.Position -= (backTransmitSegments - 1) * 7 + m_appBuffer.Length % 7;
                     } else {
-                        m_appBuffer.Position -= (backTransmitSegments - 1) * 7;
+                        m_appBuffer.Position -= backTransmitSegments * 7;
                     }
                 }
 
