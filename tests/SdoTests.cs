@@ -201,7 +201,7 @@ namespace Tests
                 {
                     if (e.FunctionCode != FunctionCode.SDO_Rx || e.NodeID != 11) return;
                     byte[] f = e.Data;
-                    if ((f[0] & 0xE1) == 0xC0 && data.Count == 0 && !resent) Send(0xA0, f[1], f[2], f[3], 127);
+                    if ((f[0] & 0xE1) == 0xC0) Send(0xA0, f[1], f[2], f[3], 127);
                     else if ((f[0] & 0xE3) == 0xC1) { data.RemoveRange(data.Count - ((f[0] >> 2) & 7), (f[0] >> 2) & 7); Send(0xA1); }
                     else
                     {
